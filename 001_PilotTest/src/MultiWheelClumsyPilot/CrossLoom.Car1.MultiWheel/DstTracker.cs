@@ -1,0 +1,62 @@
+using System;
+using System.Collections.Generic;
+using ClumsyCore;
+using ClumsyCore.Pilot;
+using System.Numerics;
+using ClumsyCore.DTools;
+using ClumsyCore.Utilities;
+using System.Runtime.InteropServices.WindowsRuntime;
+using MDCSToolBox.Clumsy.Tracks;
+using ClumsyCore.Interfaces;
+using CommonUsage.Mathematics;
+using MDCSToolBox.Clumsy.MotionControllers;
+using static Constant.FuncCode;
+using FundamentalLib;
+using MDCSToolBox.Commons.Controllers;
+using CommonUsage.Chassis;
+using CommonUsage.Interfaces;
+using Constant;
+using Newtonsoft.Json.Linq;
+using MDCSToolBox.Clumsy.Pilot;
+using MDCSToolBox.Clumsy.Pilot.MultiWheel;
+using Newtonsoft.Json;
+using DebugInterface = FundamentalLib.DebugInterface;
+
+
+namespace MultiWheelC
+{
+    /// <summary>
+    /// DstTracker
+    /// </summary>
+    public class DstTracker : MovementDefinition
+    {
+        public Vector2 Src;
+        public Vector2 Dst;
+        public float CarDirectionBias = 0f;
+        public Painter Painter = UI.GetPainter("DstTracker");
+        public float InitialSendSpeed = 0f;
+
+        public override IEnumerable<bool> Get()
+        {
+            Console.WriteLine($"DstTracker src:({Src.X:F2}, {Src.Y:F2}) dst:({Dst.X:F2}, {Dst.Y:F2})");
+            Painter.DrawLine(System.Drawing.Color.Cyan, Src.X, Src.Y, Dst.X, Dst.Y, false, false, 3);
+            var tracker = new ChassisController().Get();
+            if (InitialSendSpeed != 0)
+            {
+                tracker.SkipInitialRotate = true;
+                tracker.InitialSendSpeed = InitialSendSpeed;
+            }
+            var linePath = new LineTrack(Src, Dst)
+            {
+                CarDirectionBias = CarDirectionBias,
+                Speed = MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Conf.DstTrackerMaxSpeed
+            };
+            tracker.AddTrack(linePath);
+            var task = new DriveTask(tracker.Track());
+            task.Wait();
+            var chassis = (MultiWheelChassis)BasicPilotBase.Chassis;
+            chassis.SendXYThSpeed(0, 0, 0);
+            yield return false;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace CommonUsage.Protocols.VDA5050.Objects
+{
+ public class edgeState : sequenceItem
+ {
+  public string edgeId;
+  public string edgeDescription;
+  public trajectory trajectory;
+ }
+}

@@ -1,0 +1,6 @@
+namespace CommonUsage.Protocols.VDA5050.Objects
+{
+ public class protocolLimits
+ {
+ }
+}

@@ -1,0 +1,7 @@
+namespace CommonUsage.Protocols.VDA5050
+{
+    public class VDA5050Helper
+    {
+
+    }
+}
