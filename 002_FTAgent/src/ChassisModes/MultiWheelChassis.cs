@@ -54,6 +54,8 @@ namespace CommonUsage.Chassis
                 }
             }
 
+        public enum MoveMode { Normal }
+
         public float MinimumTurningAngleForAckermann = 60;
 
         // 是否选择转角最小路径
