@@ -3,12 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using CartActivator;
-using Medulla.Types;
-using MCU.ExtendedId;
 using MCUSerialBridgeCLR;
 using MDCSToolBox.Medulla.Chassis.MultiWheel;
-using MDCSToolBox.Medulla.Logic;
-using MDCSToolBox.Medulla.MCU;
 using GallaZa.Shared;
 namespace MedullaAdapter;
 

@@ -15,6 +15,22 @@ namespace GallaZa.Shared
         public double HalfWheelBaseMeters { get; }
         public double HalfTrackWidthMeters { get; }
 
+        /// <summary>
+        /// 包装底盘；半轴距、半轮距和最大轮半径（米）取自各舵轮的安装位置（毫米）。
+        /// </summary>
+        public MultiWheelChassisAdapter(MultiWheelChassis chassis, int vehicleId)
+        {
+            _chassis = chassis;
+            VehicleId = vehicleId;
+            foreach (var steerWheel in chassis.GetSteerWheels())
+            {
+                var position = steerWheel.PhysicalPosition / 1000f;
+                HalfWheelBaseMeters = Math.Max(HalfWheelBaseMeters, Math.Abs(position.X));
+                HalfTrackWidthMeters = Math.Max(HalfTrackWidthMeters, Math.Abs(position.Y));
+                MaximumWheelRadiusMeters = Math.Max(MaximumWheelRadiusMeters, position.Length());
+            }
+        }
+
         public double SteeringAlignmentSigmaDegrees
         {
             get => _chassis.SteeringAlignmentSigmaDegrees;
