@@ -309,7 +309,7 @@ namespace MCUSerialBridgeCLR
         {
             var current = BatteryCurrent();
             var volts = 46 + 8 * Soc / 100 - current * 0.05;
-            var registers = new[] { (short)(volts * 10), (short)Soc, (short)Soh, (short)(-current * 10) };
+            var registers = new[] { volts * 10, Soc, Soh, -current * 10 }.Select(r => (short)Math.Round(r)).ToArray();
             var answer = new byte[13];
             answer[0] = 0x01; answer[1] = 0x03; answer[2] = 8;
             for (int i = 0; i < 4; i++)
