@@ -1,7 +1,13 @@
 using System;
+using System.Net;
+using System.Net.Sockets;
 using System.Numerics;
 using System.Threading;
+using System.Threading.Tasks;
 using CommonUsage.Chassis;
+using CommonUsage.Protocols.VDA5050;
+using MQTTnet;
+using MQTTnet.Server;
 
 // The library's example: a chassis of four differential steer modules at (±600, ±400) mm whose
 // steering follows the written angle (as a real module does), driven forward with a steer angle.
@@ -35,6 +41,44 @@ namespace CommonUsage.Example
                 Thread.Sleep(100);
             }
             chassis.DriveStop();
+
+            SendOrderOverMqtt();
+        }
+
+        // VDA5050 over MQTT: an MQTTnet.Server broker in this process on 127.0.0.1, the AGV side
+        // (MQTTCommunication) listening for orders, and a fleet manager client publishing one.
+        private static void SendOrderOverMqtt()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var options = new MqttServerOptionsBuilder().WithDefaultEndpoint()
+                .WithDefaultEndpointBoundIPAddress(IPAddress.Loopback).WithDefaultEndpointPort(port).Build();
+            using var broker = new MqttServerFactory().CreateMqttServer(options);
+            broker.StartAsync().GetAwaiter().GetResult();
+            var subscribed = new ManualResetEventSlim();
+            broker.ClientSubscribedTopicAsync += e =>
+            {
+                subscribed.Set();
+                return Task.CompletedTask;
+            };
+
+            var agv = CommunicationProtocolFactory.CreateProtocol("mqtt", "127.0.0.1", port);
+            var received = new ManualResetEventSlim();
+            agv.SetupOrderListener(order =>
+            {
+                Console.WriteLine($"AGV received order {order.orderId} update {order.orderUpdateId} with {order.nodes.Length} nodes");
+                received.Set();
+            });
+            subscribed.Wait(TimeSpan.FromSeconds(5));
+
+            using var fleet = new MqttClientFactory().CreateMqttClient();
+            fleet.ConnectAsync(new MqttClientOptionsBuilder().WithClientId("fleet").WithTcpServer("127.0.0.1", port).Build()).GetAwaiter().GetResult();
+            fleet.PublishStringAsync("vda5050/jallerelAGV/order",
+                "{\"headerId\":1,\"orderId\":\"order-1\",\"orderUpdateId\":0,\"nodes\":[{\"nodeId\":\"n1\"},{\"nodeId\":\"n2\"}],\"edges\":[]}").GetAwaiter().GetResult();
+            Console.WriteLine(received.Wait(TimeSpan.FromSeconds(5)) ? "order delivered over MQTT" : "order not delivered");
+            broker.StopAsync().GetAwaiter().GetResult();
         }
     }
 }

@@ -1,6 +1,5 @@
 using CommonUsage.Protocols.VDA5050.Messages;
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Extensions.ManagedClient;
 using MQTTnet.Protocol;
 using Newtonsoft.Json;
@@ -128,6 +127,11 @@ namespace CommonUsage.Protocols.VDA5050
                     onInstanceActionReceived(actions);
                 }
             };
+        }
+
+        public void SetupTestListener(Action<string> testMsg)
+        {
+            throw new NotSupportedException();
         }
 
         public async Task PublishConnectionStatus(string status)
