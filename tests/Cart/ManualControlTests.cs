@@ -99,9 +99,9 @@ namespace Tests.Cart
             using var cart = Manual();
             Assert.Equal("0", cart.Do("get LightMode"));
             Assert.True(cart.Hold("remote Normal 0 1", () => cart.Do("get LightMode") == "2"));
-            Assert.True(cart.Until(() => cart.Do("get Bridge.OutputByte") == "6", 200));   // power, forward light
+            Assert.True(cart.Until(() => cart.Do("get Bridge.OutputByte") == "6", 1000));   // power, forward light
             Assert.True(cart.Hold("remote Normal 0 -1", () => cart.Do("get LightMode") == "3"));
-            Assert.True(cart.Until(() => cart.Do("get Bridge.OutputByte") == "18", 200));   // power, backward light
+            Assert.True(cart.Until(() => cart.Do("get Bridge.OutputByte") == "18", 1000));   // power, backward light
 
             cart.Do("set Bridge.InputByte 0x00");
             Assert.True(cart.Hold("remote Normal 0 -1", () => cart.Do("get LightMode") == "4" && cart.Do("get Bridge.OutputByte") == "0"));

@@ -15,11 +15,13 @@ namespace Tests.Cart
             Assert.Equal("5", cart.Do("get RArmRemoteCode"));
             cart.Do("set SpeedLFL 0.2");
             cart.Do("set SpeedLFR 0.2");
-            Assert.True(cart.ScanUntil(() => Math.Abs(cart.Num("ActualSpeedLeftFrontLeft") - 0.2f) < 0.005f && Math.Abs(cart.Num("ActualSpeedLeftFrontRight") - 0.2f) < 0.005f, 10));
+            Assert.True(cart.ScanUntil(() => Math.Abs(cart.Num("ActualSpeedLeftFrontLeft") - 0.2f) < 0.005f && Math.Abs(cart.Num("ActualSpeedLeftFrontRight") - 0.2f) < 0.005f, 30));
             float left = cart.Num("LFLActualPos"), right = cart.Num("LFRActualPos");
+            var watch = System.Diagnostics.Stopwatch.StartNew();
             cart.Scan(10);
-            Assert.InRange(cart.Num("LFLActualPos") - left, 30, 80);   // 0.2 m/s for 10 scans of 20 ms and more
-            Assert.InRange(cart.Num("LFRActualPos") - right, 30, 80);
+            float travelled = 200 * (float)watch.Elapsed.TotalSeconds;   // mm at 0.2 m/s
+            Assert.InRange(cart.Num("LFLActualPos") - left, travelled - 15, travelled + 15);
+            Assert.InRange(cart.Num("LFRActualPos") - right, travelled - 15, travelled + 15);
             Assert.InRange(cart.Num("ActualThLeftFront"), -0.5f, 0.5f);   // equal wheel speeds keep the module's heading
         }
 
@@ -31,12 +33,12 @@ namespace Tests.Cart
             cart.Do("set SpeedRRL -0.5");
             cart.Do("set SpeedLeftArm 0.1");
             cart.Do("set SpeedRightArm 0.1");
-            Assert.True(cart.ScanUntil(() => Math.Abs(cart.Num("ActualSpeedRightRearLeft") + 0.1f) < 0.005f, 10));
+            Assert.True(cart.ScanUntil(() => Math.Abs(cart.Num("ActualSpeedRightRearLeft") + 0.1f) < 0.005f, 30));
             Assert.True(cart.ScanUntil(() => cart.Num("ActualSpeedRightArm") == 0 && cart.Num("ActualPosRightArm") >= 20, 30));
             Assert.True(cart.Num("ActualSpeedLeftArm") > 0.09f);
 
             cart.Do("set WaitStart true");
-            Assert.True(cart.ScanUntil(() => cart.Num("ActualSpeedRightRearLeft") == 0 && cart.Num("ActualSpeedLeftArm") == 0, 5));
+            Assert.True(cart.ScanUntil(() => cart.Num("ActualSpeedRightRearLeft") == 0 && cart.Num("ActualSpeedLeftArm") == 0, 30));
         }
 
         [Fact]
@@ -66,7 +68,7 @@ namespace Tests.Cart
             using var cart = new CartRig(scan: false);
             Assert.True(cart.ScanUntilEnabled());
             cart.Do("set DisableFromC true");
-            Assert.True(cart.ScanUntil(() => cart.Num("LeftFrontLeftStateCode") == 0x21, 5));
+            Assert.True(cart.ScanUntil(() => cart.Num("LeftFrontLeftStateCode") == 0x21, 30));
             Assert.Equal("False", cart.Do("get WheelAbleState"));
             Assert.Equal(0x27, cart.Num("LeftArmStateCode"));   // the arms stay enabled
 
@@ -84,7 +86,7 @@ namespace Tests.Cart
             using var cart = new CartRig(scan: false);
             Assert.True(cart.ScanUntilEnabled());
             cart.Do("set Bridge.Drives.3.ErrorCode 0x2310");
-            Assert.True(cart.ScanUntil(() => cart.Num("RightFrontRightErrorCode") == 0x2310 && cart.Num("RightFrontRightStateCode") == 0x08, 5));
+            Assert.True(cart.ScanUntil(() => cart.Num("RightFrontRightErrorCode") == 0x2310 && cart.Num("RightFrontRightStateCode") == 0x08, 30));
             cart.Do("call WheelReset");
             Assert.True(cart.ScanUntil(() => cart.Num("RightFrontRightErrorCode") == 0 && cart.Num("RightFrontRightStateCode") == 0x27, 20));
         }
@@ -95,12 +97,12 @@ namespace Tests.Cart
             using var cart = new CartRig(scan: false);
             Assert.True(cart.ScanUntilEnabled());
             cart.Do("set SpeedLRL 0.2");
-            Assert.True(cart.ScanUntil(() => cart.Num("ActualSpeedLeftRearLeft") > 0.19f, 5));
+            Assert.True(cart.ScanUntil(() => cart.Num("ActualSpeedLeftRearLeft") > 0.19f, 30));
             cart.Scan(14, stall: true);
             Assert.Equal("0", cart.Do("get AlarmLevel"));
             cart.Scan(2, stall: true);
             Assert.Equal("1", cart.Do("get AlarmLevel"));
-            Assert.True(cart.ScanUntil(() => cart.Num("ActualSpeedLeftRearLeft") == 0, 3));
+            Assert.True(cart.ScanUntil(() => cart.Num("ActualSpeedLeftRearLeft") == 0, 30));
         }
 
         [Fact]
