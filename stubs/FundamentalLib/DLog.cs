@@ -10,7 +10,7 @@ namespace FundamentalLib
     {
         private static readonly ConcurrentDictionary<string, StreamWriter> Writers = new ConcurrentDictionary<string, StreamWriter>();
 
-        public static void Log(string message, string category)
+        public static void Log(string message, string category = null)
         {
             var writer = Writers.GetOrAdd(category ?? "default", c =>
             {

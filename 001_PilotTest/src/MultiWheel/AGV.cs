@@ -1,11 +1,9 @@
 using ClumsyCore;
 using ClumsyDance.ClumsyWalk;
 using ClumsyDance.ClumsyWalk.Detectors;
-using ClumsyDance.ClumsyWalk.TireFinders;
 using CommonUsage.Chassis;
 using CommonUsage.Mathematics;
 using MDCSToolBox.Clumsy.AgvInterfaces;
-using MDCSToolBox.Clumsy.Geometries;
 using MDCSToolBox.Clumsy.MotionControllers;
 using MDCSToolBox.Clumsy.Pilot;
 using MDCSToolBox.Clumsy.Pilot.MultiWheel;

@@ -13,15 +13,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Numerics;
-using static ClumsyDance.ClumsyWalk.Pilot.StandardSlider;
 using MDCSToolBox.Clumsy.MotionControllers;
-using CommonUsage.Basic;
-using static ClumsyPilot.Pilot.CommonChassisMovementCommands;
-using CommonUsage.Sensors;
-using static GeneralMovement.RfidNavigation;
-using static GeneralMovement.VisionAdjustment;
 using FundamentalLib;
-using static MultiWheelC.PilotConfig;
 using CommonUsage.Chassis;
 using MDCSToolBox.Clumsy.Pilot;
 
@@ -68,7 +61,7 @@ namespace MultiWheelC
                 painter.DrawLine(Color.DarkOliveGreen, box[i], box[(i + 1) % 4], false, false, 1);
             return new List<DetectFilter>()
             {
-                new DetectFilter(CoordinateSystem.Car,  p=>LessMath.IsPointInPolygon4(box.Select(v=>new PointF(v.X,v.Y)).ToArray(),new PointF(p.X,p.Y)))
+                new DetectFilter(CoordinateSystem.Car,  p=>CommonUsage.Mathematics.CommonMath.IsPointInPolygon4(box.Select(v=>new PointF(v.X,v.Y)).ToArray(),new PointF(p.X,p.Y)))
             };
         }
 
@@ -197,7 +190,7 @@ namespace MultiWheelC
                 float deltaTh = listTh.Average() / (float)Math.PI * 180;
 
                 var carDelta = Tuple.Create(deltaX, deltaY, deltaTh);
-                var newPos = MathTools.SolveTransform2D(MathTools.SolveTransform2D(Tuple.Create(prevX, prevY, prevTh), carDelta), Tuple.Create<float, float, float>(0, 0, 0));
+                var newPos = CommonUsage.Mathematics.CommonMath.SolveTransform2D(CommonUsage.Mathematics.CommonMath.SolveTransform2D(Tuple.Create(prevX, prevY, prevTh), carDelta), Tuple.Create<float, float, float>(0, 0, 0));
 
                 _lastLFLEncoder = LFLSelf;
                 _lastLFREncoder = LFRSelf;
@@ -244,7 +237,7 @@ namespace MultiWheelC
                     lastY = pos.Y;
                     lastTh = pos.th;
                     var curTh = Tuple.Create(lastX, lastY, lastTh);
-                    var blindDst = LessMath.Transform2D(curTh, Tuple.Create(CarDirection == 0 ? -3000 : 3000f, 0f, 0f));
+                    var blindDst = CommonUsage.Mathematics.CommonMath.Transform2D(curTh, Tuple.Create(CarDirection == 0 ? -3000 : 3000f, 0f, 0f));
                     var p1 = new Vector2(lastX, lastY);
                     var p2 = new Vector2(blindDst.Item1, blindDst.Item2);
                     var blindMoveSeg = new LineSegment(p2, p1);
@@ -259,7 +252,7 @@ namespace MultiWheelC
                     {
                         blockTrack
                     });
-                    float remainDist = (float)LessMath.PerpendicularPosition(0, 0, blindMoveSeg.Dst.X, blindMoveSeg.Dst.Y, blindMoveSeg.Src.X,
+                    float remainDist = (float)CommonUsage.Mathematics.CommonMath.PerpendicularPosition(0, 0, blindMoveSeg.Dst.X, blindMoveSeg.Dst.Y, blindMoveSeg.Src.X,
                         blindMoveSeg.Src.Y);
                     _remainDistanceList.Add(remainDist);
                     while (_remainDistanceList.Count > 3)
@@ -346,7 +339,7 @@ namespace MultiWheelC
                     var adjustY = new Vector2(path.CarPath.Dst.X, ay);
                     _painter.DrawLine(Color.GreenYellow, path.CarPath.Src, adjustY, false, true, 1);
 
-                    float remainDist = (float)LessMath.PerpendicularPosition(0, 0, adjustY.X, adjustY.Y, path.CarPath.Src.X, path.CarPath.Src.Y);
+                    float remainDist = (float)CommonUsage.Mathematics.CommonMath.PerpendicularPosition(0, 0, adjustY.X, adjustY.Y, path.CarPath.Src.X, path.CarPath.Src.Y);
                     _remainDistanceList.Add(remainDist);
                     while (_remainDistanceList.Count > 3)
                         _remainDistanceList.RemoveAt(0);

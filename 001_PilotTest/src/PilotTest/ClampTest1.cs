@@ -1,7 +1,6 @@
 using ClumsyCore;
 using ClumsyCore.Pilot;
 using CommonUsage.Chassis;
-using MDCSToolBox.Clumsy.Chassis.Driver.MD;
 using MDCSToolBox.Clumsy.Pilot;
 using static MDCSToolBox.Clumsy.Pilot.MultiWheel.MultiWheelPilotDefinition<MultiWheelC.PilotConfig, MultiWheelC.PilotDefinition>;
 

@@ -20,7 +20,7 @@ namespace MultiWheelC
 
         public override void Test()
         {
-            BasicLineTracking bt = new LineTracking()
+            LineTracking bt = new LineTracking()
             {
                 Target = Conf.LineTrackDistance + (Self.LFLActualPos + Self.LFRActualPos) / 2, //LFL左车轮里程，LFR右车轮里程
             };
@@ -45,7 +45,7 @@ namespace MultiWheelC
 
         public override void Test()
         {
-            BasicLineTracking bt = new LineTracking()
+            LineTracking bt = new LineTracking()
             {
                 Target = -Conf.LineTrackDistance + (Self.LFLActualPos + Self.LFRActualPos) / 2, //LFL左车轮里程，LFR右车轮里程
             };

@@ -1,8 +1,8 @@
 using ClumsyCore.Interfaces;
 using ClumsyCore.Pilot;
-using RALLELIOToolBox.Clumsy.MotionControllers;
-using RALLELIOToolBox.Clumsy.Pilot;
-using RALLELIOToolBox.Clumsy.Pilot.MultiWheel;
+using MDCSToolBox.Clumsy.MotionControllers;
+using MDCSToolBox.Clumsy.Pilot;
+using MDCSToolBox.Clumsy.Pilot.MultiWheel;
 using System;
 using System.Numerics;
 using ClumsyCore;

@@ -116,7 +116,7 @@ namespace MultiWheelC
             return new List<DetectFilter>
         {
             new DetectFilter(CoordinateSystem.ClumsyGlobalDelta, p =>
-                LessMath.IsPointInPolygon4(
+                CommonUsage.Mathematics.CommonMath.IsPointInPolygon4(
                     box.Select(v => new PointF(v.X, v.Y)).ToArray(),
                     new PointF(p.X, p.Y)))
         };

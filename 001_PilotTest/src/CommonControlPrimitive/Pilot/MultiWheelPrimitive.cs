@@ -1,6 +1,5 @@
 using CommonUsage.Chassis;
 using CommonUsage.Mathematics;
-using CommonUsage.Utilities;
 using ClumsyCore.Interfaces;
 using ClumsyCore.Pilot;
 using ClumsyCore.Utilities;
@@ -11,12 +10,9 @@ using ClumsyCore;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using ClumsyCore.Systems;
 using MDCSToolBox.Clumsy.MotionControllers;
 using ClumsyCore.DTools;
-using CommonUsage.CGlobal;
 using FundamentalLib;
-using static CommonUsage.SimulateDataGenerator;
 using MDCSToolBox.Clumsy.Tracks;
 using System.Numerics;
 
@@ -31,6 +27,7 @@ namespace MultiWheelC
 		public MultiWheelChassis Chassis = (MultiWheelChassis)BasicPilotBase.Chassis;
 		public PIDController thPid;
 		public Func<PIDParams> PidparamsRead = () => new PIDParams();
+		public Action<float> CommandAngularSpeedObserver;  // 每次下发的角速度(deg/s)
 
 		private static float RangeAngle(float theta)
 		{
@@ -66,6 +63,7 @@ namespace MultiWheelC
 					s,  // 角速度
 					null
 				);
+				CommandAngularSpeedObserver?.Invoke(s);
 				lastTime = DateTime.Now;
 				// 退出条件：达到目标容差
 				if (thPid.IsArrived(0))
@@ -96,6 +94,7 @@ namespace MultiWheelC
 		PIDController leftpid;
 		PIDController rightpid;
 		public float MaxClampSpeed = MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Conf.MaxClampSpeed;
+		public float TimeoutSeconds = 0;  // 超时(s)，0 = 不限时
 
 		public override IEnumerable<bool> Get()
 		{
@@ -103,7 +102,8 @@ namespace MultiWheelC
 			ClampKp, ClampKi, ClampKd, ClampMaxI, ClampDeadZone, MaxClampSpeed, -1) { SpeedAccPerSec = ClampSpeedAcc };
 			rightpid = new PIDController(() => MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Self.ActualPosRightArm,
 			ClampKp, ClampKi, ClampKd, ClampMaxI, ClampDeadZone, MaxClampSpeed, -1) { SpeedAccPerSec = ClampSpeedAcc };
-			while (true)
+			var start = DateTime.Now;
+			while (TimeoutSeconds <= 0 || (DateTime.Now - start).TotalSeconds < TimeoutSeconds)
 			{
 				// PID 输出
 				float leftspeed = leftpid.GetResponse(LeftClampTarget);

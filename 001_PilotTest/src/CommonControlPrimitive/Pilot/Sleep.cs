@@ -14,7 +14,6 @@ using System.Numerics;
 using System.Collections.Generic;
 using CommonUsage.Mathematics;
 using MDCSToolBox.Clumsy.MotionControllers;
-using CommonUsage.CGlobal;
 
 namespace MultiWheelC
 {

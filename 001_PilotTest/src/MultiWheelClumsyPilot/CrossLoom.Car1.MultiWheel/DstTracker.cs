@@ -5,22 +5,17 @@ using ClumsyCore.Pilot;
 using System.Numerics;
 using ClumsyCore.DTools;
 using ClumsyCore.Utilities;
-using System.Runtime.InteropServices.WindowsRuntime;
 using MDCSToolBox.Clumsy.Tracks;
 using ClumsyCore.Interfaces;
 using CommonUsage.Mathematics;
 using MDCSToolBox.Clumsy.MotionControllers;
-using static Constant.FuncCode;
 using FundamentalLib;
 using MDCSToolBox.Commons.Controllers;
 using CommonUsage.Chassis;
-using CommonUsage.Interfaces;
-using Constant;
 using Newtonsoft.Json.Linq;
 using MDCSToolBox.Clumsy.Pilot;
 using MDCSToolBox.Clumsy.Pilot.MultiWheel;
 using Newtonsoft.Json;
-using DebugInterface = FundamentalLib.DebugInterface;
 
 
 namespace MultiWheelC
@@ -35,6 +30,7 @@ namespace MultiWheelC
         public float CarDirectionBias = 0f;
         public Painter Painter = UI.GetPainter("DstTracker");
         public float InitialSendSpeed = 0f;
+        public float MaxSpeed = MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Conf.DstTrackerMaxSpeed;
 
         public override IEnumerable<bool> Get()
         {
@@ -49,7 +45,7 @@ namespace MultiWheelC
             var linePath = new LineTrack(Src, Dst)
             {
                 CarDirectionBias = CarDirectionBias,
-                Speed = MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Conf.DstTrackerMaxSpeed
+                Speed = MaxSpeed
             };
             tracker.AddTrack(linePath);
             var task = new DriveTask(tracker.Track());

@@ -257,4 +257,10 @@ namespace MultiWheelC
             _task?.Stop();
         }
     }
+
+    /// <summary>多车联动脚本模式（与 PilotDefinition 的 fleetMode 一致：2 = 原地旋转）</summary>
+    public static class MultiScriptMode
+    {
+        public const int DrainNeutral = 2;
+    }
 }

@@ -11,9 +11,7 @@ using MDCSToolBox.Clumsy.Tracks;
 using System.Linq;
 using ClumsyCore.Interfaces;
 using CommonUsage.Mathematics;
-using CommonUsage.Interfaces;
 using CommonUsage.Chassis;
-using Constant;
 
 namespace MultiWheelC
 {

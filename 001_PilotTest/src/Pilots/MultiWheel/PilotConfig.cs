@@ -134,6 +134,16 @@ namespace MultiWheelC
         public float InPlaceRotateWheelAlignDeg = 2f;
         [FieldMember(desc = "原地旋转：旋转过程中舵轮偏差重对齐阈值(deg)")]
         public float InPlaceRotateActiveWheelAlignDeg = 10f;
+        [FieldMember(desc = "原地旋转：PID Kp((deg/s)/deg)")]
+        public float InPlaceRotateKp = 1.5f;
+        [FieldMember(desc = "原地旋转：PID Ki")]
+        public float InPlaceRotateKi = 0f;
+        [FieldMember(desc = "原地旋转：PID Kd")]
+        public float InPlaceRotateKd = 0f;
+        [FieldMember(desc = "原地旋转：角加速度限制(deg/s^2)")]
+        public float InPlaceRotateAcc = 30f;
+        [FieldMember(desc = "原地旋转：积分上限")]
+        public float InPlaceRotateMaxI = 0f;
 
         // 车队原地旋转（FleetRotate）：多车共享一次 Rz 绕中心旋 heading Δ
         [FieldMember(desc = "车队原地旋转：角速度大小(deg/s，方向由目标角符号决定)")]

@@ -458,11 +458,11 @@ namespace MultiWheelC
 
             direction = myCenter - neighborCenter;
             relCenter = (neighborCenter + myCenter) / 2;
-            dir = (float)(LessMath.RoundTh(Math.Atan2(direction.Y, direction.X) / Math.PI * 180 + 90));
+            dir = (float)(CommonMath.RoundTh(Math.Atan2(direction.Y, direction.X) / Math.PI * 180 + 90));
             Vector2 biasPoint = LessMath.Transform2D(relCenter, dir, detectDistance, 0, 0);
             dx = biasPoint.X;
             dy = biasPoint.Y;
-            dth = (float)LessMath.ThDiff(dir, 0);
+            dth = (float)CommonMath.ThDiff(dir, 0);
             dist = relCenter.Length();
 
             _mvLastDetCenterX = relCenter.X;
@@ -1061,11 +1061,11 @@ namespace MultiWheelC
                 }
                 if (canMove && useDetourCorrection && useSlam && TryInferFleetCenter(out _, out _, out _))
                 {
-                    Tuple<float, float, float> supposed = LessMath.Transform2D(
+                    Tuple<float, float, float> supposed = CommonMath.Transform2D(
                         Tuple.Create(CenterX, CenterY, CenterTh),
                         Tuple.Create(layoutX, layoutY, layoutTh));
                     supposedPose = supposed;
-                    Tuple<float, float, float> bias = LessMath.SolveTransform2D(Tuple.Create(selfX, selfY, selfTh), supposed);
+                    Tuple<float, float, float> bias = CommonMath.SolveTransform2D(Tuple.Create(selfX, selfY, selfTh), supposed);
                     posBiasX = bias.Item1;
                     posBiasY = bias.Item2;
                     posBiasTh = bias.Item3;
@@ -1448,8 +1448,8 @@ namespace MultiWheelC
         private static (float X, float Y, float Th) InferFleetCenterFromCar(VehicleSyncInfo car)
         {
             var self = Tuple.Create((double)car.LayoutX, (double)car.LayoutY, (double)car.LayoutTh);
-            var layoutFromFleet = LessMath.SolveTransform2D(self, Tuple.Create(0.0, 0.0, 0.0));
-            var center = LessMath.Transform2D(
+            var layoutFromFleet = CommonMath.SolveTransform2D(self, Tuple.Create(0.0, 0.0, 0.0));
+            var center = CommonMath.Transform2D(
                 Tuple.Create((double)car.X, (double)car.Y, (double)car.Th),
                 layoutFromFleet);
             return ((float)center.Item1, (float)center.Item2, (float)center.Item3);
@@ -1622,7 +1622,7 @@ namespace MultiWheelC
             }
 
             Tuple<double, double, double> SolveFromRef(float mx, float my, float mth) =>
-                LessMath.SolveTransform2D(egoLayout, Tuple.Create((double)mx, (double)my, (double)mth));
+                CommonMath.SolveTransform2D(egoLayout, Tuple.Create((double)mx, (double)my, (double)mth));
 
             void DrawLayer(Color color, Tuple<double, double, double> pose)
             {
@@ -1923,7 +1923,7 @@ namespace MultiWheelC
                 float cos = (float)Math.Cos(yaw), sin = (float)Math.Sin(yaw);
                 float relinX = relx * cos + rely * sin;
                 float relinY = -relx * sin + rely * cos;
-                float dyaw = (float)LessMath.ThDiff(p2.YawDeg - p1.YawDeg, 180);
+                float dyaw = (float)CommonMath.ThDiff(p2.YawDeg - p1.YawDeg, 180);
                 float dist = (float)Math.Sqrt(relx * relx + rely * rely);
                 // Midpoint drift relative to the first sample of the episode.
                 float midX = (p1.X + p2.X) / 2f, midY = (p1.Y + p2.Y) / 2f;
@@ -1936,8 +1936,8 @@ namespace MultiWheelC
                     double elapsedSec = (now - _rotPosePrevTime).TotalSeconds;
                     if (elapsedSec > 1e-3)
                     {
-                        w1 = (float)LessMath.ThDiff(p1.YawDeg, _rotPosePrevYaw1) / (float)elapsedSec;
-                        w2 = (float)LessMath.ThDiff(p2.YawDeg, _rotPosePrevYaw2) / (float)elapsedSec;
+                        w1 = (float)CommonMath.ThDiff(p1.YawDeg, _rotPosePrevYaw1) / (float)elapsedSec;
+                        w2 = (float)CommonMath.ThDiff(p2.YawDeg, _rotPosePrevYaw2) / (float)elapsedSec;
                         dW = w1 - w2;
                     }
                 }

@@ -56,7 +56,7 @@ namespace MultiWheelC
             }
         }
 
-        public static LineSegment Detect(float guessX, List<DetectFilter> filters, bool frontlidar)
+        public static LineSegment Detect(float guessX, List<DetectFilter> filters, bool frontlidar = false)
         {
             return new Lidar2dDetect2LegTray()
             {
@@ -96,7 +96,7 @@ namespace MultiWheelC
         {
             new DetectFilter(
                 CoordinateSystem.World,
-                p => LessMath.IsPointInPolygon4(box.Select(v => new PointF(v.X, v.Y)).ToArray(), new PointF(p.X, p.Y))
+                p => CommonUsage.Mathematics.CommonMath.IsPointInPolygon4(box.Select(v => new PointF(v.X, v.Y)).ToArray(), new PointF(p.X, p.Y))
             )
         };
             return filters;

@@ -9,10 +9,8 @@ using ClumsyCore.Pilot;
 using ClumsyCore.Utilities;
 using MDCSToolBox.Clumsy.MotionControllers;
 using MDCSToolBox.Clumsy.Tracks;
-using MDCSToolBox.Clumsy.Pilot.Econ;
 using MDCSToolBox.Clumsy.Pilot.MultiWheel;
 using CommonUsage.Chassis;
-using static ClumsyCore.UI;
 using FundamentalLib;
 
 namespace MultiWheelC

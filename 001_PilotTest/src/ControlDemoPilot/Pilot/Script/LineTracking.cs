@@ -10,9 +10,7 @@ using MDCSToolBox.Clumsy.MotionControllers;
 using MDCSToolBox.Clumsy.Pilot.MultiWheel;
 using FundamentalLib;
 using System;
-using MDCSToolBox.Commons.FunctionExtensions;
 using System.Numerics;
-using MDCSToolBox.Clumsy.CustomizedModules;
 using CommonUsage;
 using CommonUsage.Chassis;
 

@@ -3,7 +3,6 @@ using CommonUsage.Mathematics;
 using ClumsyCore;
 using ClumsyCore.Interfaces;
 using ClumsyCore.Pilot;
-using ClumsyCore.Systems;
 using ClumsyCore.Utilities;
 using FundamentalLib;
 using MDCSToolBox.Clumsy.MotionControllers;

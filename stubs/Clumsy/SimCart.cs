@@ -1,0 +1,171 @@
+// Stand-in for the cart hardware the pilot drives (the Medulla cart, its drives and arms), for Detour (the pose)
+// and for the lidars: a simulated cart of four differential steer modules. Steer angles follow the written angle at
+// a finite rate, wheel speeds are the written speeds (a drive stops when it gets no command for WatchdogMs, and while
+// the drives are disabled), the body pose integrates from the wheel motion, wheel odometry and the arms follow.
+// The host's IO exchange copies the pilot's [AsUpperIO] fields to the same-named fields here and these back to its
+// [AsLowerIO] fields, as the Clumsy host does with the cart.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Numerics;
+using System.Reflection;
+using System.Threading;
+using ClumsyCore;
+using ClumsyCore.Interfaces;
+using CommonUsage.Chassis;
+
+namespace ClumsySim
+{
+    public class SimScene
+    {
+        public class Lidar { public string name; public float x, y, th, range = 20000, fov = 270; }
+        public class Leg { public float x, y, r = 100; }
+        public List<Lidar> lidars = new List<Lidar>();
+        public List<Leg> legs = new List<Leg>();
+    }
+
+    public class SimCart
+    {
+        public static SimCart Current;
+        public static readonly Vector2[] WheelPositions = { new Vector2(500, 350), new Vector2(500, -350), new Vector2(-500, 350), new Vector2(-500, -350) };
+        static readonly string[] WheelNames = { "LF", "RF", "LR", "RR" };
+
+        public float SteerRateDegPerSec = 180, WheelDistance = 100, WatchdogMs = 300, ArmMmPerMps = 1000;
+        public int TickMs = 10;
+        public SimScene Scene = new SimScene();
+        public MultiWheelChassis Chassis;
+        public object Pilot;
+        /// <summary>False: the cart does not answer ResetFromC / DisableFromC.</summary>
+        public volatile bool Answering = true;
+
+        // The cart's IO, named as the pilot names it.
+        public bool ResetFromC, DisableFromC, WheelAbleState = true;
+        public float SpeedLeftArm, SpeedRightArm, ActualPosLeftArm, ActualPosRightArm;
+        public float LeftArmLowerPos = 0, LeftArmUpperPos = 200, RightArmLowerPos = 0, RightArmUpperPos = 200;
+        public float LFLActualPos, LFRActualPos, RFLActualPos, RFRActualPos, LRLActualPos, LRRActualPos, RRLActualPos, RRRActualPos;
+        public int CarNum = 1;
+
+        readonly object _lock = new object();
+        readonly float[] _angle = new float[4], _target = new float[4], _left = new float[4], _right = new float[4];
+        readonly DateTime[] _written = new DateTime[4];
+        double _x, _y, _th;
+
+        public SimCart()
+        {
+            Chassis = new MultiWheelChassis();
+            for (int i = 0; i < 4; i++)
+            {
+                int k = i;
+                Chassis.AddWheel(new DiffSteerWheel(WheelDistance, WheelPositions[k], -135, 135,
+                    s => SetSpeed(k, s, s), () => (_left[k] + _right[k]) / 2, a => _target[k] = a, () => _angle[k],
+                    l => SetSpeed(k, l, _right[k]), r => SetSpeed(k, _left[k], r)));
+            }
+            Chassis.Initialize();
+            Current = this;
+            DetourInterface.Source = GetLocation;
+        }
+
+        void SetSpeed(int k, float l, float r)
+        {
+            _left[k] = l;
+            _right[k] = r;
+            _written[k] = DateTime.Now;
+        }
+
+        public Location GetLocation()
+        {
+            lock (_lock) return new Location { x = _x, y = _y, th = _th, l_step = 2, tick = DateTime.Now.Ticks };
+        }
+
+        public void SetPose(double x, double y, double th)
+        {
+            lock (_lock) { _x = x; _y = y; _th = th; }
+        }
+
+        public void Start() => new Thread(() => { while (true) { Step(TickMs / 1000.0); Thread.Sleep(TickMs); } }) { IsBackground = true, Name = "SimCart" }.Start();
+
+        public void Step(double dt)
+        {
+            ExchangeIO(true);
+            if (Answering && DisableFromC) WheelAbleState = false;
+            if (Answering && ResetFromC) WheelAbleState = true;
+            var v = new Vector2[4];
+            for (int i = 0; i < 4; i++)
+            {
+                if (!WheelAbleState || (DateTime.Now - _written[i]).TotalMilliseconds > WatchdogMs) _left[i] = _right[i] = 0;
+                float step = (float)(SteerRateDegPerSec * dt);
+                if (WheelAbleState) _angle[i] += Math.Clamp(_target[i] - _angle[i], -step, step);
+                float speed = (_left[i] + _right[i]) / 2;
+                double a = _angle[i] * Math.PI / 180;
+                v[i] = speed * new Vector2((float)Math.Cos(a), (float)Math.Sin(a));
+            }
+            // Rigid-body twist (m/s, rad/s) that best fits the four wheel velocities.
+            Vector2 c = WheelPositions.Aggregate(Vector2.Zero, (s, p) => s + p) / 4000, vc = v.Aggregate(Vector2.Zero, (s, p) => s + p) / 4;
+            float num = 0, den = 0;
+            for (int i = 0; i < 4; i++)
+            {
+                Vector2 r = WheelPositions[i] / 1000 - c;
+                num += r.X * v[i].Y - r.Y * v[i].X;
+                den += r.LengthSquared();
+            }
+            float w = num / den, vx = vc.X + w * c.Y, vy = vc.Y - w * c.X;
+            lock (_lock)
+            {
+                double th = _th * Math.PI / 180;
+                _x += (vx * Math.Cos(th) - vy * Math.Sin(th)) * dt * 1000;
+                _y += (vx * Math.Sin(th) + vy * Math.Cos(th)) * dt * 1000;
+                _th = CommonUsage.Mathematics.CommonMath.RoundTh(_th + w * dt * 180 / Math.PI);
+            }
+            float Odo(float prev, float s) => prev + (float)(s * dt * 1000);
+            LFLActualPos = Odo(LFLActualPos, _left[0]); LFRActualPos = Odo(LFRActualPos, _right[0]);
+            RFLActualPos = Odo(RFLActualPos, _left[1]); RFRActualPos = Odo(RFRActualPos, _right[1]);
+            LRLActualPos = Odo(LRLActualPos, _left[2]); LRRActualPos = Odo(LRRActualPos, _right[2]);
+            RRLActualPos = Odo(RRLActualPos, _left[3]); RRRActualPos = Odo(RRRActualPos, _right[3]);
+            ActualPosLeftArm = Math.Clamp(ActualPosLeftArm + SpeedLeftArm * ArmMmPerMps * (float)dt, LeftArmLowerPos, LeftArmUpperPos);
+            ActualPosRightArm = Math.Clamp(ActualPosRightArm + SpeedRightArm * ArmMmPerMps * (float)dt, RightArmLowerPos, RightArmUpperPos);
+            ExchangeIO(false);
+        }
+
+        /// <summary>Copies the pilot's [AsUpperIO] fields here (toCart) or the same-named fields here to its [AsLowerIO] fields.</summary>
+        void ExchangeIO(bool toCart)
+        {
+            if (Pilot == null) return;
+            foreach (var f in Pilot.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
+            {
+                var mine = GetType().GetField(f.Name);
+                if (mine == null) continue;
+                if (toCart && f.IsDefined(typeof(AsUpperIOAttribute))) mine.SetValue(this, Convert.ChangeType(f.GetValue(Pilot), mine.FieldType));
+                if (!toCart && f.IsDefined(typeof(AsLowerIOAttribute))) f.SetValue(Pilot, Convert.ChangeType(mine.GetValue(this), f.FieldType));
+            }
+        }
+
+        /// <summary>The points the named lidars (comma list) see of the scene's legs, in the car frame (mm).</summary>
+        public List<Vector2> ScanCar(string lidarNames)
+        {
+            var loc = GetLocation();
+            var pts = new List<Vector2>();
+            foreach (var name in lidarNames.Split(',').Select(n => n.Trim()))
+            {
+                var lidar = Scene.lidars.FirstOrDefault(l => l.name == name);
+                if (lidar == null) continue;
+                float lidarTh = (float)loc.th + lidar.th;
+                Vector2 origin = CommonUsage.Mathematics.CommonMath.Transform2D(new Vector2((float)loc.x, (float)loc.y), (float)loc.th, new Vector2(lidar.x, lidar.y));
+                foreach (var leg in Scene.legs)
+                {
+                    Vector2 toLidar = origin - new Vector2(leg.x, leg.y);
+                    float dist = toLidar.Length();
+                    float bearing = (float)(Math.Atan2(-toLidar.Y, -toLidar.X) * 180 / Math.PI);
+                    if (dist > lidar.range || dist <= leg.r || Math.Abs(CommonUsage.Mathematics.CommonMath.ThDiff(bearing, lidarTh)) > lidar.fov / 2) continue;
+                    double facing = Math.Atan2(toLidar.Y, toLidar.X);
+                    for (int k = -4; k <= 4; k++)  // the half of the leg that faces the lidar
+                    {
+                        double a = facing + k * Math.PI / 12;
+                        var world = new Vector2(leg.x + leg.r * (float)Math.Cos(a), leg.y + leg.r * (float)Math.Sin(a));
+                        pts.Add(CommonUsage.Mathematics.CommonMath.Transform2D(Vector2.Zero, -(float)loc.th, world - new Vector2((float)loc.x, (float)loc.y)));
+                    }
+                }
+            }
+            return pts;
+        }
+    }
+}
