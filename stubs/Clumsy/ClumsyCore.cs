@@ -84,6 +84,8 @@ namespace ClumsyCore
         static readonly BlockingCollection<string> _answers = new BlockingCollection<string>();
         static readonly ConcurrentDictionary<string, Painter> _painters = new ConcurrentDictionary<string, Painter>();
         public static volatile string Prompt;
+        /// <summary>How many prompts have been asked so far.</summary>
+        public static int Asked;
         public static Action<string> Output = Console.WriteLine;
 
         public static void Answer(string line) => _answers.Add(line);
@@ -91,6 +93,7 @@ namespace ClumsyCore
         public static string GetInput(string prompt, string defaultValue)
         {
             Prompt = prompt;
+            Interlocked.Increment(ref Asked);
             Output?.Invoke($"? {prompt}");
             string s = _answers.Take();
             Prompt = null;

@@ -36,10 +36,24 @@ namespace Tests.Pilot
         }
 
         /// <summary>Types the line; for "test ..." waits until the test ends and returns its result line.</summary>
-        public string Run(string line, int timeoutMs = 20000)
+        /// <summary>Answers are typed, in order, at the test's UI.GetInput / UI.GetPoint prompts.</summary>
+        public string Run(string line, int timeoutMs = 20000, params string[] answers)
         {
+            int askedBefore = ClumsyCore.UI.Asked;
             string answer = Host.Handle(line);
             if (!line.StartsWith("test ") || !answer.StartsWith("started")) return answer;
+            int asked = askedBefore;
+            foreach (var a in answers)
+            {
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                while (ClumsyCore.UI.Asked == asked || ClumsyCore.UI.Prompt == null)
+                {
+                    Assert.True(watch.ElapsedMilliseconds < timeoutMs && Host.RunningName != null, $"'{line}' asked no more input");
+                    Thread.Sleep(5);
+                }
+                asked = ClumsyCore.UI.Asked;
+                Host.Handle(a);
+            }
             Assert.True(Host.WaitTest(timeoutMs), $"'{line}' still running after {timeoutMs} ms");
             return Host.LastResult;
         }
