@@ -87,8 +87,8 @@ namespace ClumsySim
         public void Step(double dt)
         {
             ExchangeIO(true);
+            if (Answering && ResetFromC) WheelAbleState = true;  // as the cart's MCU routine: reset, then disable
             if (Answering && DisableFromC) WheelAbleState = false;
-            if (Answering && ResetFromC) WheelAbleState = true;
             var v = new Vector2[4];
             for (int i = 0; i < 4; i++)
             {
