@@ -69,6 +69,17 @@ namespace Tests.Pilot
         }
 
         [Fact]
+        public void AlignWheelsForwardTurnsEverySteerWheelToZero()
+        {
+            var wheels = _f.Host.Cart.Chassis.GetSteerWheels();
+            foreach (var w in wheels) w.WriteAngle(40);
+            Thread.Sleep(400);  // steering follows at a finite rate
+            Assert.All(wheels, w => Assert.InRange(w.ReadAngle(), 39, 41));
+            Assert.StartsWith("finished", _f.Run("test 准备：四个舵轮与车头方向一致"));
+            Assert.All(wheels, w => Assert.InRange(w.ReadAngle(), -2, 2));
+        }
+
+        [Fact]
         public void DriversAreDisabledAndResetThroughTheCartIO()
         {
             Assert.StartsWith("finished", _f.Run("test DriverDisableTest"));
