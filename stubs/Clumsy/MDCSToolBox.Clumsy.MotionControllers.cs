@@ -1,6 +1,8 @@
 // Stand-in for the maker's MDCSToolBox.Clumsy.MotionControllers (closed, not available): the geometric track
 // follower that drives a MultiWheelChassis along queued tracks on the Detour pose. A compact follower: look-ahead
 // steering on the track's polyline, heading to the track tangent + CarDirectionBias, slow-down and finish profile.
+// In fleet mode (MultiVehicleSync) the fleet centre is dead-reckoned from the motion sent (the master publishes it back
+// as the ideal centre, up to a loop period late) and the turn goes out as front/rear headings of the control points.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -59,6 +61,9 @@ namespace MDCSToolBox.Clumsy.MotionControllers
             bool rotated = SkipInitialRotate || FirstRotateMaxSpeed <= 0 || MultiVehicleSync;
             List<AbstractTrack> tracks = new List<AbstractTrack>();
             int k = 0;
+            Vector2 refPos = default;
+            float refTh = float.NaN;
+            DateTime last = DateTime.Now;
             try
             {
                 while (true)
@@ -66,6 +71,10 @@ namespace MDCSToolBox.Clumsy.MotionControllers
                     var loc = Pose();
                     var pos = new Vector2((float)loc.x, (float)loc.y);
                     float th = (float)loc.th;
+                    if (MultiVehicleSync && float.IsNaN(refTh)) (refPos, refTh) = (pos, th);
+                    else if (MultiVehicleSync) (pos, th) = (refPos, refTh);
+                    float dt = Math.Min(0.2f, (float)(DateTime.Now - last).TotalSeconds);
+                    last = DateTime.Now;
                     lock (_lock)
                         if (_updated)
                         {
@@ -103,7 +112,8 @@ namespace MDCSToolBox.Clumsy.MotionControllers
                     Vector2 look = track.PointAt(along + Math.Max(PowerSteeringLookAhead, 100)) - pos;
                     float moveDir = (float)(Math.Atan2(look.Y, look.X) * 180 / Math.PI);
                     float vth = Math.Clamp(dth * DthLinearFac, -MaxRotateSpeed, MaxRotateSpeed);
-                    Output(chassis, speed, CommonMath.ThDiff(moveDir, th), vth, near, tangent);
+                    if (MultiVehicleSync) (refPos, refTh) = (pos + Vector2.Normalize(look) * speed * 1000 * dt, CommonMath.RoundTh(th + vth * dt));
+                    Output(chassis, speed, CommonMath.ThDiff(moveDir, th), vth, MultiVehicleSync ? refPos : near, MultiVehicleSync ? refTh : tangent);
                     yield return true;
                 }
             }
@@ -117,7 +127,11 @@ namespace MDCSToolBox.Clumsy.MotionControllers
         {
             if (MultiVehicleSync)
             {
-                MultiVehicleSendMotion?.Invoke(speed, bodyDir, bodyDir, ideal, idealAngle);
+                // the rigid fleet body turning at vth: the velocity headings of its control points at +-ControlPointRadius
+                double b = bodyDir * Math.PI / 180, w = vth * Math.PI / 180 * (chassis?.ControlPointRadius ?? 0) / 1000;
+                float f = speed == 0 ? bodyDir : (float)(Math.Atan2(speed * Math.Sin(b) + w, speed * Math.Cos(b)) * 180 / Math.PI);
+                float r = speed == 0 ? bodyDir : (float)(Math.Atan2(speed * Math.Sin(b) - w, speed * Math.Cos(b)) * 180 / Math.PI);
+                MultiVehicleSendMotion?.Invoke(speed, f, r, ideal, idealAngle);
                 return;
             }
             double a = bodyDir * Math.PI / 180;

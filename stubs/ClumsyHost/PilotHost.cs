@@ -38,10 +38,10 @@ namespace ClumsyHost
         public static PilotConfig LoadConfig(string path) =>
             path == null ? new PilotConfig() : JsonConvert.DeserializeObject<PilotConfig>(File.ReadAllText(path));
 
-        public PilotHost(PilotConfig conf, int port, SimScene scene = null)
+        public PilotHost(PilotConfig conf, int port, SimScene scene = null, int carNum = 1)
         {
             PilotDefinition.Conf = conf;
-            Cart = new SimCart { Scene = scene ?? new SimScene() };
+            Cart = new SimCart { Scene = scene ?? new SimScene(), CarNum = carNum };
             Cart.Chassis.AccPerSecond = Cart.Chassis.DeAccPerSecond = 0.5f;
             BasicPilotBase.Chassis = Cart.Chassis;
             Pilot = new PilotDefinition();
