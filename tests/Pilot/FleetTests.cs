@@ -1,0 +1,195 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using CommonUsage.Mathematics;
+using Xunit;
+
+namespace Tests.Pilot
+{
+    // Issue 10: two cars as a fleet. The fixture's host is the master (car 1, "/"); the member (car 2) is a second
+    // Clumsy host process with its own config and port. Layout TestCarSyncDistance = 2400: car 1 at (1200, 0, 0),
+    // car 2 at (-1200, 0, 180), the fleet centre at the origin.
+    [Collection("Pilot")]
+    public class FleetTests : IDisposable
+    {
+        const float D = 2400;
+        readonly PilotFixture _f;
+        Member _member;
+
+        public FleetTests(PilotFixture f)
+        {
+            _f = f;
+            f.Conf.TestCarSyncDistance = D;
+            f.Conf.FleetRotateTargetDeltaDeg = 30;
+            f.Conf.FleetRotateOmega = 20;
+            f.Conf.FleetCrabLengthMm = 400;
+            f.Conf.FleetCrabStartAccel = 0.2f;
+            f.Conf.FleetCrabSlowDistance = 100;
+            f.Conf.FleetCurveSlowDistance = 100;
+            Thread.Sleep(600);  // the drives stop once their commands lapse
+            f.Host.Cart.SetPose(D / 2, 0, 0);
+        }
+
+        public void Dispose()
+        {
+            _member?.Dispose();
+            _f.Host.Cart.Chassis.SetOriginBias(0, 0, 0);  // the fleet loop leaves the master's chassis in the layout
+        }
+
+        /// <summary>The second car: a Clumsy host process, driven over its stdin.</summary>
+        sealed class Member : IDisposable
+        {
+            public readonly int Port = PilotFixture.FreePort();
+            readonly Process _p;
+            readonly List<string> _lines = new List<string>();
+
+            public Member(int masterPort)
+            {
+                string dir = Directory.CreateTempSubdirectory("fleet-member").FullName;
+                File.WriteAllText(Path.Combine(dir, "pilot.json"),
+                    $"{{ \"MultiVehicleMasterEndpoint\": \"127.0.0.1:{masterPort}\", \"MultiVehicleSelfEndpoint\": \"127.0.0.1:{Port}\" }}");
+                var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true };
+                foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "ClumsyHost.dll"), "--config", "pilot.json",
+                             "--port", Port.ToString(), "--car", "2", "--pose", $"{-D / 2},0,180" })
+                    psi.ArgumentList.Add(a);
+                _p = Process.Start(psi);
+                _p.OutputDataReceived += (_, e) =>
+                {
+                    if (e.Data != null && (e.Data.StartsWith("pose ") || e.Data.StartsWith("pilot started"))) lock (_lines) _lines.Add(e.Data);
+                };
+                _p.BeginOutputReadLine();
+                Next(0, "pilot started");
+            }
+
+            string Next(int from, string prefix)
+            {
+                var watch = Stopwatch.StartNew();
+                while (true)
+                {
+                    lock (_lines)
+                        if (_lines.Skip(from).FirstOrDefault(l => l.StartsWith(prefix)) is string line) return line;
+                    Assert.True(watch.ElapsedMilliseconds < 15000 && !_p.HasExited, $"member host did not answer '{prefix}'");
+                    Thread.Sleep(20);
+                }
+            }
+
+            /// <summary>The member's simulated pose: x, y (mm), th (deg).</summary>
+            public double[] Pose()
+            {
+                int n;
+                lock (_lines) n = _lines.Count;
+                _p.StandardInput.WriteLine("pose");
+                return Next(n, "pose ").Split(' ').Skip(1).Select(kv => double.Parse(kv.Split('=')[1], CultureInfo.InvariantCulture)).ToArray();
+            }
+
+            public void Dispose()
+            {
+                try { _p.Kill(); } catch (InvalidOperationException) { }
+                _p.Dispose();
+            }
+        }
+
+        /// <summary>Both cars keep the fleet layout: D apart, opposite headings, car 1 ahead along its heading.
+        /// Returns the fleet centre and heading.</summary>
+        double[] AssertLayout()
+        {
+            Thread.Sleep(600);
+            var m = _f.Host.Cart.GetLocation();
+            var s = _member.Pose();
+            double dx = m.x - s[0], dy = m.y - s[1];
+            Assert.InRange(Math.Sqrt(dx * dx + dy * dy), D - 50, D + 50);
+            Assert.InRange(CommonMath.ThDiff(s[2], m.th + 180), -3, 3);
+            Assert.InRange(CommonMath.ThDiff(Math.Atan2(dy, dx) * 180 / Math.PI, m.th), -3, 3);
+            return new[] { (m.x + s[0]) / 2, (m.y + s[1]) / 2, m.th };
+        }
+
+        [Fact]
+        public void MemberRegistersAndTheFleetRotatesInPlace()
+        {
+            _member = new Member(_f.Host.Port);
+            Assert.StartsWith("started", _f.Host.Handle("test 车队联动-原地旋转"));
+            var watch = Stopwatch.StartNew();
+            while (true)  // the active master holds itself and the registered member
+            {
+                lock (_f.Self.FleetLock)
+                    if (_f.Self.MultiVehicleFleet.TryGetValue(2, out var car2) && car2.Port == _member.Port && _f.Self.MultiVehicleFleet.ContainsKey(1)) break;
+                Assert.True(watch.ElapsedMilliseconds < 3000, "member never showed up in the master's MultiVehicleFleet");
+                Thread.Sleep(10);
+            }
+            Assert.True(_f.Host.WaitTest(20000));
+            Assert.StartsWith("finished", _f.Host.LastResult);
+            var c = AssertLayout();
+            Assert.InRange(c[2], 26, 32);
+            Assert.InRange(Math.Sqrt(c[0] * c[0] + c[1] * c[1]), 0, 50);
+        }
+
+        [Fact]
+        public void TheFleetCrabsAlongItsPath()
+        {
+            _member = new Member(_f.Host.Port);
+            Assert.StartsWith("finished", _f.Run("test 车队联动-自动蟹行"));
+            var c = AssertLayout();  // 400 mm at 45 deg to the heading, the heading kept
+            Assert.InRange(c[0], 283 - 40, 283 + 40);
+            Assert.InRange(c[1], 283 - 40, 283 + 40);
+            Assert.InRange(c[2], -2, 2);
+        }
+
+        [Fact]
+        public void TheFleetWalksTheCurveThroughTheTypedPoints()
+        {
+            _member = new Member(_f.Host.Port);
+            Assert.StartsWith("finished", _f.Run("test 车队联动-曲线行走", 20000, "0 0", "400 0", "700 300", "700 700"));
+            var c = AssertLayout();  // near the last point: the fleet follows the master's ideal centre open-loop, a little late
+            Assert.InRange(c[0], 700 - 100, 700 + 30);
+            Assert.InRange(c[1], 700 - 100, 700 + 30);
+            Assert.InRange(c[2], 60, 92);  // turned with the curve's tangent (0 -> 90)
+        }
+
+        [Fact]
+        public void MasterRefusesToStartWithoutItsMember()
+        {
+            _f.Conf.FleetCrabStartSyncTimeoutSec = 1;
+            var watch = Stopwatch.StartNew();
+            Assert.StartsWith("finished", _f.Run("test 车队联动-自动蟹行"));
+            Assert.InRange(watch.ElapsedMilliseconds, 900, 4000);
+            Thread.Sleep(300);
+            var m = _f.Host.Cart.GetLocation();
+            Assert.InRange(Math.Abs(m.x - D / 2) + Math.Abs(m.y), 0, 2);
+        }
+
+        [Fact]
+        public void MasterStopsTheFleetWhenTheMemberGoesSilent()
+        {
+            _f.Conf.FleetCrabLengthMm = 3000;
+            _member = new Member(_f.Host.Port);
+            Assert.StartsWith("started", _f.Host.Handle("test 车队联动-自动蟹行"));
+            try
+            {
+                var watch = Stopwatch.StartNew();
+                while (_f.Host.Cart.GetLocation().y < 100)
+                {
+                    Assert.True(watch.ElapsedMilliseconds < 10000, "the fleet never moved");
+                    Thread.Sleep(20);
+                }
+                _member.Dispose();  // silent from now on
+                Thread.Sleep(1500);  // member TTL 500 ms, then the ramp stop
+                var a = _f.Host.Cart.GetLocation();
+                Thread.Sleep(300);
+                var b = _f.Host.Cart.GetLocation();
+                Assert.InRange(Math.Abs(b.x - a.x) + Math.Abs(b.y - a.y), 0, 2);
+                lock (_f.Self.FleetLock) Assert.False(_f.Self.MultiVehicleFleet.ContainsKey(2));
+                Assert.NotNull(_f.Host.RunningName);  // the command itself still runs: the fleet loop held it
+            }
+            finally
+            {
+                _member = null;
+                _f.Host.Handle("stop");
+                Assert.True(_f.Host.WaitTest(5000));
+            }
+        }
+    }
+}
