@@ -49,8 +49,9 @@ namespace MDCSToolBox.Commons.Controllers
             }
             _error = error;
             _lastError = error;
+            if (Math.Abs(error) <= _deadZone) return _lastOutput = 0;
             if (_upper > 0) output = Math.Clamp(output, -_upper, _upper);
-            if (SpeedAccPerSec > 0 && dt > 0)
+            if (SpeedAccPerSec > 0)  // from the last output, the first one too (dt 0)
                 output = _lastOutput + Math.Clamp(output - _lastOutput, -SpeedAccPerSec * dt, SpeedAccPerSec * dt);
             return _lastOutput = output;
         }

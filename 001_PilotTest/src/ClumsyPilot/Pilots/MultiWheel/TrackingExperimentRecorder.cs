@@ -70,13 +70,13 @@ namespace MultiWheelC
         /// <summary>停止采样并保存（可重复调用，只保存一次）。</summary>
         public void StopAndSave()
         {
+            _timer?.Dispose();
             lock (_lock)
             {
                 if (_saved) return;
+                Sample();  // the last pose
                 _saved = true;
             }
-            _timer?.Dispose();
-            Sample();
             string dir = Path.Combine("logs", "tracking");
             Directory.CreateDirectory(dir);
             SavedPath = Path.Combine(dir, $"{Controller}_{Trajectory}_trial{Trial}_{DateTime.Now:yyyyMMdd_HHmmss_fff}.csv");
