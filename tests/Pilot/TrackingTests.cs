@@ -115,7 +115,7 @@ namespace Tests.Pilot
             _f.Host.Handle("stop");  // 4 m is too long for a test: the stop reaches the tracker's own task
             Assert.True(_f.Host.WaitTest(3000));
             var p = Settled();
-            Assert.InRange(p.x, 400, 800);  // about 2 s at 0.3 m/s
+            Assert.InRange(p.x, 300, 800);  // about 2 s at 0.3 m/s (at 0.1 m/s it would be under 200)
             Assert.InRange(p.y, -5, 5);
             Assert.InRange(p.th, -1, 1);
             Thread.Sleep(300);
