@@ -1,11 +1,14 @@
 // Stand-in for the Clumsy pilot host program (closed, not available): it builds the simulated cart and its
 // MultiWheelChassis, loads PilotConfig, creates PilotDefinition, serves PicoHttpServer, calls StandardInit and
-// runs the operator's typed commands: list, test NAME, stop, pose, quit. While a test waits at UI.GetInput /
-// UI.GetPoint, the next typed line answers it.
+// runs the operator's typed commands: list, test NAME, stop, agv METHOD ARGS..., pose, quit. While a test waits at
+// UI.GetInput / UI.GetPoint, the next typed line answers it. `agv` calls a public method of the car's one AGV by name
+// with the typed arguments, as the dispatcher does.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -31,6 +34,9 @@ namespace ClumsyHost
         public string RunningName { get; private set; }
         public string LastResult { get; private set; }
 
+        /// <summary>The dispatcher's interface to this car, created at the first `agv` command.</summary>
+        public AGV Agv;
+        public readonly Detour Detour;
         MovementTest _running;
         Thread _thread;
 
@@ -51,6 +57,8 @@ namespace ClumsyHost
             Port = port;
             WebAPI.port = port;
             PicoHttpServer.Start(port);
+            try { Detour = new Detour(Cart, conf.DetourEndpoint); }
+            catch (HttpListenerException ex) { Out?.Invoke($"Detour stand-in not served on {conf.DetourEndpoint}: {ex.Message}"); }
             Tests = typeof(PilotDefinition).Assembly.GetTypes()
                 .Where(t => !t.IsAbstract && typeof(MovementTest).IsAssignableFrom(t) && t.GetCustomAttribute<MovementTestAttribute>() != null)
                 .ToDictionary(t => t.Name);
@@ -77,6 +85,8 @@ namespace ClumsyHost
                     if (RunningName == null) return "no test running";
                     _running.TestStop();
                     return $"stop sent to {RunningName}";
+                case "agv":
+                    return CallAgv(arg.Split(' ', StringSplitOptions.RemoveEmptyEntries));
                 case "pose":
                     return Pose();
                 case "quit":
@@ -84,7 +94,7 @@ namespace ClumsyHost
                 case "":
                     return "";
                 default:
-                    return $"unknown command '{parts[0]}' (list, test NAME, stop, pose, quit)";
+                    return $"unknown command '{parts[0]}' (list, test NAME, stop, agv METHOD ARGS..., pose, quit)";
             }
         }
 
@@ -112,6 +122,44 @@ namespace ClumsyHost
             }) { IsBackground = true, Name = "MovementTest" };
             _thread.Start();
             return $"started {label}";
+        }
+
+        /// <summary>Calls the AGV's public method by name; the words convert to its parameter types (a params array takes the rest).</summary>
+        string CallAgv(string[] words)
+        {
+            if (words.Length == 0) return "usage: agv METHOD ARGS...";
+            var method = typeof(AGV).GetMethods(BindingFlags.Public | BindingFlags.Instance)
+                .FirstOrDefault(m => m.Name == words[0] && m.DeclaringType != typeof(object));
+            if (method == null) return $"no AGV method '{words[0]}'";
+            var ps = method.GetParameters();
+            var args = new object[ps.Length];
+            int n = words.Length - 1;
+            bool hasParams = ps.Length > 0 && ps[^1].IsDefined(typeof(ParamArrayAttribute));
+            int required = ps.Count(p => !p.IsOptional) - (hasParams ? 1 : 0);
+            if (n < required || (!hasParams && n > ps.Length))
+                return $"AGV.{method.Name} takes {string.Join(", ", ps.Select(p => $"{p.ParameterType.Name} {p.Name}"))}: {n} given";
+            try
+            {
+                for (int i = 0; i < ps.Length; i++)
+                {
+                    if (hasParams && i == ps.Length - 1)
+                    {
+                        var type = ps[i].ParameterType.GetElementType();
+                        var rest = Array.CreateInstance(type, Math.Max(0, n - i));
+                        for (int k = 0; k < rest.Length; k++) rest.SetValue(Convert.ChangeType(words[1 + i + k], type, CultureInfo.InvariantCulture), k);
+                        args[i] = rest;
+                    }
+                    else args[i] = i < n ? Convert.ChangeType(words[1 + i], ps[i].ParameterType, CultureInfo.InvariantCulture) : ps[i].DefaultValue;
+                }
+            }
+            catch (FormatException ex) { return $"AGV.{method.Name}: {ex.Message}"; }
+            Agv ??= new AGV();
+            try
+            {
+                var result = method.Invoke(Agv, args);
+                return method.ReturnType == typeof(void) ? $"done AGV.{method.Name}" : $"AGV.{method.Name} -> {result}";
+            }
+            catch (TargetInvocationException ex) { return $"failed AGV.{method.Name}: {ex.InnerException?.GetType().Name}: {ex.InnerException?.Message}"; }
         }
 
         /// <summary>Waits for the running test to end; false on timeout.</summary>

@@ -21,7 +21,7 @@ namespace ClumsyHost
             }
             var host = new PilotHost(PilotHost.LoadConfig(config), port,
                 File.Exists(scene) ? JsonConvert.DeserializeObject<SimScene>(File.ReadAllText(scene)) : null);
-            Console.WriteLine($"pilot started, HTTP on 127.0.0.1:{port}; commands: list, test NAME, stop, pose, quit");
+            Console.WriteLine($"pilot started, HTTP on 127.0.0.1:{port}; commands: list, test NAME, stop, agv METHOD ARGS..., pose, quit");
             string line;
             while ((line = Console.ReadLine()) != null)
             {

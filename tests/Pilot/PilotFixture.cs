@@ -19,7 +19,7 @@ namespace Tests.Pilot
 
         public PilotFixture()
         {
-            Host = new PilotHost(new PilotConfig(), FreePort()) { Out = _ => { } };
+            Host = new PilotHost(new PilotConfig { DetourEndpoint = $"127.0.0.1:{FreePort()}" }, FreePort()) { Out = _ => { } };
         }
 
         /// <summary>The live config: tests may change it (short distances, small timeouts).</summary>

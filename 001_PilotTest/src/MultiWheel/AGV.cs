@@ -520,7 +520,7 @@ namespace MultiWheelC
                 while (true)
                 {
                     var client = new HttpClient();
-                    var result = client.GetStringAsync($"http://127.0.0.1:4321/setLocation?" +
+                    var result = client.GetStringAsync($"http://{PilotDefinition.Conf.DetourEndpoint}/setLocation?" +
                             $"x={x}&y={y}&th={th}").Result;
 
                     Thread.Sleep(500);

@@ -51,6 +51,8 @@ namespace MultiWheelC
         public string SimpleIp = "127.0.0.1";
         [FieldMember(desc = "多车联动：本车回连端点 ip:port，供主车 notify 回连，空=127.0.0.1:本车port")]
         public string MultiVehicleSelfEndpoint = "";
+        [FieldMember(desc = "Detour 重定位服务端点 ip:port")]
+        public string DetourEndpoint = "127.0.0.1:4321";
         [FieldMember(desc = "多车联动：启用互识别纠正")]
         public bool MultiVehicleUseDetect = false;
         [FieldMember(desc = "多车联动：自动速度命令超时(ms，0=auto)")]
