@@ -75,7 +75,7 @@ namespace MDCSToolBox.Clumsy.MotionControllers
                         }
                     if (tracks.Count == 0 || BreakAndHold || float.IsNaN(th))
                     {
-                        Output(chassis, 0, 0, 0, pos, th);
+                        Output(chassis, 0, null, pos, th);
                         if (tracks.Count == 0 && FinishDistance != float.MinValue && !BreakAndHold) yield break;
                         yield return true;
                         continue;
@@ -100,10 +100,22 @@ namespace MDCSToolBox.Clumsy.MotionControllers
                     float speed = track.Speed > 0 ? track.Speed : BaseSpeed;
                     if (SlowDistance > 0 && remain < SlowDistance)
                         speed = Math.Max(FinishSpeed, speed * (float)Math.Pow(Math.Max(remain, 0) / SlowDistance, SlowingPow));
-                    Vector2 look = track.PointAt(along + Math.Max(PowerSteeringLookAhead, 100)) - pos;
-                    float moveDir = (float)(Math.Atan2(look.Y, look.X) * 180 / Math.PI);
-                    float vth = Math.Clamp(dth * DthLinearFac, -MaxRotateSpeed, MaxRotateSpeed);
-                    Output(chassis, speed, CommonMath.ThDiff(moveDir, th), vth, near, tangent);
+                    // Move towards the track point a look-ahead further; turn so that the body has the track heading
+                    // (+ bias) there when it gets there. The control points' headings follow from that motion.
+                    float lookAhead = Math.Max(PowerSteeringLookAhead, 100);
+                    Vector2 aheadPoint = track.PointAt(along + lookAhead), look = aheadPoint - pos;
+                    float moveDir = CommonMath.ThDiff((float)(Math.Atan2(look.Y, look.X) * 180 / Math.PI), th);
+                    float aheadDth = CommonMath.ThDiff(track.QueryTangentPoint(aheadPoint).Item2 + track.CarDirectionBias, th);
+                    float vth = Math.Clamp(aheadDth * DthLinearFac * speed * 1000 / lookAhead, -MaxRotateSpeed, MaxRotateSpeed);
+                    var gcps = chassis.GetGeometricControlPoints();
+                    var gcpTh = new float[2];
+                    for (int i = 0; i < 2; i++)
+                    {
+                        Vector2 v = speed * 1000 * new Vector2((float)Math.Cos(moveDir * Math.PI / 180), (float)Math.Sin(moveDir * Math.PI / 180))
+                            + (float)(vth * Math.PI / 180) * new Vector2(-gcps[i].Position.Y, gcps[i].Position.X);
+                        gcpTh[i] = (float)(Math.Atan2(v.Y, v.X) * 180 / Math.PI);
+                    }
+                    Output(chassis, Math.Abs(CommonMath.ThDiff(track.CarDirectionBias, 0f)) > 90 ? -speed : speed, gcpTh, near, tangent);
                     yield return true;
                 }
             }
@@ -113,15 +125,20 @@ namespace MDCSToolBox.Clumsy.MotionControllers
             }
         }
 
-        void Output(MultiWheelChassis chassis, float speed, float bodyDir, float vth, Vector2 ideal, float idealAngle)
+        /// <summary>Sets the control points' headings (body frame, deg) and drives at the centre speed (m/s); backwards
+        /// (a track driven with the car turned round, bias 180) as a negative speed. Fleet mode hands the same to MultiVehicleSendMotion.</summary>
+        void Output(MultiWheelChassis chassis, float speed, float[] gcpTh, Vector2 ideal, float idealAngle)
         {
+            var gcps = chassis.GetGeometricControlPoints();
+            if (gcpTh != null)
+                for (int i = 0; i < 2; i++)
+                    gcps[i].Theta = Math.Clamp(CommonMath.ThDiff(gcpTh[i] + (speed < 0 ? 180 : 0), 0f), -GcpThetaThreshold, GcpThetaThreshold);
             if (MultiVehicleSync)
             {
-                MultiVehicleSendMotion?.Invoke(speed, bodyDir, bodyDir, ideal, idealAngle);
+                MultiVehicleSendMotion?.Invoke(speed, gcps[0].Theta, gcps[1].Theta, ideal, idealAngle);
                 return;
             }
-            double a = bodyDir * Math.PI / 180;
-            chassis?.SendXYThSpeed(speed * (float)Math.Cos(a), speed * (float)Math.Sin(a), speed == 0 ? 0 : vth);
+            chassis.ComputeWheelsGeometrically(speed);
         }
     }
 }

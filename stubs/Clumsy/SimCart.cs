@@ -61,6 +61,7 @@ namespace ClumsySim
                     l => SetSpeed(k, l, _right[k]), r => SetSpeed(k, _left[k], r)));
             }
             Chassis.Initialize();
+            Chassis.GcpThetaPerSecond = 90;  // the cart's control-point headings follow at about half its steer rate
             Current = this;
             DetourInterface.Source = GetLocation;
         }

@@ -1,6 +1,6 @@
 // Stand-in for the Clumsy pilot host program (closed, not available): it builds the simulated cart and its
 // MultiWheelChassis, loads PilotConfig, creates PilotDefinition, serves PicoHttpServer, calls StandardInit and
-// runs the operator's typed commands: list, test NAME, stop, pose, quit. While a test waits at UI.GetInput /
+// runs the operator's typed commands: list, test NAME [Field=value ...], stop, pose, quit. While a test waits at UI.GetInput /
 // UI.GetPoint, the next typed line answers it.
 using System;
 using System.Collections.Generic;
@@ -88,13 +88,23 @@ namespace ClumsyHost
             }
         }
 
-        string StartTest(string name)
+        /// <summary>"NAME [Field=value ...]": the test's public fields are set before it runs, as the host's test panel does.</summary>
+        string StartTest(string arg)
         {
+            var words = arg.Split(' ');
+            var fields = words.Reverse().TakeWhile(w => w.Contains('=')).Reverse().ToArray();
+            string name = string.Join(" ", words.Take(words.Length - fields.Length));
             var type = Tests.Values.FirstOrDefault(t => t.Name == name || t.GetCustomAttribute<MovementTestAttribute>().name == name);
             if (type == null) return $"no test '{name}' (see list)";
             if (RunningName != null) return $"busy: {RunningName} is running (stop it first)";
             string label = $"{type.Name} ({type.GetCustomAttribute<MovementTestAttribute>().name})";
             _running = (MovementTest)Activator.CreateInstance(type);
+            foreach (var kv in fields.Select(f => f.Split('=', 2)))
+            {
+                var field = type.GetField(kv[0]);
+                if (field == null) return $"{type.Name} has no field '{kv[0]}'";
+                field.SetValue(_running, Convert.ChangeType(kv[1], field.FieldType, System.Globalization.CultureInfo.InvariantCulture));
+            }
             RunningName = label;
             LastResult = null;
             _thread = new Thread(() =>
