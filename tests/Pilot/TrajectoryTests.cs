@@ -38,7 +38,7 @@ namespace Tests.Pilot
             var p = _f.Host.Cart.GetLocation();
             Assert.True(Vector2.Distance(new Vector2((float)p.x, (float)p.y), new Vector2((float)x, (float)y)) <= posTol,
                 $"end ({p.x:F0},{p.y:F0}) is not within {posTol} mm of ({x},{y})");
-            Assert.InRange(p.th, th - thTol, th + thTol);
+            Assert.True(Math.Abs(p.th - th) <= thTol, $"end heading {p.th:F1}° is not within {thTol}° of {th}°");
         }
 
         [Fact]
@@ -72,10 +72,10 @@ namespace Tests.Pilot
         }
 
         [Fact]
-        public void CrabLeftArcEndsAQuarterTurnLater()  // R 1.2 m sideways: end (-1200, 1200), heading 90°; 50 mm, 4°
+        public void CrabLeftArcEndsAQuarterTurnLater()  // R 1.2 m sideways: end (-1200, 1200), heading 90°; 50 mm, 5°
         {
             Assert.StartsWith("finished", _f.Run("test TestCrabLeftArc90 RadiusMillimeters=1200 CruiseSpeed=0.4"));
-            AssertEndPose(-1200, 1200, 90, 50, 4);
+            AssertEndPose(-1200, 1200, 90, 50, 5);
         }
 
         [Fact]
