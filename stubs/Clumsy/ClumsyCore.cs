@@ -78,7 +78,7 @@ namespace ClumsyCore
 
     public enum ClumsyWindowType { Map, Camera }
 
-    /// <summary>The operator's UI: prompts are answered by the host's next typed line; painters draw nowhere (no screen).</summary>
+    /// <summary>The operator's UI: prompts are answered by the host's next typed line; painters (no screen) keep and show what they drew.</summary>
     public static class UI
     {
         static readonly BlockingCollection<string> _answers = new BlockingCollection<string>();
@@ -133,17 +133,29 @@ namespace ClumsyCore
 
 namespace ClumsyCore.DTools
 {
-    /// <summary>A named drawing layer. There is no screen here: drawing is a no-op.</summary>
+    /// <summary>A named drawing layer. There is no screen here: it keeps the last line and text drawn, and shows a
+    /// changed text on the host's output (at most twice a second).</summary>
     public class Painter
     {
         public string Name;
+        public Vector2[] LastLine;
+        public string LastText;
+        string _shownText;
+        DateTime _shown;
         public void Clear() { }
         public void Clear(int ms) { }
         public void DrawLine(Color c, float x1, float y1, float x2, float y2, bool startArrow = false, bool endArrow = false, int width = 1, bool dashed = false) { }
-        public void DrawLine(Color c, Vector2 p1, Vector2 p2, bool startArrow = false, bool endArrow = false, int width = 1) { }
+        public void DrawLine(Color c, Vector2 p1, Vector2 p2, bool startArrow = false, bool endArrow = false, int width = 1) => LastLine = new[] { p1, p2 };
         public void DrawCircle(Color c, float x, float y, float r, int segments) { }
         public void DrawDot(Color c, Vector2 p, int width) { }
-        public void DrawText(Color c, string text, float x, float y) { }
+        public void DrawText(Color c, string text, float x, float y)
+        {
+            LastText = text;
+            if (text == _shownText || (DateTime.Now - _shown).TotalMilliseconds < 500) return;
+            _shownText = text;
+            _shown = DateTime.Now;
+            UI.Output?.Invoke($"[{Name}] {text}");
+        }
         public void DrawText(Color c, string text, ClumsyCore.Utilities.Vector pos) { }
     }
 }

@@ -54,14 +54,13 @@ namespace ClumsyDance.ClumsyWalk.Detectors
             return CommonMath.Transform2D(pos, th, p);
         }
 
-        /// <summary>A straight path of the given length ending at the segment's middle, approaching it square on,
-        /// moved by pathTransformation (dx, dy mm, dth deg) in the segment's frame; in the segment's frame cs.</summary>
+        /// <summary>A straight path of the given length ending at the segment's middle, approaching it square on from the
+        /// right of Src→Dst, moved by pathTransformation (dx, dy mm, dth deg) in the path's frame; in the segment's frame cs.</summary>
         public static ApproachPath GetApproachPath(LineSegment seg, CoordinateSystem cs, float length, Tuple<float, float, float> pathTransformation, float anchorDistance)
         {
             if (seg == null || Vector2.Distance(seg.Src, seg.Dst) < 1e-3f) return null;
             Vector2 mid = (seg.Src + seg.Dst) / 2, along = Vector2.Normalize(seg.Dst - seg.Src);
             Vector2 normal = new Vector2(along.Y, -along.X);
-            if (Vector2.Dot(FromCar(Vector2.Zero, cs) - mid, normal) > 0) normal = -normal;  // approach from the car's side
             float th = (float)(Math.Atan2(normal.Y, normal.X) * 180 / Math.PI);
             var t = pathTransformation ?? Tuple.Create(0f, 0f, 0f);
             Vector2 dst = CommonMath.Transform2D(mid, th, new Vector2(t.Item1, t.Item2));
@@ -75,7 +74,7 @@ namespace ClumsyDance.ClumsyDance.Detectors
 {
     using global::ClumsyDance.ClumsyWalk.Detectors;
 
-    /// <summary>Finds two legs (blobs of lidar points) LegWidth ± LegWidthErr apart, nearest the guess.</summary>
+    /// <summary>Finds two legs (blobs of lidar points) LegWidth ± LegWidthErr apart, the pair whose middle is nearest the guess line.</summary>
     public class Lidar2dDetect2LegTray
     {
         public float BlobDist = 50, BlobSize = 300, LegWidth = 1000, LegWidthErr = 100;
@@ -85,6 +84,9 @@ namespace ClumsyDance.ClumsyDance.Detectors
         public LineSegment DetectWithGuess(string lidarNames, LineSegment guess, CoordinateSystem guessCs, CoordinateSystem outCs, List<DetectFilter> filters)
         {
             var pts = ClumsySim.SimCart.Current?.ScanCar(lidarNames) ?? new List<Vector2>();
+            // Src/Dst order (SgnDir) and CenterChange are in the frame of the first named lidar.
+            float lidarTh = ClumsySim.SimCart.Current?.Scene.lidars.FirstOrDefault(l => l.name == lidarNames.Split(',')[0].Trim())?.th ?? 0;
+            Vector2 ToLidar(Vector2 p) => CommonMath.Transform2D(Vector2.Zero, -lidarTh, p);
             pts = pts.Where(p => filters == null || filters.All(f => f.Inside(DetectorHelper.FromCar(p, f.Cs)))).ToList();
             var blobs = new List<List<Vector2>>();
             foreach (var p in pts)
@@ -94,23 +96,27 @@ namespace ClumsyDance.ClumsyDance.Detectors
                 foreach (var b in near) { blob.AddRange(b); blobs.Remove(b); }
                 blobs.Add(blob);
             }
-            var legs = blobs.Where(b => b.Count >= BlobPtCount && (BlobSize <= 0 || b.Max(p => b.Max(q => Vector2.Distance(p, q))) <= BlobSize))
-                .Select(b => b.Aggregate(Vector2.Zero, (s, p) => s + p) / b.Count).ToList();
-            Vector2 guessMid = guess == null ? Vector2.Zero : DetectorHelper.ToCar((guess.Src + guess.Dst) / 2, guessCs);
+            // A leg: the middle of its blob's widest span (the blob's size).
+            var legs = blobs.Where(b => b.Count >= BlobPtCount).Select(b => b.SelectMany(p => b.Select(q => (p, q))).MaxBy(e => Vector2.Distance(e.p, e.q)))
+                .Where(e => BlobSize <= 0 || Vector2.Distance(e.p, e.q) <= BlobSize).Select(e => (e.p + e.q) / 2).ToList();
+            Vector2 gSrc = guess == null ? Vector2.Zero : DetectorHelper.ToCar(guess.Src, guessCs);
+            Vector2 gDst = guess == null ? Vector2.Zero : DetectorHelper.ToCar(guess.Dst, guessCs);
             LineSegment best = null;
             float bestD = float.MaxValue;
             for (int i = 0; i < legs.Count; i++)
                 for (int j = i + 1; j < legs.Count; j++)
                 {
                     if (Math.Abs(Vector2.Distance(legs[i], legs[j]) - LegWidth) > LegWidthErr) continue;
-                    float d = Vector2.Distance((legs[i] + legs[j]) / 2, guessMid);
+                    Vector2 mid = (legs[i] + legs[j]) / 2, g = gDst - gSrc;  // distance of the pair's middle to the guess line
+                    float t = g.LengthSquared() < 1e-6f ? 0 : Math.Clamp(Vector2.Dot(mid - gSrc, g) / g.LengthSquared(), 0, 1);
+                    float d = Vector2.Distance(mid, gSrc + g * t);
                     if (d >= bestD) continue;
                     bestD = d;
-                    bool iFirst = (legs[i].Y - legs[j].Y) * (SgnDir >= 0 ? 1 : -1) < 0;
+                    bool iFirst = (ToLidar(legs[i]).Y - ToLidar(legs[j]).Y) * (SgnDir >= 0 ? 1 : -1) < 0;
                     best = iFirst ? new LineSegment(legs[i], legs[j]) : new LineSegment(legs[j], legs[i]);
                 }
             if (best == null) return null;
-            var shift = new Vector2(CenterChange.Item1, CenterChange.Item2);
+            var shift = CommonMath.Transform2D(Vector2.Zero, lidarTh, new Vector2(CenterChange.Item1, CenterChange.Item2));
             return new LineSegment(DetectorHelper.FromCar(best.Src + shift, outCs), DetectorHelper.FromCar(best.Dst + shift, outCs));
         }
     }

@@ -18,10 +18,12 @@ namespace ClumsySim
 {
     public class SimScene
     {
-        public class Lidar { public string name; public float x, y, th, range = 20000, fov = 270; }
+        public class Lidar { public string name; public float x, y, th, range = 20000, fov = 270, res = 0.25f; }
         public class Leg { public float x, y, r = 100; }
         public List<Lidar> lidars = new List<Lidar>();
         public List<Leg> legs = new List<Leg>();
+
+        public static SimScene Load(string path) => Newtonsoft.Json.JsonConvert.DeserializeObject<SimScene>(System.IO.File.ReadAllText(path));
     }
 
     public class SimCart
@@ -139,30 +141,33 @@ namespace ClumsySim
             }
         }
 
-        /// <summary>The points the named lidars (comma list) see of the scene's legs, in the car frame (mm).</summary>
+        /// <summary>The points the named lidars (comma list) see of the scene's legs, in the car frame (mm): one beam
+        /// every res degrees over the lidar's fov, each ending on the nearest leg it hits within range.</summary>
         public List<Vector2> ScanCar(string lidarNames)
         {
             var loc = GetLocation();
+            var pos = new Vector2((float)loc.x, (float)loc.y);
             var pts = new List<Vector2>();
             foreach (var name in lidarNames.Split(',').Select(n => n.Trim()))
             {
                 var lidar = Scene.lidars.FirstOrDefault(l => l.name == name);
                 if (lidar == null) continue;
-                float lidarTh = (float)loc.th + lidar.th;
-                Vector2 origin = CommonUsage.Mathematics.CommonMath.Transform2D(new Vector2((float)loc.x, (float)loc.y), (float)loc.th, new Vector2(lidar.x, lidar.y));
-                foreach (var leg in Scene.legs)
+                Vector2 origin = CommonUsage.Mathematics.CommonMath.Transform2D(pos, (float)loc.th, new Vector2(lidar.x, lidar.y));
+                for (float a = -lidar.fov / 2; a <= lidar.fov / 2; a += lidar.res)
                 {
-                    Vector2 toLidar = origin - new Vector2(leg.x, leg.y);
-                    float dist = toLidar.Length();
-                    float bearing = (float)(Math.Atan2(-toLidar.Y, -toLidar.X) * 180 / Math.PI);
-                    if (dist > lidar.range || dist <= leg.r || Math.Abs(CommonUsage.Mathematics.CommonMath.ThDiff(bearing, lidarTh)) > lidar.fov / 2) continue;
-                    double facing = Math.Atan2(toLidar.Y, toLidar.X);
-                    for (int k = -4; k <= 4; k++)  // the half of the leg that faces the lidar
+                    double beam = ((float)loc.th + lidar.th + a) * Math.PI / 180;
+                    var d = new Vector2((float)Math.Cos(beam), (float)Math.Sin(beam));
+                    float hit = lidar.range;
+                    foreach (var leg in Scene.legs)
                     {
-                        double a = facing + k * Math.PI / 12;
-                        var world = new Vector2(leg.x + leg.r * (float)Math.Cos(a), leg.y + leg.r * (float)Math.Sin(a));
-                        pts.Add(CommonUsage.Mathematics.CommonMath.Transform2D(Vector2.Zero, -(float)loc.th, world - new Vector2((float)loc.x, (float)loc.y)));
+                        Vector2 oc = origin - new Vector2(leg.x, leg.y);
+                        float b = Vector2.Dot(d, oc), disc = b * b - oc.LengthSquared() + leg.r * leg.r;
+                        if (disc < 0) continue;
+                        float t = -b - (float)Math.Sqrt(disc);
+                        if (t > 0 && t < hit) hit = t;
                     }
+                    if (hit < lidar.range)
+                        pts.Add(CommonUsage.Mathematics.CommonMath.Transform2D(Vector2.Zero, -(float)loc.th, origin + d * hit - pos));
                 }
             }
             return pts;

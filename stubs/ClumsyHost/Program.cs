@@ -3,7 +3,6 @@
 using System;
 using System.IO;
 using ClumsySim;
-using Newtonsoft.Json;
 
 namespace ClumsyHost
 {
@@ -20,7 +19,7 @@ namespace ClumsyHost
                 else if (args[i] == "--scene") scene = args[i + 1];
             }
             var host = new PilotHost(PilotHost.LoadConfig(config), port,
-                File.Exists(scene) ? JsonConvert.DeserializeObject<SimScene>(File.ReadAllText(scene)) : null);
+                File.Exists(scene) ? SimScene.Load(scene) : null);
             Console.WriteLine($"pilot started, HTTP on 127.0.0.1:{port}; commands: list, test NAME, stop, pose, quit");
             string line;
             while ((line = Console.ReadLine()) != null)

@@ -73,8 +73,8 @@ namespace MultiWheelC
                 .DetectWithGuess(
                     frontlidar ? "frontlidar" : "leftlidar,rightlidar",
                     new LineSegment(new Vector2(guessX, 0), Vector2.Zero),
-                    CoordinateSystem.World,
-                    CoordinateSystem.World,
+                    CoordinateSystem.Car,
+                    CoordinateSystem.Car,
                     filters
                 );
         }
@@ -95,7 +95,7 @@ namespace MultiWheelC
             List<DetectFilter> filters = new List<DetectFilter>
         {
             new DetectFilter(
-                CoordinateSystem.World,
+                CoordinateSystem.Car,
                 p => CommonUsage.Mathematics.CommonMath.IsPointInPolygon4(box.Select(v => new PointF(v.X, v.Y)).ToArray(), new PointF(p.X, p.Y))
             )
         };
