@@ -9,6 +9,7 @@ using Xunit;
 namespace Tests.Pilot
 {
     // Issue 7: the rules the crab and S-curve/arc commands rest on: frame maths, the adapter's motion frame, wheel alignment.
+    [Collection("Pilot")]
     public class MotionFrameTests
     {
         readonly float[] _speeds = new float[4], _angles = new float[4];
