@@ -3,7 +3,6 @@
 using System;
 using System.IO;
 using ClumsySim;
-using Newtonsoft.Json;
 
 namespace ClumsyHost
 {
@@ -23,9 +22,9 @@ namespace ClumsyHost
                 else if (args[i] == "--pose") pose = Array.ConvertAll(args[i + 1].Split(','), double.Parse);  // start pose on the map
             }
             var host = new PilotHost(PilotHost.LoadConfig(config), port,
-                File.Exists(scene) ? JsonConvert.DeserializeObject<SimScene>(File.ReadAllText(scene)) : null, car);
+                File.Exists(scene) ? SimScene.Load(scene) : null, car);
             host.Cart.SetPose(pose[0], pose[1], pose[2]);
-            Console.WriteLine($"pilot started, HTTP on 127.0.0.1:{port}; commands: list, test NAME, stop, pose, quit");
+            Console.WriteLine($"pilot started, HTTP on 127.0.0.1:{port}; commands: list, test NAME, stop, agv METHOD ARGS..., pose, quit");
             string line;
             while ((line = Console.ReadLine()) != null)
             {

@@ -385,7 +385,7 @@ namespace CommonUsage.Chassis
                 );
 
                 // -------- translate the caller-level error into the chassis (vehicle-forward) frame
-                double cth = motionTh / 180f * Math.PI;
+                double cth = (motionTh - _originBiasTh) / 180f * Math.PI;  // the compensation is in the car frame (as SendRotateMotion takes it)
                 float errorAlongChassis = (float)(localCompensateX * Math.Cos(cth) + localCompensateY * Math.Sin(cth));
                 float errorPerpChassis = (float)(-localCompensateX * Math.Sin(cth) + localCompensateY * Math.Cos(cth));
 
