@@ -158,8 +158,8 @@ namespace Tests.Pilot
             var p = Settled();
             // tire line + TireFollowingFrontLidarPathTransformation (253, 13): between the vehicle's axles
             Assert.InRange(p.x, 1553 - 80, 1553 + 80);
-            Assert.InRange(p.y, 13 - 40, 13 + 40);
-            Assert.InRange(p.th, -5, 5);
+            Assert.InRange(p.y, 13 - 12, 13 + 12);
+            Assert.InRange(p.th, -1 - 1, -1 + 1);  // the blind walk keeps the tires' heading + TireFollowingFrontLidarWalkBlindTh on wheel odometry
         }
 
         [Fact]

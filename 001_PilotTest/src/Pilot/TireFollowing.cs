@@ -153,7 +153,7 @@ namespace MultiWheelC
                 float deltaL2 = (LRLSelf - _lastLRLEncoder + LRRSelf - _lastLRREncoder) / 2;
                 float deltaR1 = (RFLSelf - _lastRFLEncoder + RFRSelf - _lastRFREncoder) / 2;
                 float deltaR2 = (RRLSelf - _lastRRLEncoder + RRRSelf - _lastRRREncoder) / 2;
-                List<float> deltaWheel = new List<float>() { deltaL1, deltaL2, deltaR1, deltaR2 };
+                List<float> deltaWheel = new List<float>() { deltaL1, deltaR1, deltaL2, deltaR2 };
                 List<float> listX = new List<float>();
                 List<float> listY = new List<float>();
                 List<float> listTh = new List<float>();
