@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Diagnostics;
 using System.Net.Http;
 using System.Threading;
@@ -73,7 +74,8 @@ namespace Tests.Pilot
         {
             var wheels = _f.Host.Cart.Chassis.GetSteerWheels();
             foreach (var w in wheels) w.WriteAngle(40);
-            Thread.Sleep(400);  // steering follows at a finite rate
+            var watch = Stopwatch.StartNew();     // steering follows at a finite rate
+            while (!wheels.All(w => Math.Abs(w.ReadAngle() - 40) < 1) && watch.ElapsedMilliseconds < 3000) Thread.Sleep(20);
             Assert.All(wheels, w => Assert.InRange(w.ReadAngle(), 39, 41));
             Assert.StartsWith("finished", _f.Run("test 准备：四个舵轮与车头方向一致"));
             Assert.All(wheels, w => Assert.InRange(w.ReadAngle(), -2, 2));
