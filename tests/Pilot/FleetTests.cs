@@ -159,11 +159,9 @@ namespace Tests.Pilot
         {
             _member = new Member(_f.Host.Port);
             Assert.StartsWith("finished", _f.Run("test 车队联动-曲线行走", 20000, "0 0", "500 0", "900 100", "1200 400"));
-            var c = AssertLayout();
-            Assert.Fail($"DBG {c[0]} {c[1]} {c[2]}");  // near the last point: the fleet follows the master's ideal centre open-loop, a little late
-            Assert.InRange(c[0], 700 - 100, 700 + 30);
-            Assert.InRange(c[1], 700 - 100, 700 + 30);
-            Assert.InRange(c[2], 60, 92);  // turned with the curve's tangent (0 -> 90)
+            var c = AssertLayout();  // near the last point: the fleet follows the master's ideal centre open-loop, a little late
+            Assert.InRange(Math.Sqrt((c[0] - 1200) * (c[0] - 1200) + (c[1] - 400) * (c[1] - 400)), 0, 150);
+            Assert.InRange(c[2], 30, 47);  // turned with the curve's tangent (0 -> 45)
         }
 
         [Fact]
