@@ -35,10 +35,14 @@ namespace ClumsyHost
                 try { ctx = _listener.GetContext(); }
                 catch (Exception) { return; }
                 string body = ctx.Request.Url.AbsolutePath == "/setLocation" ? SetLocation(ctx.Request.QueryString) : null;
-                ctx.Response.StatusCode = body == null ? 404 : 200;
                 var bytes = Encoding.UTF8.GetBytes(body ?? "not found");
-                ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                ctx.Response.Close();
+                try
+                {
+                    ctx.Response.StatusCode = body == null ? 404 : 200;
+                    ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    ctx.Response.Close();
+                }
+                catch (Exception) { }   // the client gave up waiting
             }
         }
 

@@ -69,8 +69,11 @@ namespace FundamentalLib
             else
             {
                 var ms = new MemoryStream();
-                ctx.Request.InputStream.CopyTo(ms);
-                try { reply = handler(ms.ToArray()) ?? ""; }
+                try
+                {
+                    ctx.Request.InputStream.CopyTo(ms);
+                    reply = handler(ms.ToArray()) ?? "";
+                }
                 catch (Exception ex)
                 {
                     status = 500;
@@ -78,9 +81,13 @@ namespace FundamentalLib
                 }
             }
             var bytes = Encoding.UTF8.GetBytes(reply);
-            ctx.Response.StatusCode = status;
-            ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            ctx.Response.Close();
+            try
+            {
+                ctx.Response.StatusCode = status;
+                ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                ctx.Response.Close();
+            }
+            catch (Exception) { }   // the client gave up waiting
         }
     }
 }
