@@ -26,7 +26,14 @@ namespace MDCSToolBox.Clumsy.AgvInterfaces
 
         protected MultiWheelInterface()
         {
-            new Thread(() => { foreach (var a in _queue.GetConsumingEnumerable()) a(); }) { IsBackground = true, Name = "AgvQueue" }.Start();
+            new Thread(() =>
+            {
+                foreach (var a in _queue.GetConsumingEnumerable())
+                {
+                    try { a(); }
+                    catch (Exception ex) { Console.WriteLine($"AGV queue: {ex.GetType().Name}: {ex.Message}"); }  // the host lives on
+                }
+            }) { IsBackground = true, Name = "AgvQueue" }.Start();
         }
 
         public abstract AbstractGeometricController GetController();

@@ -85,7 +85,19 @@ namespace ClumsySim
             lock (_lock) { _x = x; _y = y; _th = th; }
         }
 
-        public void Start() => new Thread(() => { while (true) { Step(TickMs / 1000.0); Thread.Sleep(TickMs); } }) { IsBackground = true, Name = "SimCart" }.Start();
+        /// <summary>Steps every TickMs by the time measured since the last step (a busy machine sleeps longer than asked).</summary>
+        public void Start() => new Thread(() =>
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            double last = 0;
+            while (true)
+            {
+                Thread.Sleep(TickMs);
+                double now = clock.Elapsed.TotalSeconds;
+                Step(Math.Min(now - last, 0.2));
+                last = now;
+            }
+        }) { IsBackground = true, Name = "SimCart" }.Start();
 
         public void Step(double dt)
         {

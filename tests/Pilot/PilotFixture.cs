@@ -19,6 +19,11 @@ namespace Tests.Pilot
 
         public PilotFixture()
         {
+            // xunit runs these tests on pool threads and they block them (Sleep, Wait); on a small machine the pilot's own
+            // pool work (the recorder's sampling timer, HTTP continuations) then waits for the pool's slow thread injection
+            // (seen: a 50 ms timer ticking once a second). The Clumsy host does not lend its pool to a test runner.
+            ThreadPool.GetMinThreads(out int workers, out int io);
+            ThreadPool.SetMinThreads(Math.Max(workers, 32), io);
             Host = new PilotHost(new PilotConfig { DetourEndpoint = $"127.0.0.1:{FreePort()}" }, FreePort()) { Out = _ => { } };
         }
 
@@ -58,10 +63,23 @@ namespace Tests.Pilot
             return Host.LastResult;
         }
 
-        /// <summary>Puts the resting cart back at the origin, heading 0.</summary>
+        /// <summary>Puts the cart, once at rest, back at the origin, heading 0, its wheels forward and its chassis origin
+        /// unbiased, as a new host has it (an earlier test leaves its steering and origin bias).</summary>
         public void ResetPose()
         {
-            Thread.Sleep(600);  // the drives stop once their commands lapse
+            Thread.Sleep(300);  // the drives stop once their commands lapse
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            for (var a = Host.Cart.GetLocation(); watch.ElapsedMilliseconds < 3000;)
+            {
+                Thread.Sleep(100);
+                var b = Host.Cart.GetLocation();
+                if (Math.Abs(b.x - a.x) + Math.Abs(b.y - a.y) < 0.1 && Math.Abs(b.th - a.th) < 0.01) break;
+                a = b;
+            }
+            var wheels = Host.Cart.Chassis.GetSteerWheels();
+            foreach (var w in wheels) w.WriteAngle(0);
+            while (!wheels.TrueForAll(w => Math.Abs(w.ReadAngle()) < 0.5) && watch.ElapsedMilliseconds < 5000) Thread.Sleep(20);
+            Host.Cart.Chassis.SetOriginBias(0, 0, 0);
             Host.Cart.SetPose(0, 0, 0);
         }
     }
