@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
+using ClumsySim;
 using MDCSToolBox.Clumsy.AgvInterfaces;
 using MultiWheelC;
 using Xunit;
@@ -128,6 +129,61 @@ namespace Tests.Pilot
             Assert.InRange(_f.Host.Cart.GetLocation().x, -230, -170);
             Assert.False(other.TryLock(42));
             _f.Host.Agv.Leave(42);
+        }
+
+        /// <summary>Runs the call with the lidars seeing these tire posts (world mm) and the config fields set; restores both.</summary>
+        string WithTires(string call, (float x, float y)[] legs, params (string name, float value)[] conf)
+        {
+            var scene = new SimScene();
+            foreach (var (name, x, y, th, fov) in new[] { ("frontlidar", 750, 0, 0, 270), ("leftlidar", -750, 300, 180, 360), ("rightlidar", -750, -300, 180, 360) })
+                scene.lidars.Add(new SimScene.Lidar { name = name, x = x, y = y, th = th, fov = fov });
+            foreach (var (x, y) in legs) scene.legs.Add(new SimScene.Leg { x = x, y = y, r = 80 });
+            var fields = Array.ConvertAll(conf, c => typeof(PilotConfig).GetField(c.name));
+            var keep = Array.ConvertAll(fields, f => f.GetValue(_f.Conf));
+            for (int i = 0; i < conf.Length; i++) fields[i].SetValue(_f.Conf, conf[i].value);
+            _f.Host.Cart.Scene = scene;
+            try { return Agv(call); }
+            finally
+            {
+                for (int i = 0; i < conf.Length; i++) fields[i].SetValue(_f.Conf, keep[i]);
+                _f.Host.Cart.Scene = new SimScene();
+            }
+        }
+
+        [Fact]
+        public void TireFollowingDrivesUnderTheVehicleAndLeavesItsSrc()
+        {
+            _f.ResetPose();
+            _f.Run("agv TryLock 51");  // the dispatcher's car holds its src
+            Assert.Equal("done AGV.TireFollowing", WithTires("TireFollowing 1 true 51 52",
+                new[] { (1300f, 400f), (1300f, -400f), (4000f, 400f), (4000f, -400f) },
+                ("TireFilterWidth", 1200), ("TireFollowingMaxSpeed", 0.6f), ("TireFollowingStage1GuessX", 1300)));
+            Thread.Sleep(500);
+            var p = _f.Host.Cart.GetLocation();
+            Assert.InRange(p.x, 1553 - 80, 1553 + 80);  // tire line + the front lidar's path transformation
+            Assert.InRange(p.y, 13 - 40, 13 + 40);
+            var other = new AGV();
+            Assert.False(other.TryLock(52));
+            Assert.True(other.TryLock(51));
+            other.Leave(51);
+            _f.Host.Agv.Leave(52);
+        }
+
+        [Fact]
+        public void LeaveCarBacksOutAndDrivesToItsDst()
+        {
+            _f.ResetPose();
+            Assert.Equal("done AGV.LeaveCar", WithTires("LeaveCar 61 -1600 0 62 -1900 0",
+                new[] { (-600f, 400f), (-600f, -400f), (2100f, 400f), (2100f, -400f) },  // the cart stands under the vehicle
+                ("TireFilterWidth", 1200), ("TireFollowingStage2GuessX", 600),
+                ("TireFollowingLeaveCarBackLidarPathTransformationX", 1000), ("TireFollowingLeaveCarWalkBlindSwitchingDistance", 600)));
+            Thread.Sleep(500);
+            var p = _f.Host.Cart.GetLocation();
+            Assert.InRange(p.x, -1900 - 60, -1900 + 60);
+            Assert.InRange(p.y, -40, 40);
+            Assert.InRange(p.th, -5, 5);
+            Assert.False(new AGV().TryLock(62));
+            _f.Host.Agv.Leave(62);
         }
 
         [Fact]
