@@ -206,5 +206,30 @@ namespace Tests.Pilot
                 Assert.True(_f.Host.WaitTest(5000));
             }
         }
+
+        // Issue 12: the dispatcher's fleet walks through the host's `agv` path: the master locks dst, frees src.
+        [Fact]
+        public void AgvFleetCrabWalkCrabsTheFleetToDst()
+        {
+            _member = new Member(_f.Host.Port);
+            _f.Run("agv TryLock 81");
+            Assert.Equal("done AGV.FleetCrabWalk", _f.Run("agv FleetCrabWalk 0 0 81 300 300 82 0.2"));
+            var c = AssertLayout();
+            Assert.InRange(c[0], 300 - 40, 300 + 40);
+            Assert.InRange(c[1], 300 - 40, 300 + 40);
+            Assert.InRange(c[2], -2, 2);
+            Assert.Equal("AGV.TryLock -> True", _f.Run("agv TryLock 82"));
+            Assert.True(new MultiWheelC.AGV().TryLock(81));
+            _f.Run("agv Leave 82");
+        }
+
+        [Fact]
+        public void AgvFleetCurveWalkFollowsTheBezierToDst()
+        {
+            _member = new Member(_f.Host.Port);
+            Assert.Equal("done AGV.FleetCurveWalk", _f.Run("agv FleetCurveWalk 0 0 -1 1200 400 -1 0.2 2 3 500 0 900 100 1100 250"));
+            var c = AssertLayout();
+            Assert.InRange(Math.Sqrt((c[0] - 1200) * (c[0] - 1200) + (c[1] - 400) * (c[1] - 400)), 0, 150);
+        }
     }
 }
