@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
@@ -17,7 +18,13 @@ namespace Tests.Pilot
         {
             _f.Host.Cart.ActualPosLeftArm = left;
             _f.Host.Cart.ActualPosRightArm = right;
-            Thread.Sleep(50);  // the cart reports them back
+            Until(() => _f.Self.ActualPosLeftArm == left && _f.Self.ActualPosRightArm == right);  // the cart reports them back
+        }
+
+        /// <summary>Waits (at most 2 s) for the cart's next IO exchanges to make it true.</summary>
+        static void Until(Func<bool> done)
+        {
+            for (var watch = Stopwatch.StartNew(); !done() && watch.ElapsedMilliseconds < 2000;) Thread.Sleep(10);
         }
 
         // ClampTest1/2 close to the upper and open to the lower limits; TestClampOpenMovement ("夹臂关闭测试") goes to
@@ -36,7 +43,7 @@ namespace Tests.Pilot
             float dz = _f.Conf.ClampControlDeadZone;
             Assert.InRange(_f.Self.ActualPosLeftArm - (upper ? cart.LeftArmUpperPos : cart.LeftArmLowerPos), -dz, dz);
             Assert.InRange(_f.Self.ActualPosRightArm - (upper ? cart.RightArmUpperPos : cart.RightArmLowerPos), -dz, dz);
-            Thread.Sleep(50);
+            Until(() => cart.SpeedRightArm == 0);
             Assert.Equal(0, _f.Self.SpeedLeftArm);
             Assert.Equal(0, cart.SpeedRightArm);
         }
@@ -53,7 +60,7 @@ namespace Tests.Pilot
                 var run = Task.Run(() => new TestClampCloseMovement { TimeoutSeconds = 0.5f }.Test());
                 Assert.True(run.Wait(5000), "no timeout");
                 Assert.InRange(watch.ElapsedMilliseconds, 450, 3000);
-                Thread.Sleep(50);
+                Until(() => cart.SpeedLeftArm == 0 && cart.SpeedRightArm == 0);
                 Assert.Equal(cart.LeftArmLowerPos, _f.Self.ActualPosLeftArm);
                 Assert.Equal(0, cart.SpeedLeftArm);
                 Assert.Equal(0, cart.SpeedRightArm);

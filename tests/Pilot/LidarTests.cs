@@ -83,11 +83,7 @@ namespace Tests.Pilot
             Assert.StartsWith("finished", _f.Host.LastResult);
         }
 
-        ClumsyCore.Interfaces.Location Settled()
-        {
-            Thread.Sleep(500);  // the drives stop once their commands lapse
-            return _f.Host.Cart.GetLocation();
-        }
+        ClumsyCore.Interfaces.Location Settled() => _f.AtRest();
 
         [Fact]
         public void TireDetectShowsThePairAheadInTheCarFrameUntilStopped()

@@ -63,22 +63,31 @@ namespace Tests.Pilot
             return Host.LastResult;
         }
 
-        /// <summary>Puts the cart, once at rest, back at the origin, heading 0, its wheels forward and its chassis origin
-        /// unbiased, as a new host has it (an earlier test leaves its steering and origin bias).</summary>
-        public void ResetPose()
+        /// <summary>The cart's pose once it has come to rest (at most 3 s): the drives stop once their commands lapse.</summary>
+        public ClumsyCore.Interfaces.Location AtRest()
         {
-            Thread.Sleep(300);  // the drives stop once their commands lapse
+            Thread.Sleep(300);  // SimCart.WatchdogMs
             var watch = System.Diagnostics.Stopwatch.StartNew();
-            for (var a = Host.Cart.GetLocation(); watch.ElapsedMilliseconds < 3000;)
+            var a = Host.Cart.GetLocation();
+            while (watch.ElapsedMilliseconds < 3000)
             {
                 Thread.Sleep(100);
                 var b = Host.Cart.GetLocation();
                 if (Math.Abs(b.x - a.x) + Math.Abs(b.y - a.y) < 0.1 && Math.Abs(b.th - a.th) < 0.01) break;
                 a = b;
             }
+            return Host.Cart.GetLocation();
+        }
+
+        /// <summary>Puts the cart, once at rest, back at the origin, heading 0, its wheels forward and its chassis origin
+        /// unbiased, as a new host has it (an earlier test leaves its steering and origin bias).</summary>
+        public void ResetPose()
+        {
+            AtRest();
+            var watch = System.Diagnostics.Stopwatch.StartNew();
             var wheels = Host.Cart.Chassis.GetSteerWheels();
             foreach (var w in wheels) w.WriteAngle(0);
-            while (!wheels.TrueForAll(w => Math.Abs(w.ReadAngle()) < 0.5) && watch.ElapsedMilliseconds < 5000) Thread.Sleep(20);
+            while (!wheels.TrueForAll(w => Math.Abs(w.ReadAngle()) < 0.5) && watch.ElapsedMilliseconds < 2000) Thread.Sleep(20);
             Host.Cart.Chassis.SetOriginBias(0, 0, 0);
             Host.Cart.SetPose(0, 0, 0);
         }

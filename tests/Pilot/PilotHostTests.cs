@@ -61,8 +61,7 @@ namespace Tests.Pilot
             _f.ResetPose();
             float odo = _f.Self.RRRActualPos;
             Assert.StartsWith("finished", _f.Run("test 多舵轮-前进2秒"));
-            Thread.Sleep(600);
-            var pose = _f.Host.Cart.GetLocation();
+            var pose = _f.AtRest();
             Assert.InRange(pose.x, 250, 500);  // about 0.4 m; less when a loaded machine starves the drives
             Assert.InRange(pose.y, -10, 10);
             Assert.InRange(pose.th, -0.5, 0.5);

@@ -23,11 +23,7 @@ namespace Tests.Pilot
             _f.Conf.DstTrackerMaxSpeed = d.DstTrackerMaxSpeed;
         }
 
-        ClumsyCore.Interfaces.Location Settled()
-        {
-            Thread.Sleep(500);  // the drives stop once their commands lapse
-            return _f.Host.Cart.GetLocation();
-        }
+        ClumsyCore.Interfaces.Location Settled() => _f.AtRest();
 
         [Fact]
         public void DstTrackerForwardArrivesAtTheTypedPointFacingAlongTheLine()
