@@ -2,7 +2,8 @@
 // follower that drives a MultiWheelChassis along queued tracks on the Detour pose. A compact follower: look-ahead
 // steering on the track's polyline, heading to the track tangent + CarDirectionBias, slow-down and finish profile.
 // In fleet mode (MultiVehicleSync) the fleet centre is dead-reckoned from the motion sent and handed on as the ideal
-// centre (the master publishes it back as the fleet pose, up to a loop period late).
+// centre; when the fleet pose read back is one of those ideal centres (the master publishes them, up to a loop period
+// late), the dead-reckoned one is used, any other fleet pose (measured) starts it anew.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -64,6 +65,7 @@ namespace MDCSToolBox.Clumsy.MotionControllers
             Vector2 refPos = default;
             float refTh = float.NaN;
             DateTime last = DateTime.Now;
+            var handedOn = new Queue<Vector2>();
             try
             {
                 while (true)
@@ -71,7 +73,7 @@ namespace MDCSToolBox.Clumsy.MotionControllers
                     var loc = Pose();
                     var pos = new Vector2((float)loc.x, (float)loc.y);
                     float th = (float)loc.th;
-                    if (MultiVehicleSync && float.IsNaN(refTh)) (refPos, refTh) = (pos, th);
+                    if (MultiVehicleSync && (float.IsNaN(refTh) || !handedOn.Contains(pos))) (refPos, refTh) = (pos, th);
                     else if (MultiVehicleSync) (pos, th) = (refPos, refTh);
                     float dt = Math.Min(0.2f, (float)(DateTime.Now - last).TotalSeconds);
                     last = DateTime.Now;
@@ -125,6 +127,8 @@ namespace MDCSToolBox.Clumsy.MotionControllers
                         gcpTh[i] = (float)(Math.Atan2(v.Y, v.X) * 180 / Math.PI);
                     }
                     if (MultiVehicleSync) (refPos, refTh) = (pos + Vector2.Normalize(look) * speed * 1000 * dt, CommonMath.RoundTh(th + vth * dt));
+                    if (MultiVehicleSync) handedOn.Enqueue(refPos);
+                    if (handedOn.Count > 20) handedOn.Dequeue();
                     Output(chassis, Math.Abs(CommonMath.ThDiff(track.CarDirectionBias, 0f)) > 90 ? -speed : speed, gcpTh,
                         MultiVehicleSync ? refPos : near, MultiVehicleSync ? refTh : tangent);
                     yield return true;

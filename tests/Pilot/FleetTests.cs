@@ -19,6 +19,7 @@ namespace Tests.Pilot
         const float D = 2400;
         readonly PilotFixture _f;
         Member _member;
+        readonly float _radius;
 
         public FleetTests(PilotFixture f)
         {
@@ -33,12 +34,14 @@ namespace Tests.Pilot
             f.Conf.FleetCurveSlowDistance = 100;
             Thread.Sleep(600);  // the drives stop once their commands lapse
             f.Host.Cart.SetPose(D / 2, 0, 0);
+            _radius = f.Host.Cart.Chassis.ControlPointRadius;
         }
 
         public void Dispose()
         {
             _member?.Dispose();
             _f.Host.Cart.Chassis.SetOriginBias(0, 0, 0);  // the fleet loop leaves the master's chassis in the layout
+            _f.Host.Cart.Chassis.ControlPointRadius = _radius;
         }
 
         /// <summary>The second car: a Clumsy host process, driven over its stdin.</summary>
