@@ -20,6 +20,7 @@ namespace Tests.Pilot
         const float D = 2400;
         readonly PilotFixture _f;
         Member _member;
+        readonly float _radius;
 
         public FleetTests(PilotFixture f)
         {
@@ -34,6 +35,7 @@ namespace Tests.Pilot
             f.Conf.FleetCurveSlowDistance = 100;
             f.ResetPose();
             f.Host.Cart.SetPose(D / 2, 0, 0);
+            _radius = f.Host.Cart.Chassis.ControlPointRadius;
         }
 
         public void Dispose()
@@ -50,6 +52,7 @@ namespace Tests.Pilot
             _f.Conf.FleetCrabSlowDistance = d.FleetCrabSlowDistance;
             _f.Conf.FleetCurveSlowDistance = d.FleetCurveSlowDistance;
             _f.Conf.MultiVehicleSyncUseDetour = d.MultiVehicleSyncUseDetour;
+            _f.Host.Cart.Chassis.ControlPointRadius = _radius;
         }
 
         /// <summary>The second car: a Clumsy host process, driven over its stdin.</summary>
