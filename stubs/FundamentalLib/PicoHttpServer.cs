@@ -22,9 +22,15 @@ namespace FundamentalLib
 
         public static void Start(int port)
         {
-            _listener = new HttpListener();
-            _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            _listener.Start();
+            for (int tries = 1; ; tries++)
+            {
+                _listener = new HttpListener();
+                _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+                try { _listener.Start(); break; }
+                // the managed HttpListener's start race on Linux: a connection accepted while Start runs (dotnet/corefx#35191);
+                // the half-made listener keeps the port until its socket is finalized
+                catch (ArgumentNullException) when (tries < 5) { _listener.Close(); GC.Collect(); GC.WaitForPendingFinalizers(); }
+            }
             Port = port;
             new Thread(Serve) { Name = "PicoHttpServer", IsBackground = true }.Start(_listener);
         }
