@@ -1,6 +1,11 @@
 using System;
 using System.IO;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
+using MCUSerialBridgeCLR;
+using MedullaAdapter;
 using Xunit;
 
 namespace Tests.Cart
@@ -23,6 +28,28 @@ namespace Tests.Cart
             Assert.InRange(cart.Num("LFLActualPos") - left, travelled - 15, travelled + 15);
             Assert.InRange(cart.Num("LFRActualPos") - right, travelled - 15, travelled + 15);
             Assert.InRange(cart.Num("ActualThLeftFront"), -0.5f, 0.5f);   // equal wheel speeds keep the module's heading
+        }
+
+        [Fact]
+        public void AShortStatusFrameStillSetsStateAndErrorCodes()
+        {
+            using var cart = new CartRig(scan: false);
+            cart.Scan();
+            cart.Do("set Bridge.Drives.0.Operational false");
+            Thread.Sleep(50);
+            var canCallback = (Action<CANMessage>)typeof(MCUSerialBridge).GetField("_canCallback", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cart.Host.Cart.Bridge);
+            canCallback(new CANMessage { ID = 0x181, DLC = 4, Payload = new byte[] { 0x08, 0, 0x10, 0x23 } });
+            Assert.Equal(0x2310, cart.Num("LeftFrontLeftErrorCode"));
+        }
+
+        [Fact]
+        public void ACanCallbackRefusedByTheMcuIsRegisteredOnALaterScan()
+        {
+            using var cart = new CartRig(scan: false);
+            cart.Host.Cart.Bridge.Reset(200);   // the MCU restarted: its ports are not configured yet
+            cart.Scan(3);
+            cart.Host.Cart.Bridge.Configure(new List<PortConfig> { new CANPortConfig(500000, 10), new SerialPortConfig(9600, 10), new SerialPortConfig(9600, 10), new SerialPortConfig(9600, 10) }, 200);
+            Assert.True(cart.ScanUntil(() => cart.Do("get RArmRemoteCode") == "127", 10));   // the pre-operational drives' heartbeat
         }
 
         [Fact]

@@ -318,7 +318,7 @@ namespace MedullaAdapter
                     if (result == null || result.Length < 4) return;
                     cart.LeftFrontLeftStateCode = BitConverter.ToInt16(result, 0);
                     cart.LeftFrontLeftErrorCode = BitConverter.ToInt16(result, 2);
-                    cart.LeftFrontLeftElectric = (BitConverter.ToInt16(result, 5)) * 1f / 1000f;
+                    if (result.Length >= 7) cart.LeftFrontLeftElectric = (BitConverter.ToInt16(result, 5)) * 1f / 1000f;
 
 
                 },
@@ -328,7 +328,7 @@ namespace MedullaAdapter
                     if (result == null || result.Length < 4) return;
                     cart.LeftFrontRightStateCode = BitConverter.ToInt16(result, 0);
                     cart.LeftFrontRightErrorCode = BitConverter.ToInt16(result, 2);
-                    cart.LeftFrontRightElectric = (BitConverter.ToInt16(result, 5)) * 1f / 1000f;
+                    if (result.Length >= 7) cart.LeftFrontRightElectric = (BitConverter.ToInt16(result, 5)) * 1f / 1000f;
                 },
             [0x0183] = (msg) =>/*右前左状态*/
                 {
@@ -336,7 +336,7 @@ namespace MedullaAdapter
                     if (result == null || result.Length < 4) return;
                     cart.RightFrontLeftStateCode = BitConverter.ToInt16(result, 0);
                     cart.RightFrontLeftErrorCode = BitConverter.ToInt16(result, 2);
-                    cart.RightFrontLeftElectric = (BitConverter.ToInt16(result, 5)) * 1f / 1000f;
+                    if (result.Length >= 7) cart.RightFrontLeftElectric = (BitConverter.ToInt16(result, 5)) * 1f / 1000f;
                 },
             [0x0184] = (msg) =>/*右前右状态*/
                 {
@@ -344,7 +344,7 @@ namespace MedullaAdapter
                     if (result == null || result.Length < 4) return;
                     cart.RightFrontRightStateCode = BitConverter.ToInt16(result, 0);
                     cart.RightFrontRightErrorCode = BitConverter.ToInt16(result, 2);
-                    cart.RightFrontRightElectric = (BitConverter.ToInt16(result, 5)) * 1f / 1000f;
+                    if (result.Length >= 7) cart.RightFrontRightElectric = (BitConverter.ToInt16(result, 5)) * 1f / 1000f;
                 },
             [0x0185] = (msg) =>/*左后左状态*/
                 {
@@ -352,7 +352,7 @@ namespace MedullaAdapter
                     if (result == null || result.Length < 4) return;
                     cart.LeftRearLeftStateCode = BitConverter.ToInt16(result, 0);
                     cart.LeftRearLeftErrorCode = BitConverter.ToInt16(result, 2);
-                    cart.LeftRearLeftElectric = (BitConverter.ToInt16(result, 5)) * 1f / 1000f;
+                    if (result.Length >= 7) cart.LeftRearLeftElectric = (BitConverter.ToInt16(result, 5)) * 1f / 1000f;
                 },
             [0x0186] = (msg) =>/*左后右状态*/
                 {
@@ -360,7 +360,7 @@ namespace MedullaAdapter
                     if (result == null || result.Length < 4) return;
                     cart.LeftRearRightStateCode = BitConverter.ToInt16(result, 0);
                     cart.LeftRearRightErrorCode = BitConverter.ToInt16(result, 2);
-                    cart.LeftRearRightElectric = (BitConverter.ToInt16(result, 5)) * 1f / 1000f;
+                    if (result.Length >= 7) cart.LeftRearRightElectric = (BitConverter.ToInt16(result, 5)) * 1f / 1000f;
                 },
             [0x0187] = (msg) =>/*右后左状态*/
                 {
@@ -368,7 +368,7 @@ namespace MedullaAdapter
                     if (result == null || result.Length < 4) return;
                     cart.RightRearLeftStateCode = BitConverter.ToInt16(result, 0);
                     cart.RightRearLeftErrorCode = BitConverter.ToInt16(result, 2);
-                    cart.RightRearLeftElectric = (BitConverter.ToInt16(result, 5)) * 1f / 1000f;
+                    if (result.Length >= 7) cart.RightRearLeftElectric = (BitConverter.ToInt16(result, 5)) * 1f / 1000f;
                 },
             [0x0188] = (msg) =>/*右后右状态*/
                 {
@@ -376,7 +376,7 @@ namespace MedullaAdapter
                     if (result == null || result.Length < 4) return;
                     cart.RightRearRightStateCode = BitConverter.ToInt16(result, 0);
                     cart.RightRearRightErrorCode = BitConverter.ToInt16(result, 2);
-                    cart.RightRearRightElectric = (BitConverter.ToInt16(result, 5)) * 1f / 1000f;
+                    if (result.Length >= 7) cart.RightRearRightElectric = (BitConverter.ToInt16(result, 5)) * 1f / 1000f;
                 },
             [0x0189] = (msg) =>/*左臂轮状态*/
                 {
@@ -384,7 +384,7 @@ namespace MedullaAdapter
                     if (result == null || result.Length < 4) return;
                     cart.LeftArmStateCode = BitConverter.ToInt16(result, 0);
                     cart.LeftArmErrorCode = BitConverter.ToInt16(result, 2);
-                    cart.LeftArmElectric = (BitConverter.ToInt16(result, 5)) * 1f / 1000f;
+                    if (result.Length >= 7) cart.LeftArmElectric = (BitConverter.ToInt16(result, 5)) * 1f / 1000f;
                 },
             [0x018A] = (msg) =>/*右臂轮状态*/
                 {
@@ -392,15 +392,15 @@ namespace MedullaAdapter
                     if (result == null || result.Length < 4) return;
                     cart.RightArmStateCode = BitConverter.ToInt16(result, 0);
                     cart.RightArmErrorCode = BitConverter.ToInt16(result, 2);
-                    cart.RightArmElectric = (BitConverter.ToInt16(result, 5)) * 1f / 1000f;
+                    if (result.Length >= 7) cart.RightArmElectric = (BitConverter.ToInt16(result, 5)) * 1f / 1000f;
                 },
 
             [0x018b] = (msg) =>/*左前轮转向实际角度*/
                 {
                     byte[] r = msg.Payload;
                     if (r == null || r.Length < 4) return;
-                    cart.ActualThLeftFront = BitConverter.ToInt32(r, 0);
-                    cart.ActualThLeftFront = cart.ActualThLeftFront >= 16384 ? (cart.ActualThLeftFront - 98303) / 4096f / 5f * 360f - cart.ThBiasLeftFront : cart.ActualThLeftFront / 4096f / 5f * 360f - cart.ThBiasLeftFront;
+                    int thPos = BitConverter.ToInt32(r, 0);
+                    cart.ActualThLeftFront = thPos >= 16384 ? (thPos - 98303) / 4096f / 5f * 360f - cart.ThBiasLeftFront : thPos / 4096f / 5f * 360f - cart.ThBiasLeftFront;
                 },
             [0x018c] = (msg) =>/*右前轮转向实际角度*/
                 {
@@ -414,15 +414,15 @@ namespace MedullaAdapter
                 {
                     byte[] r = msg.Payload;
                     if (r == null || r.Length < 4) return;
-                    cart.ActualThLeftRear = BitConverter.ToInt32(r, 0);
-                    cart.ActualThLeftRear = cart.ActualThLeftRear >= 16384 ? (cart.ActualThLeftRear - 98303) / 4096f / 5f * 360f - cart.ThBiasLeftRear : cart.ActualThLeftRear / 4096f / 5f * 360f - cart.ThBiasLeftRear;
+                    int thPos = BitConverter.ToInt32(r, 0);
+                    cart.ActualThLeftRear = thPos >= 16384 ? (thPos - 98303) / 4096f / 5f * 360f - cart.ThBiasLeftRear : thPos / 4096f / 5f * 360f - cart.ThBiasLeftRear;
                 },
             [0x018e] = (msg) =>/*右后轮转向实际角度*/
                 {
                     byte[] r = msg.Payload;
                     if (r == null || r.Length < 4) return;
-                    cart.ActualThRightRear = BitConverter.ToInt32(r, 0);
-                    cart.ActualThRightRear = cart.ActualThRightRear >= 16384 ? (cart.ActualThRightRear - 98303) / 4096f / 5f * 360f - cart.ThBiasRightRear : cart.ActualThRightRear / 4096f / 5f * 360f - cart.ThBiasRightRear;
+                    int thPos = BitConverter.ToInt32(r, 0);
+                    cart.ActualThRightRear = thPos >= 16384 ? (thPos - 98303) / 4096f / 5f * 360f - cart.ThBiasRightRear : thPos / 4096f / 5f * 360f - cart.ThBiasRightRear;
                 },
 
             [0x0701] = (msg) =>/*远程1工况*/
@@ -508,7 +508,7 @@ namespace MedullaAdapter
                     }
                 });
 
-            _canCallbackRegistered = true;
+            _canCallbackRegistered = regResult == MCUSerialBridgeError.OK;
         }
 
         private void EnsureSerialCallbacksRegistered()
