@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using CommonUsage.Chassis;
+using CommonUsage.Mathematics;
 using Xunit;
 
 namespace Tests.CommonUsage
@@ -145,5 +146,16 @@ namespace Tests.CommonUsage
             Assert.Equal(0.5f + 0.157f - 0.1f, r, 3);                  // the larger change takes the whole 0.1 m/s
             Assert.Equal((0.5f - 0.157f) / (0.5f + 0.157f), l / r, 2);
         }
-    }
+
+        [Fact]
+        public void CommonMath_RefineIsContinuousAtOneAndTheMapTransformTurnsAsItsReferencePoints()
+        {
+            Assert.Equal(1, CommonMath.refine(1), 6);
+            // the map is the lng/lat frame turned 90 degrees counter-clockwise and moved to (10, 10)
+            var t = CommonMath.GetTransformLngLatToXY(new Vector2(0, 0), new Vector2(10, 10), new Vector2(1, 0), new Vector2(10, 11));
+            var p = new CommonMath().TransformLngLatToXY(new Vector2(0, 1), t);
+            Assert.Equal(9, p.X, 3);
+            Assert.Equal(10, p.Y, 3);
+        }
+}
 }

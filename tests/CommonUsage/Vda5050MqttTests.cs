@@ -116,13 +116,13 @@ namespace Tests.CommonUsage
         {
             var online = Arrives("connection", "\"connectionState\":\"ONLINE\"");
             var factsheet = Arrives("factsheet", "\"serialNumber\":\"agv-9\"");
-            var state = Arrives("state", "\"orderId\":\"order-7\"");
+            var state = Arrives("state", "\"orderId\":\"order-7\",\"orderUpdateId\":0");
             var visualization = Arrives("visualization", "\"x\":1.5");
             var agv = new MQTTCommunication("127.0.0.1", _port);
 
             await agv.PublishConnectionStatus("ONLINE");
             await agv.PublishFactSheet(new factsheetMessage { serialNumber = "agv-9" });
-            await agv.SendMessageAsync(new { orderId = "order-7" }, Topic + "state");
+            await agv.SendMessageAsync(new stateMessage { orderId = "order-7" }, Topic + "state");
             await agv.SendVisualizationMessageAsync(new { x = 1.5 }, Topic + "visualization");
 
             await Task.WhenAll(online, factsheet, state, visualization);

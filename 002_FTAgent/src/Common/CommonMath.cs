@@ -231,7 +231,7 @@ namespace CommonUsage.Mathematics
             var scale = (xy1 - xy2).Length() / (lnglat1 - lnglat2).Length();
             var seg1 = (xy1 - xy2);
             var seg2 = (lnglat1 - lnglat2);
-            var angle = Math.Atan2(seg1.X, seg1.Y) - Math.Atan2(seg2.X, seg2.Y);
+            var angle = Math.Atan2(seg1.Y, seg1.X) - Math.Atan2(seg2.Y, seg2.X);
             var tmp = lnglat1 * scale;
             var xx1 = tmp.X * Math.Cos(angle) - tmp.Y * Math.Sin(angle);
             var yy1 = tmp.X * Math.Sin(angle) + tmp.Y * Math.Cos(angle);
@@ -370,7 +370,7 @@ namespace CommonUsage.Mathematics
         public static double refine(double x)
         {
             if (x < 1 && x > -1) return x;
-            if (x > 1) return 2 / (1 + Math.Exp(-(x - 1) * 2));
+            if (x >= 1) return 2 / (1 + Math.Exp(-(x - 1) * 2));
             else return 2 / (1 + Math.Exp(-(x + 1) * 2)) - 2;
         }
 

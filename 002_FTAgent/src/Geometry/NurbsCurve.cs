@@ -193,6 +193,9 @@ namespace CommonUsage.Geometries
         public void AddControlPoint(int id, Vector2 point)
         {
             _controlPoints.Insert(id, point);
+            _weights.Insert(id, 1.0f);
+            var span = Enumerable.Range(0, _knotVector.Count - 1).OrderByDescending(k => _knotVector[k + 1] - _knotVector[k]).First();
+            _knotVector.Insert(span + 1, (_knotVector[span] + _knotVector[span + 1]) / 2);   // one more knot keeps the degree
             InitializeNurbs();
         }
         public void RemoveControlPoint(int id)
@@ -207,12 +210,13 @@ namespace CommonUsage.Geometries
         }
         private void  InitializeNurbs()
         {
-            _order = _controlPoints.Count - 1;
+            _order = _knotVector.Count - _controlPoints.Count - 1;
             var tangentPoints = new List<List<Vector2>>();
             var nurbsDots = new List<Vector2>();
             float step = 1.0f / Frame;
-            for (float t = 0; t <= 1; t += step)
+            for (int k = 0; k <= Frame; k++)
             {
+                float t = Math.Min(k * step, 1);
                 var (point, tangent) = DeBoorAlgorithm(t);
                 var nd =  point + tangent;
                 var tp = new List<Vector2>() { point ,nd };
@@ -237,6 +241,7 @@ namespace CommonUsage.Geometries
                     _curvatures[i] = curve;
                 }
             }
+            _tangents[_nurbsPoints.Count - 1] = _tangents[_nurbsPoints.Count - 2];
 
             _curvatures.Insert(0, _curvatures[0]);
             for (int i = 1; i < _curvatures.Count - 1; i++)
@@ -297,7 +302,7 @@ namespace CommonUsage.Geometries
         private float BasisFunction(int i, int p, float t)
         {
             if (p == 0)
-                return (KnotVector[i] <= t && t < KnotVector[i + 1]) ? 1.0f : 0.0f;
+                return (KnotVector[i] <= t && (t < KnotVector[i + 1] || t == KnotVector[^1] && KnotVector[i] < t && KnotVector[i + 1] == t)) ? 1.0f : 0.0f;
 
             float first = KnotVector[i + p] - KnotVector[i];
             float firstRate = first == 0.0f ? 0.0f : (t - KnotVector[i]) / first * BasisFunction(i, p - 1, t);

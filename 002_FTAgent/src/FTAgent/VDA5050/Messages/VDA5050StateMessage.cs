@@ -13,7 +13,7 @@ namespace CommonUsage.Protocols.VDA5050.Messages
   public string manufacturer = "";
   public string serialNumber = "";
   public string orderId = "";
-  public uint orderUpdatedId = 0;
+  public uint orderUpdateId = 0;
   public string lastNodeId;
   public uint lastNodeSequenceId;
   public nodeState[] nodeStates = Array.Empty<nodeState>();
