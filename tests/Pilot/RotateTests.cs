@@ -58,20 +58,40 @@ namespace Tests.Pilot
             Assert.Equal(0, rows.Last()[7]);
         }
 
-        [Fact]
-        public void RotateToAngleTurnsToTheTypedHeadingTheShortWayAcross180()
+        // The defaults (0.1 deg/s at most) are below the wheels' speed deadband: the operator's config sets deg/s values.
+        void DegreesPerSecondPid()
         {
-            // The defaults (0.1 deg/s at most) are below the wheels' speed deadband: the operator's config sets deg/s values.
             _f.Conf.TireFollowingThkp = 1.5f;
             _f.Conf.TireFollowingThki = 0;
             _f.Conf.TireFollowingThDeadZone = 1;
             _f.Conf.TireFollowingThSpeedAccPerSec = 30;
             _f.Conf.TireFollowingThThresh = 20;
+        }
+
+        [Fact]
+        public void RotateToAngleTurnsToTheTypedHeadingTheShortWayAcross180()
+        {
+            DegreesPerSecondPid();
             _f.ResetPose();
             _f.Host.Cart.SetPose(0, 0, 170);
             var (seen, p) = RunWatched("test 底盘旋转测试", "-170");
             Assert.InRange(p.th, -171.5, -168.5);
             Assert.All(seen, th => Assert.True(Math.Abs(th) >= 168, $"passed through {th}"));  // +20 over 180, not -340
+        }
+
+        [Fact]
+        public void RotateToAngleStopsTurningWhenTheOperatorStopsIt()
+        {
+            DegreesPerSecondPid();
+            _f.ResetPose();
+            int asked = ClumsyCore.UI.Asked;
+            Assert.StartsWith("started", _f.Host.Handle("test 底盘旋转测试"));
+            Assert.True(SpinWait.SpinUntil(() => ClumsyCore.UI.Asked > asked && ClumsyCore.UI.Prompt != null, 5000));
+            _f.Host.Handle("90");
+            Assert.True(SpinWait.SpinUntil(() => _f.Host.Cart.GetLocation().th > 10, 10000));
+            _f.Host.Handle("stop");
+            Assert.True(_f.Host.WaitTest(2000));
+            Assert.InRange(_f.AtRest().th, 10, 40);
         }
 
         [Fact]

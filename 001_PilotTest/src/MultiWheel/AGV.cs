@@ -519,7 +519,7 @@ namespace MultiWheelC
             {
                 while (true)
                 {
-                    var client = new HttpClient();
+                    using var client = new HttpClient();
                     var result = client.GetStringAsync($"http://{PilotDefinition.Conf.DetourEndpoint}/setLocation?" +
                             $"x={x}&y={y}&th={th}").Result;
 

@@ -51,17 +51,21 @@ namespace MultiWheelC
     [MovementTest(name = "底盘旋转测试")]
     public class RotateToAngleTest : MovementTest
     {
+        private DriveTask _task;
+
         public override void TestStop()
         {
+            _task?.Stop();
         }
 
         public override void Test()
         {
             string input = UI.GetInput("输入旋转角度：","");
+            if (!float.TryParse(input, out float angle)) return;
             MultiWheelChassis Chassis =(MultiWheelChassis)BasicPilotBase.Chassis;
-            new DriveTask(new MultiWheelRotateInPlace
+            (_task = new DriveTask(new MultiWheelRotateInPlace
             {
-                AngleTarget = float.Parse(input),
+                AngleTarget = angle,
                 PidparamsRead = () => new PIDParams
                 {
                     Kp = Conf.TireFollowingThkp,
@@ -72,7 +76,7 @@ namespace MultiWheelC
                     OutputUpperThreshold = Conf.TireFollowingThThresh,
                     MaxI = Conf.TireFollowingThMaxI,
                 }
-            }.Get()).Wait();
+            }.Get())).Wait();
         }
 
     }

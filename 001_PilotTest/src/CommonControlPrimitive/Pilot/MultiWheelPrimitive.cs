@@ -56,6 +56,7 @@ namespace MultiWheelC
 											true,      // 角度模式
 											false      // 不单向
 				);
+				if (MaxSpeed > 0) s = Math.Clamp(s, -MaxSpeed, MaxSpeed);
 				Console.WriteLine($"s:{s} AngleTarget:{AngleTarget}");
 				Chassis.SendXYThSpeed(
 					0,  // 直线速度 = 0（只转向）

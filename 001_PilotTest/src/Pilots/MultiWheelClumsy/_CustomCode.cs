@@ -843,6 +843,10 @@ namespace MultiWheelC
                 MultiVehicleAutoIdealY = remote.IdealY;
                 MultiVehicleAutoIdealTh = remote.IdealTh;
             }
+            else
+            {
+                lock (FleetLock) PruneStaleFleetMembers();
+            }
 
             float requestedOmega = !isMaster && fleetMode == 2 &&
                                    (Math.Abs(remoteRequestedOmega) > 1e-6f || !motionReleased)

@@ -25,7 +25,7 @@ namespace MultiWheelC
 
         public override void Test()
         {
-            int Lidar = int.Parse(UI.GetInput("1是用前雷达识别，2是用后雷达识别", ""));
+            if (!int.TryParse(UI.GetInput("1是用前雷达识别，2是用后雷达识别", ""), out int Lidar)) return;
 
             string LidarName = Lidar == 1 ? "前雷达" : "后雷达";
             DLog.Log($"开始钻车测试，用{LidarName}识别", "TireFollowing") ;

@@ -35,7 +35,7 @@ namespace MultiWheelC
             _painter = UI.GetPainter("TwoLegDetectTest");
             _painter.Clear();
             var input = UI.GetInput("1是用前雷达识别，2是用后雷达识别","");
-            int Lidar = int.Parse(input.ToString());
+            if (!int.TryParse(input, out int Lidar)) return;
             float _lastDetectX = Lidar == 1 ? MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Conf.TireFollowingStage1GuessX : -MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Conf.TireFollowingStage1GuessX;
             float _lastDetectY = 0;
             while (_running)

@@ -83,6 +83,7 @@ namespace MultiWheelC
         public override IEnumerable<bool> Get()
         {
             ValidateParameters();
+            _lastSCurveProgress=0;
 
             if(!(BasicPilotBase.Chassis is MultiWheelChassis chassis))
                 throw new InvalidOperationException("当前底盘不是MultiWheelChassis，无法执行运动坐标系轨迹测试。");
@@ -330,8 +331,8 @@ namespace MultiWheelC
                 Vector2 radial=currentPosition-center;
                 double currentAngle=Math.Atan2(radial.Y,radial.X);
 
-                // 把相对起始角的进度角归一化，处理角度-180°到180°的回绕。
-                double progressAngle=FrameTransform2D.NormalizeAngle(currentAngle-centerAngle);
+                // 把相对起始角的进度角以圆弧中点为中心归一化，处理角度回绕。
+                double progressAngle=ArcSweepRadians/2+FrameTransform2D.NormalizeAngle(currentAngle-centerAngle-ArcSweepRadians/2);
                 if(progressAngle<0)progressAngle=0;
                 double clampedAngle=Math.Min(progressAngle,ArcSweepRadians);
                 double referenceAngle=centerAngle+clampedAngle;

@@ -28,7 +28,7 @@ namespace MultiWheelC
             var curpose = DetourInterface.getCartLocation();
             Console.WriteLine($"curpose.th:{curpose.th}");
             Vector2 src = new Vector2((float)curpose.x, (float)curpose.y);
-            Vector2 dst = new Vector2((float)curpose.x + LineDistance * (float)Math.Cos(curpose.th), (float)curpose.y + LineDistance * (float)Math.Sin(curpose.th));
+            Vector2 dst = new Vector2((float)curpose.x + LineDistance * (float)Math.Cos(curpose.th / 180 * Math.PI), (float)curpose.y + LineDistance * (float)Math.Sin(curpose.th / 180 * Math.PI));
             Console.WriteLine($"src:{src.X} {src.Y}");
             Console.WriteLine($"dst:{dst.X} {dst.Y}");
             painter.DrawLine(Color.Green, src.X, src.Y, dst.X, dst.Y, false, false, 3);

@@ -290,7 +290,7 @@ namespace GallaZa.Shared
             var steerWheels = _chassis.GetSteerWheels();
             foreach (var steerWheel in steerWheels)
             {
-                var difference = targetDegrees - steerWheel.ReadAngle();
+                var difference = CommonUsage.Mathematics.CommonMath.ThDiff(targetDegrees, steerWheel.ReadAngle());
                 if (Math.Abs(difference) > toleranceDegrees)
                 {
                     return false;

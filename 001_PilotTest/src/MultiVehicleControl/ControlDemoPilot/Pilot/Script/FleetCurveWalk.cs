@@ -354,6 +354,8 @@ namespace MultiWheelC
                     yield return true;
                 }
 
+                if (_stopping)
+                    yield break;
                 if (!warmReady)
                 {
                     DLog.Log("WARMUP timeout: fleet startup sync failed, abort curve action. detail=" + warmDetail,
