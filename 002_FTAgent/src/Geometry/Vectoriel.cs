@@ -13,7 +13,7 @@ namespace CommonUsage.Geometries
         public Vectoriel()
         {
             _vec2 = Vector2.Zero;
-            _dir2 = _vec2 == Vector2.Zero ? Vector2.Zero : Vector2.Normalize(_vec2);
+            _dir2 = Vector2.Zero;
             _len = _vec2.Length();
             _angle = (float)(Math.Atan2(_vec2.Y,_vec2.X)/Math.PI*180);
         }
