@@ -151,8 +151,8 @@ namespace CommonUsage.Chassis
             Zalsazo.ToastText("AfterDirectionChanged", "MultiWheelChassis-AfterDirectionChanged");
             foreach (var wheel in _steerWheels)
                 {
-                wheel.Position = CommonMath.Transform2D(new System.Numerics.Vector2((float)_originBiasX, (float)_originBiasY), (float)_originBiasTh, wheel.PhysicalPosition);
-                wheel.ZeroDirection = (float)_originBiasTh;
+                wheel.Position = CommonMath.Transform2D(new System.Numerics.Vector2(_originBiasX, _originBiasY), _originBiasTh, wheel.PhysicalPosition);
+                wheel.ZeroDirection = _originBiasTh;
                 }
             CalculateAxes();
             GoingWheelAligned = false;
@@ -271,11 +271,11 @@ namespace CommonUsage.Chassis
 
         WheelAngleCandidate BuildWheelAngleCandidate( SteerWheel wheel, float rawAngle, int direction )
             {
-            float lower = (float)CommonMath.RoundTh(wheel.AngleLowerLimit);
-            float upper = (float)CommonMath.RoundTh(wheel.AngleUpperLimit);
+            float lower = CommonMath.RoundTh(wheel.AngleLowerLimit);
+            float upper = CommonMath.RoundTh(wheel.AngleUpperLimit);
             while (upper < lower) upper += 360;
 
-            float normalized = (float)CommonMath.RoundTh(rawAngle);
+            float normalized = CommonMath.RoundTh(rawAngle);
             while (normalized < lower) normalized += 360;
             while (normalized > upper && normalized - 360 >= lower) normalized -= 360;
 
@@ -358,8 +358,8 @@ namespace CommonUsage.Chassis
             _originBiasTh = th;
             foreach (var wheel in _steerWheels)
                 {
-                wheel.Position = CommonMath.Transform2D(new System.Numerics.Vector2((float)_originBiasX, (float)_originBiasY), (float)_originBiasTh, wheel.PhysicalPosition);
-                wheel.ZeroDirection = (float)_originBiasTh;
+                wheel.Position = CommonMath.Transform2D(new System.Numerics.Vector2(_originBiasX, _originBiasY), _originBiasTh, wheel.PhysicalPosition);
+                wheel.ZeroDirection = _originBiasTh;
                 }
             CalculateAxes();
             }
@@ -463,13 +463,13 @@ namespace CommonUsage.Chassis
                     if (localControlRadius > 0 && localCompensateTh != 0)
                         {
                         var bodyPos1 = CommonMath.Transform2D(
-                            new Vector2((float)_originBiasX, (float)_originBiasY),
-                            (float)_originBiasTh,
+                            new Vector2(_originBiasX, _originBiasY),
+                            _originBiasTh,
                             new Vector2(localControlRadius, 0)
                         );
                         var bodyPos2 = CommonMath.Transform2D(
-                            new Vector2((float)_originBiasX, (float)_originBiasY),
-                            (float)_originBiasTh,
+                            new Vector2(_originBiasX, _originBiasY),
+                            _originBiasTh,
                             new Vector2(-localControlRadius, 0)
                         );
 
@@ -488,8 +488,8 @@ namespace CommonUsage.Chassis
                             Math.Abs(CommonMath.ThDiff(bodyTargetLine + 180, rTh));
                         if (oppositeLineDiff < lineDiff)
                             {
-                            bodyAxisLine = (float)CommonMath.RoundTh(bodyAxisLine + 180);
-                            bodyTargetLine = (float)CommonMath.RoundTh(bodyTargetLine + 180);
+                            bodyAxisLine = CommonMath.RoundTh(bodyAxisLine + 180);
+                            bodyTargetLine = CommonMath.RoundTh(bodyTargetLine + 180);
                             }
 
                         float newFTh = bodyAxisLine + localCompensateTh * Math.Sign(speed);
@@ -858,8 +858,8 @@ namespace CommonUsage.Chassis
             }
         (int, float, float) DetermineWheelDirection( SteerWheel wheel )
             {
-            float lower = (float)CommonMath.RoundTh(wheel.AngleLowerLimit + wheel.ZeroDirection);
-            float upper = (float)CommonMath.RoundTh(wheel.AngleUpperLimit + wheel.ZeroDirection);
+            float lower = CommonMath.RoundTh(wheel.AngleLowerLimit + wheel.ZeroDirection);
+            float upper = CommonMath.RoundTh(wheel.AngleUpperLimit + wheel.ZeroDirection);
             while (upper < lower)
                 {
                 upper += 360;
@@ -1098,8 +1098,8 @@ namespace CommonUsage.Chassis
                 }
             else norm = th;
             th = th == 0 ? norm : th;       // 如果th = 0，说明垂直于x轴，有va.Y=v0.Y，同理HV有va.X=v0.X                
-            x = va.X + (float)(th * a.Y);
-            y = va.Y - (float)(th * a.X);
+            x = va.X + th * a.Y;
+            y = va.Y - th * a.X;
             return (x, y, th);
             }
 
@@ -1116,7 +1116,7 @@ namespace CommonUsage.Chassis
             double r = right / 180f * Math.PI;
             double cosSum = Math.Cos(l) + Math.Cos(r);
             double sinSum = Math.Sin(l) + Math.Sin(r);
-            if (Math.Abs(cosSum) < 1e-6 && Math.Abs(sinSum) < 1e-6) return (float)CommonMath.RoundTh(left);
+            if (Math.Abs(cosSum) < 1e-6 && Math.Abs(sinSum) < 1e-6) return CommonMath.RoundTh(left);
             return (float)CommonMath.RoundTh(Math.Atan2(sinSum, cosSum) / Math.PI * 180);
             }
 

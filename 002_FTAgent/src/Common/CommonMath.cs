@@ -69,11 +69,11 @@ namespace CommonUsage.Mathematics
         {
 
             var con = tls as System.Numerics.Vector2[] ?? tls.ToArray();
-            var mx = (float)con.Average(f => f.X);
-            var my = (float)con.Average(f => f.Y);
-            var dxx = (float)con.Average(f => f.X * f.X);
-            var dxy = (float)con.Average(f => f.X * f.Y);
-            var dyy = (float)con.Average(f => f.Y * f.Y);
+            var mx = con.Average(f => f.X);
+            var my = con.Average(f => f.Y);
+            var dxx = con.Average(f => f.X * f.X);
+            var dxy = con.Average(f => f.X * f.Y);
+            var dyy = con.Average(f => f.Y * f.Y);
             var dxx2 = dxx - mx * mx;
             var dxy2 = dxy - mx * my;
             var dyy2 = dyy - my * my;
