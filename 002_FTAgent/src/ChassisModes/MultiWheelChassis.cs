@@ -448,9 +448,7 @@ namespace CommonUsage.Chassis
                     var c0_ = CommonMath.Transform2D(c0, fTh + 90, System.Numerics.Vector2.UnitX);
                     var c1_ = CommonMath.Transform2D(c1, rTh + 90, System.Numerics.Vector2.UnitX);
                     //计算瞬时中心
-                    var tCenterTuple = CommonMath.TwoLinesIntersection(c0, c0_, c1, c1_);
-                    var lt = tCenterTuple.Item1;
-                    var pt = tCenterTuple.Item2;
+                    var (lt, pt) = CommonMath.TwoLinesIntersection(c0, c0_, c1, c1_);
                     if (!lt) return FailMotionDecomposition("SendMotion",
                         $"front/rear axes do not intersect frontTh={fTh:F1} rearTh={rTh:F1}", deltaTime);
                     rotCenter = pt;     // 计算得到的瞬时中心
@@ -501,9 +499,7 @@ namespace CommonUsage.Chassis
                             {
                             var compC0_ = CommonMath.Transform2D(bodyPos1, newFTh + 90, System.Numerics.Vector2.UnitX);
                             var compC1_ = CommonMath.Transform2D(bodyPos2, newRTh + 90, System.Numerics.Vector2.UnitX);
-                            var compResult = CommonMath.TwoLinesIntersection(bodyPos1, compC0_, bodyPos2, compC1_);
-                            var compLt = compResult.Item1;
-                            var compPt = compResult.Item2;
+                            var (compLt, compPt) = CommonMath.TwoLinesIntersection(bodyPos1, compC0_, bodyPos2, compC1_);
                             if (!compLt) return FailMotionDecomposition("SendMotion",
                                 $"compensated axes do not intersect frontTh={newFTh:F1} rearTh={newRTh:F1}", deltaTime);
                             rotCenter = compPt;
@@ -1125,8 +1121,7 @@ namespace CommonUsage.Chassis
             {
             if (current <= left) return 0;
             if (current >= right) return 1;
-            float res = (current - left) / (right - left);
-            return res;
+            return (current - left) / (right - left);
             }
         void DrawHeadingLine( Color color, System.Numerics.Vector2 point, float th, int width )
             {
