@@ -27,7 +27,7 @@ namespace CommonUsage.Chassis
         private List<float> _targetSpeeds;
         private List<float> _sendAngle;
         private List<float> _debugSpeeds;
-        private List<float> _tmpSpeeds;
+        private List<float> _speedRatios;
         private List<int> _wheelDirs;
         public bool LastRotateAligned { get; private set; } = true;
         public string LastMotionDecomposeFailureReason { get; private set; } = "";
@@ -101,7 +101,7 @@ namespace CommonUsage.Chassis
             _steerWheels = _steerWheels.OrderByDescending(( sw ) => sw.Position.X).ToList();   // Wheel from front to rear
             _targetSpeeds = new float[_steerWheels.Count].ToList();     // target speeds for each wheel, should be computed by target wheel angles. and may be adjusted to prevent sudden changes.
             _sendSpeeds = new float[_steerWheels.Count].ToList();       // send speeds for each wheel, abount to be written to the motor controller. The difference between target speeds and send speeds have considered the min sudden changes allowed for each wheel.
-            _tmpSpeeds = new float[_steerWheels.Count].ToList();
+            _speedRatios = new float[_steerWheels.Count].ToList();
             _wheelDirs = Enumerable.Repeat(1, _steerWheels.Count).ToList();
             _sendAngle = new float[_steerWheels.Count].ToList();
             _debugSpeeds = new float[_steerWheels.Count].ToList();
@@ -448,10 +448,10 @@ namespace CommonUsage.Chassis
                     var c0_ = CommonMath.Transform2D(c0, fTh + 90, System.Numerics.Vector2.UnitX);
                     var c1_ = CommonMath.Transform2D(c1, rTh + 90, System.Numerics.Vector2.UnitX);
                     //计算瞬时中心
-                    var (lt, pt) = CommonMath.TwoLinesIntersection(c0, c0_, c1, c1_);
-                    if (!lt) return FailMotionDecomposition("SendMotion",
+                    var (intersects, center) = CommonMath.TwoLinesIntersection(c0, c0_, c1, c1_);
+                    if (!intersects) return FailMotionDecomposition("SendMotion",
                         $"front/rear axes do not intersect frontTh={fTh:F1} rearTh={rTh:F1}", deltaTime);
-                    rotCenter = pt;     // 计算得到的瞬时中心
+                    rotCenter = center;     // 计算得到的瞬时中心
 
                     sign = rotCenter.Y > 1 ? 1 : -1;
 
@@ -499,10 +499,10 @@ namespace CommonUsage.Chassis
                             {
                             var compC0_ = CommonMath.Transform2D(bodyPos1, newFTh + 90, System.Numerics.Vector2.UnitX);
                             var compC1_ = CommonMath.Transform2D(bodyPos2, newRTh + 90, System.Numerics.Vector2.UnitX);
-                            var (compLt, compPt) = CommonMath.TwoLinesIntersection(bodyPos1, compC0_, bodyPos2, compC1_);
-                            if (!compLt) return FailMotionDecomposition("SendMotion",
+                            var (compIntersects, compCenter) = CommonMath.TwoLinesIntersection(bodyPos1, compC0_, bodyPos2, compC1_);
+                            if (!compIntersects) return FailMotionDecomposition("SendMotion",
                                 $"compensated axes do not intersect frontTh={newFTh:F1} rearTh={newRTh:F1}", deltaTime);
-                            rotCenter = compPt;
+                            rotCenter = compCenter;
                             sign = rotCenter.Y > 1 ? 1 : -1;
                             }
                         else
@@ -530,12 +530,12 @@ namespace CommonUsage.Chassis
                         float th = (float)(Math.Atan2(wheel.Position.Y - _rotCenter.Y, wheel.Position.X - _rotCenter.X) / Math.PI * 180) + sign * 90;
                         targetTh = CommonMath.ThDiff(th, wheel.ZeroDirection);
                         var dd = System.Numerics.Vector2.Distance(wheel.Position, _rotCenter);
-                        _tmpSpeeds[i] = dd / (dis + 0.00001f);
+                        _speedRatios[i] = dd / (dis + 0.00001f);
                         }
                     else
                         {
                         float th = rTh + d * WheelBaseFraction(_rearBase, _wheelBases[i], _frontBase);
-                        _tmpSpeeds[i] = 1;
+                        _speedRatios[i] = 1;
                         targetTh = CommonMath.ThDiff(th, wheel.ZeroDirection);
                         }
                     if (!TryResolveWheelAngle(i, targetTh, "SendMotion", out var angle, out var direction, out var reason))
@@ -570,7 +570,7 @@ namespace CommonUsage.Chassis
                     $"unable to find valid wheel angles frontTh={frontTh:F1} rearTh={rearTh:F1}", deltaTime);
                 }
 
-            for (int i = 0; i < _steerWheels.Count; i++) _debugSpeeds[i] = _tmpSpeeds[i] * speed * _wheelDirs[i];
+            for (int i = 0; i < _steerWheels.Count; i++) _debugSpeeds[i] = _speedRatios[i] * speed * _wheelDirs[i];
 
             // only when wheel aligned, will the speed be accumulated, otherwise stop
             var speedBeforeGate = speed;
@@ -578,10 +578,10 @@ namespace CommonUsage.Chassis
                 {
                 Zalsazo.ToastText("Wheel Not Aligned", "MultiWheelChassis-SendMotion-notAligned");
                 speed = 0;
-                bool stopSend = _steerWheels.Select((sw, i) => (sw, i)).All((ww) => Abs(CommonMath.ThDiff(ww.sw.ReadAngle(), _sendAngle[ww.i])) < 1);
-                GoingWheelAligned = stopSend;
+                bool allAligned = _steerWheels.Select((sw, i) => (sw, i)).All((ww) => Abs(CommonMath.ThDiff(ww.sw.ReadAngle(), _sendAngle[ww.i])) < 1);
+                GoingWheelAligned = allAligned;
                 }
-            for (int i = 0; i < _steerWheels.Count; i++) AccumulateSpeed(i, _tmpSpeeds[i] * speed * _wheelDirs[i], axisDiff, _rotCenter, deltaTime);
+            for (int i = 0; i < _steerWheels.Count; i++) AccumulateSpeed(i, _speedRatios[i] * speed * _wheelDirs[i], axisDiff, _rotCenter, deltaTime);
 
             // Full-data dump (modest rate so the log stays usable while diagnosing).
             if ((DateTime.Now - _sendMotionDetailLastLog).TotalMilliseconds >= 200)
@@ -605,7 +605,7 @@ namespace CommonUsage.Chassis
                     float err = CommonMath.ThDiff(actual, tgt);
                     sb.Append($" | w{i} tgt:{tgt:F1} read:{actual:F1} err:{err:F1} " +
                               $"zero:{w.ZeroDirection:F1} rel:{w.GetAngleRelativeToChassis():F1} " +
-                              $"dir:{_wheelDirs[i]} tmp:{_tmpSpeeds[i]:F2} targetV:{_targetSpeeds[i]:F3} sendV:{_sendSpeeds[i]:F3} " +
+                              $"dir:{_wheelDirs[i]} tmp:{_speedRatios[i]:F2} targetV:{_targetSpeeds[i]:F3} sendV:{_sendSpeeds[i]:F3} " +
                               $"lim:[{w.AngleLowerLimit:F1},{w.AngleUpperLimit:F1}]");
                     if (w is DiffSteerWheel d)
                         sb.Append($" diffSend(L:{d.GetLeftSendSpeed():F3},R:{d.GetRightSendSpeed():F3})");
@@ -878,12 +878,12 @@ namespace CommonUsage.Chassis
                 {
                 if (axisDiff)
                     {
-                    float a = System.Numerics.Vector2.Distance(rotCenter, wheel.Position);   // distance: wheel - rotCenter
+                    float wheelToCenter = System.Numerics.Vector2.Distance(rotCenter, wheel.Position);   // distance: wheel - rotCenter
                     float sendTh = _sendAngle[i];
                     var p1 = CommonMath.Transform2D(wheel.Position, sendTh + 90, new System.Numerics.Vector2(wheel.WheelDistance, 0));    // left wheel
                     var p3 = CommonMath.Transform2D(wheel.Position, sendTh - 90, new System.Numerics.Vector2(wheel.WheelDistance, 0));   // right wheel
-                    wheel.WriteLeftSpeed(_sendSpeeds[i] / a * System.Numerics.Vector2.Distance(rotCenter, p1));  // distance: left wheel - rotCenter
-                    wheel.WriteRightSpeed(_sendSpeeds[i] / a * System.Numerics.Vector2.Distance(rotCenter, p3));  // distance: right wheel - rotCenter
+                    wheel.WriteLeftSpeed(_sendSpeeds[i] / wheelToCenter * System.Numerics.Vector2.Distance(rotCenter, p1));  // distance: left wheel - rotCenter
+                    wheel.WriteRightSpeed(_sendSpeeds[i] / wheelToCenter * System.Numerics.Vector2.Distance(rotCenter, p3));  // distance: right wheel - rotCenter
                     }
                 else
                     {
