@@ -124,13 +124,13 @@ namespace CommonUsage.Chassis
         private void AccumulateSpeed(float vl,float vr, TimeSpan? deltaTime = null)
         {
            
-            var currTime = deltaTime?.TotalSeconds ?? (DateTime.Now - LastMoveTime).TotalSeconds;
+            var elapsedSeconds = deltaTime?.TotalSeconds ?? (DateTime.Now - LastMoveTime).TotalSeconds;
             var velDiffL = vl - _sendSpeedL;
             var velDiffR = vr - _sendSpeedR;
             float accL = Math.Abs(vl) > Math.Abs(_sendSpeedL) ? AccPerSecond : DeAccPerSecond;
             float accR = Math.Abs(vr) > Math.Abs(_sendSpeedR) ? AccPerSecond : DeAccPerSecond;
-            var allowedMaxVelL = accL * (float)currTime;
-            var allowedMaxVelR = accR * (float)currTime;
+            var allowedMaxVelL = accL * (float)elapsedSeconds;
+            var allowedMaxVelR = accR * (float)elapsedSeconds;
             float lf = Math.Abs(velDiffL) > allowedMaxVelL ? allowedMaxVelL / Math.Abs(velDiffL) : 1;
             float rf = Math.Abs(velDiffR) > allowedMaxVelR ? allowedMaxVelR / Math.Abs(velDiffR) : 1;
             var factor = Math.Min(lf,rf);

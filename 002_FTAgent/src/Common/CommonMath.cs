@@ -486,7 +486,7 @@ namespace CommonUsage.Mathematics
             ay2 = k * ax2 + b2;
             bool fail = false;
             System.Numerics.Vector2 p1 = default, p2 = default;
-            var err1 = Theta(ref fail, ref p1, ref p2, ref ax1, ref ay1, ref ax2, ref ay2, in pts, maxDist2Line);
+            var err1 = ProjectPointsOntoLine(ref fail, ref p1, ref p2, ref ax1, ref ay1, ref ax2, ref ay2, in pts, maxDist2Line);
 
             a = 0.0d; b = 0.0d; c = 0.0d; d = 0.0d;
             foreach (var p in pts)
@@ -506,7 +506,7 @@ namespace CommonUsage.Mathematics
             bool fail2 = false;
             System.Numerics.Vector2 q1 = default;
             System.Numerics.Vector2 q2 = default;
-            var err2 = Theta(ref fail2, ref q1, ref q2, ref ax1, ref ay1, ref ax2, ref ay2, in pts, maxDist2Line);
+            var err2 = ProjectPointsOntoLine(ref fail2, ref q1, ref q2, ref ax1, ref ay1, ref ax2, ref ay2, in pts, maxDist2Line);
 
             var finalP = p1;
             var finalQ = p2;
@@ -520,7 +520,7 @@ namespace CommonUsage.Mathematics
             return (true, finalP, finalQ);
         }
 
-        private static double Theta(ref bool fail, ref System.Numerics.Vector2 endP, ref System.Numerics.Vector2 endQ, ref double x1, ref double y1, ref double x2, ref double y2, in List<System.Numerics.Vector2> pts, double maxDist2Line)
+        private static double ProjectPointsOntoLine(ref bool fail, ref System.Numerics.Vector2 endP, ref System.Numerics.Vector2 endQ, ref double x1, ref double y1, ref double x2, ref double y2, in List<System.Numerics.Vector2> pts, double maxDist2Line)
         {
             double o = 0.0d;
             double l_x = x2 - x1;

@@ -105,16 +105,16 @@ namespace CommonUsage.Geometries
         {
             var (dot, tangentId) = QueryPoint(point);
             float tanTh = _tangents[tangentId];
-            var (abDis, bestDot, abTh) = CommonMath.Project2DLine(point, dot, tanTh);
+            var (abDis, bestDot, alongTangent) = CommonMath.Project2DLine(point, dot, tanTh);
             int anotherChosenId =
-                abTh > 0 ? tangentId + 1 : tangentId - 1;
+                alongTangent > 0 ? tangentId + 1 : tangentId - 1;
             if (anotherChosenId > 0 && anotherChosenId < _tangents.Count)
             {
-                var (_, _, theta) = CommonMath.Project2DLine(
+                var (_, _, alongSegment) = CommonMath.Project2DLine(
                     point,
                     _nurbsPoints[tangentId],
                     _nurbsPoints[anotherChosenId]);
-                var lambda = theta / Vector2.Distance(_nurbsPoints[tangentId], _nurbsPoints[anotherChosenId]);
+                var lambda = alongSegment / Vector2.Distance(_nurbsPoints[tangentId], _nurbsPoints[anotherChosenId]);
                 if (lambda >= 0 && lambda <= 1)
                 {
                     tanTh = CommonMath.RoundTh(_tangents[tangentId] + lambda * CommonMath.RoundTh(_tangents[anotherChosenId] - _tangents[tangentId]));
@@ -129,7 +129,7 @@ namespace CommonUsage.Geometries
                 bestDot,
                 tanTh,
                 abDis,
-                abTh+_sumDistances[tangentId]);
+                alongTangent+_sumDistances[tangentId]);
         }
         public override float QueryCurvature(float position)
         {
