@@ -20,9 +20,9 @@ namespace CommonUsage.Protocols.VDA5050
 
         private readonly string _orderTopic = $"vda5050/jallerelAGV/order";
         private readonly string _connectionTopic = $"vda5050/jallerelAGV/connection";
-        private readonly string _instanceAction = $"vda5050/jallerelAGV/instantActions";
-        private readonly string _factsheet = $"vda5050/jallerelAGV/factsheet";
-        private readonly string _changeCarFields = $"vda5050/jallerelAGV/changeCarFields";
+        private readonly string _instantActionsTopic = $"vda5050/jallerelAGV/instantActions";
+        private readonly string _factsheetTopic = $"vda5050/jallerelAGV/factsheet";
+        private readonly string _changeCarFieldsTopic = $"vda5050/jallerelAGV/changeCarFields";
 
 
         public MQTTCommunication(string host, int port)
@@ -88,12 +88,12 @@ namespace CommonUsage.Protocols.VDA5050
 
         public void SetUpImmediateCommandListener(Action<string> onChangeCarFieldsReceived)
         {
-            Console.WriteLine($"Subscribed to the topic: {_changeCarFields}");
-            _client.SubscribeAsync(_changeCarFields, MqttQualityOfServiceLevel.AtMostOnce).GetAwaiter().GetResult();
+            Console.WriteLine($"Subscribed to the topic: {_changeCarFieldsTopic}");
+            _client.SubscribeAsync(_changeCarFieldsTopic, MqttQualityOfServiceLevel.AtMostOnce).GetAwaiter().GetResult();
 
             _client.ApplicationMessageReceivedAsync += async e =>
             {
-                if (e.ApplicationMessage.Topic == _changeCarFields)
+                if (e.ApplicationMessage.Topic == _changeCarFieldsTopic)
                 {
                     var payload = Encoding.UTF8.GetString(e.ApplicationMessage.Payload);
 
@@ -107,12 +107,12 @@ namespace CommonUsage.Protocols.VDA5050
 
         public void SetUpInstanActionListener(Action<instanceAction> onInstanceActionReceived)
         {
-            Console.WriteLine($"Subscribed to the topic: {_instanceAction}");
-            _client.SubscribeAsync(_instanceAction, MqttQualityOfServiceLevel.AtMostOnce).GetAwaiter().GetResult();
+            Console.WriteLine($"Subscribed to the topic: {_instantActionsTopic}");
+            _client.SubscribeAsync(_instantActionsTopic, MqttQualityOfServiceLevel.AtMostOnce).GetAwaiter().GetResult();
 
             _client.ApplicationMessageReceivedAsync += async e =>
             {
-                if (e.ApplicationMessage.Topic == _instanceAction)
+                if (e.ApplicationMessage.Topic == _instantActionsTopic)
                 {
                     var payload = Encoding.UTF8.GetString(e.ApplicationMessage.Payload);
 
@@ -163,14 +163,14 @@ namespace CommonUsage.Protocols.VDA5050
         {
             var payload = JsonConvert.SerializeObject(message);
             var mqttMessage = new MqttApplicationMessageBuilder()
-                .WithTopic(_factsheet)
+                .WithTopic(_factsheetTopic)
                 .WithPayload(payload)
                 .WithQualityOfServiceLevel(MqttQualityOfServiceLevel.AtMostOnce)
                 .Build();
 
             await _client.EnqueueAsync(mqttMessage);
 
-            LogMessage("SEND-" + _factsheet, _factsheet, payload);
+            LogMessage("SEND-" + _factsheetTopic, _factsheetTopic, payload);
         }
 
         public void SetupOrderListener(Action<orderMessage> orderReceived)
