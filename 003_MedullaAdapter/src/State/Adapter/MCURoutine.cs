@@ -13,10 +13,10 @@ namespace MedullaAdapter
         private int _lastIteration = 0;
         private int _count = 0;
         private int _operationTime = 0;//1启动自检清故障// 2读取模式线程进行 // 3故障检测
-        private byte _resetCode = (byte)0x86;//复位指令134
-        private byte _enableCode1 = (byte)0x06;//切换工作模式1电流模式
-        private byte _enableCode2 = (byte)0x07;//切换工作模式2速度模式
-        private byte _enableCode3 = (byte)0x0F;//切换工作模式4电压模式
+        private byte _resetCode = 0x86;//复位指令134
+        private byte _enableCode1 = 0x06;//切换工作模式1电流模式
+        private byte _enableCode2 = 0x07;//切换工作模式2速度模式
+        private byte _enableCode3 = 0x0F;//切换工作模式4电压模式
         bool _driversDisabled = false;
         bool io_bit0 = false;
         bool io_bit1 = false;//急停
@@ -43,10 +43,10 @@ namespace MedullaAdapter
                     {
                         if (msg[0] == 0x01 && msg[1] == 0x03 && msg[2] >= 0x08)
                         {
-                            ((BasicCartDefinition)cart).Voltage = ReadInt16BE(msg, 3) * 0.1f;
-                            ((BasicCartDefinition)cart).Soc = ReadUInt16BE(msg, 5);
+                            cart.Voltage = ReadInt16BE(msg, 3) * 0.1f;
+                            cart.Soc = ReadUInt16BE(msg, 5);
                             cart.SOH = ReadUInt16BE(msg, 7);
-                            ((BasicCartDefinition)cart).ElectricCurrent = -ReadInt16BE(msg, 9) * 0.1f;
+                            cart.ElectricCurrent = -ReadInt16BE(msg, 9) * 0.1f;
                         }
                     }
                 }
@@ -104,7 +104,7 @@ namespace MedullaAdapter
         {
             // 协议单位：0.0001 rpm/LSB，换算到系统 rpm 需要 /512 /10000 * 1875
             int rawRpm4 = BitConverter.ToInt32(payload, offset);
-            return (float)rawRpm4 * 1875.0f / 512.0f / 10000.0f;
+            return rawRpm4 * 1875.0f / 512.0f / 10000.0f;
         }
         #endregion
 
@@ -827,14 +827,14 @@ namespace MedullaAdapter
                     }
 
 
-                    float LF_L_Speed = Math.Sign(cart.SpeedLFL) * Math.Min(Math.Max(0, ((BasicCartDefinition)cart).SendThresSpeed), Math.Abs((cart.SpeedLFL)));
-                    float LF_R_Speed = Math.Sign(cart.SpeedLFR) * Math.Min(Math.Max(0, ((BasicCartDefinition)cart).SendThresSpeed), Math.Abs((cart.SpeedLFR)));
-                    float RF_L_Speed = Math.Sign(cart.SpeedRFL) * Math.Min(Math.Max(0, ((BasicCartDefinition)cart).SendThresSpeed), Math.Abs((cart.SpeedRFL)));
-                    float RF_R_Speed = Math.Sign(cart.SpeedRFR) * Math.Min(Math.Max(0, ((BasicCartDefinition)cart).SendThresSpeed), Math.Abs((cart.SpeedRFR)));
-                    float LR_L_Speed = Math.Sign(cart.SpeedLRL) * Math.Min(Math.Max(0, ((BasicCartDefinition)cart).SendThresSpeed), Math.Abs((cart.SpeedLRL)));
-                    float LR_R_Speed = Math.Sign(cart.SpeedLRR) * Math.Min(Math.Max(0, ((BasicCartDefinition)cart).SendThresSpeed), Math.Abs((cart.SpeedLRR)));
-                    float RR_L_Speed = Math.Sign(cart.SpeedRRL) * Math.Min(Math.Max(0, ((BasicCartDefinition)cart).SendThresSpeed), Math.Abs((cart.SpeedRRL)));
-                    float RR_R_Speed = Math.Sign(cart.SpeedRRR) * Math.Min(Math.Max(0, ((BasicCartDefinition)cart).SendThresSpeed), Math.Abs((cart.SpeedRRR)));
+                    float LF_L_Speed = Math.Sign(cart.SpeedLFL) * Math.Min(Math.Max(0, cart.SendThresSpeed), Math.Abs(cart.SpeedLFL));
+                    float LF_R_Speed = Math.Sign(cart.SpeedLFR) * Math.Min(Math.Max(0, cart.SendThresSpeed), Math.Abs(cart.SpeedLFR));
+                    float RF_L_Speed = Math.Sign(cart.SpeedRFL) * Math.Min(Math.Max(0, cart.SendThresSpeed), Math.Abs(cart.SpeedRFL));
+                    float RF_R_Speed = Math.Sign(cart.SpeedRFR) * Math.Min(Math.Max(0, cart.SendThresSpeed), Math.Abs(cart.SpeedRFR));
+                    float LR_L_Speed = Math.Sign(cart.SpeedLRL) * Math.Min(Math.Max(0, cart.SendThresSpeed), Math.Abs(cart.SpeedLRL));
+                    float LR_R_Speed = Math.Sign(cart.SpeedLRR) * Math.Min(Math.Max(0, cart.SendThresSpeed), Math.Abs(cart.SpeedLRR));
+                    float RR_L_Speed = Math.Sign(cart.SpeedRRL) * Math.Min(Math.Max(0, cart.SendThresSpeed), Math.Abs(cart.SpeedRRL));
+                    float RR_R_Speed = Math.Sign(cart.SpeedRRR) * Math.Min(Math.Max(0, cart.SendThresSpeed), Math.Abs(cart.SpeedRRR));
 
 
                     float LF_L_SpeedRpm = ConvertMps2Rpm(LF_L_Speed);
@@ -849,7 +849,7 @@ namespace MedullaAdapter
                     float rightArmSpeedRpm = ConvertMps2Rpm(cart.SpeedRightArm);
 
                     // 失联报警、等待启动或准备启动时速度清零
-                    if (!(((BasicCartDefinition)cart).AlarmLevel != (int)AlarmLevel.LostConnection && !((BasicCartDefinition)cart).WaitStart) || ((BasicCartDefinition)cart).PreparaStart)
+                    if (!(cart.AlarmLevel != (int)AlarmLevel.LostConnection && !cart.WaitStart) || cart.PreparaStart)
                     {                    
                         LF_L_SpeedRpm = LF_R_SpeedRpm = RF_L_SpeedRpm = RF_R_SpeedRpm = LR_L_SpeedRpm = LR_R_SpeedRpm = RR_L_SpeedRpm = RR_R_SpeedRpm = leftArmSpeedRpm = rightArmSpeedRpm = 0;
                     }
