@@ -395,11 +395,11 @@ public class DiverCartDefinition : MultiWheelCartDefinition
             ? chassisAdapter.PrepareSpin(interval) && chassisAdapter.AreSpinWheelsAligned
             : chassisAdapter.AreParallelWheelsAligned(
                 mode == ManualControlMode.Crab ? Math.PI / 2.0 : 0.0,
-                2.0 * 0.017453292519943295);
+                2.0 * Math.PI / 180.0);
         if (!aligned) return false;
         if (mode == ManualControlMode.Spin)
         {
-            if (!chassisAdapter.AdoptPreparedSpinForXYTh(2.0 * 0.017453292519943295))
+            if (!chassisAdapter.AdoptPreparedSpinForXYTh(2.0 * Math.PI / 180.0))
             {
                 return false;
             }

@@ -89,7 +89,7 @@ namespace MedullaAdapter
         {
             //主动轮周长267.0353755551324
             //轴直径:85
-            return (float)((mps / 267.0353755551324) * 10.5 * 60 * 1000);//转换值
+            return (float)((mps / (Math.PI * 85)) * 10.5 * 60 * 1000);//转换值
         }
         static float ConvertRpm2Mps(float rpm)//转换为米
         {
