@@ -280,15 +280,15 @@ public class DiverCartDefinition : MultiWheelCartDefinition
             }
 
             // 调用Configure方法
-            var _result = Bridge.Configure(portCfgs, 200);
-            if (_result != MCUSerialBridgeError.OK)
+            var configureResult = Bridge.Configure(portCfgs, 200);
+            if (configureResult != MCUSerialBridgeError.OK)
             {
-                Console.WriteLine($"MCU Configure FAILED: {_result.ToDescription()}");
+                Console.WriteLine($"MCU Configure FAILED: {configureResult.ToDescription()}");
                 return;
             }
 
             Console.WriteLine($"MCU Configure OK");
-            Console.WriteLine($"MCU Configure {(_result == MCUSerialBridgeError.OK ? "OK" : $"FAILED: 0x{(uint)_result:X8}")}");
+            Console.WriteLine($"MCU Configure {(configureResult == MCUSerialBridgeError.OK ? "OK" : $"FAILED: 0x{(uint)configureResult:X8}")}");
         }
         catch (Exception ex)
         {

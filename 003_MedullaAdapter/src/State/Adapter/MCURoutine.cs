@@ -406,8 +406,8 @@ namespace MedullaAdapter
                 {
                     byte[] r = msg.Payload;
                     if (r == null || r.Length < 4) return;
-                    int ilfThPos = BitConverter.ToInt32(r, 0);
-                    cart.ActualThRightFront = ilfThPos >= 16384 ? (ilfThPos - 98303) / 4096f / 5f * 360f - cart.ThBiasRightFront : ilfThPos / 4096f / 5f * 360f - cart.ThBiasRightFront;
+                    int thPos = BitConverter.ToInt32(r, 0);
+                    cart.ActualThRightFront = thPos >= 16384 ? (thPos - 98303) / 4096f / 5f * 360f - cart.ThBiasRightFront : thPos / 4096f / 5f * 360f - cart.ThBiasRightFront;
                 },
 
             [0x018d] = (msg) =>/*左后轮转向实际角度*/
@@ -586,8 +586,8 @@ namespace MedullaAdapter
                 // 读取模式详见设计任务书
                 #region//信捷 reading
                 byte[] xjinput = new byte[4];
-                var read_r = cart.Bridge.ReadInput(out xjinput, 20);
-                if (read_r == MCUSerialBridgeError.OK)
+                var readResult = cart.Bridge.ReadInput(out xjinput, 20);
+                if (readResult == MCUSerialBridgeError.OK)
                 {
                     cart.test = xjinput[0];
                     //0bit启动1 复位2，模式4，制动5（防止滑动），急停反馈6，第二路启动信号
@@ -658,8 +658,8 @@ namespace MedullaAdapter
                     (io_bit3 ? 0x08 : 0) |
                     (io_bit4 ? 0x10 : 0)
                 );
-                var input_write = cart.Bridge.WriteOutput(xjoutput, 20);
-                if (input_write != MCUSerialBridgeError.OK)
+                var writeResult = cart.Bridge.WriteOutput(xjoutput, 20);
+                if (writeResult != MCUSerialBridgeError.OK)
                 {
                     Console.WriteLine("IO Write FAILED");
                 }
