@@ -608,8 +608,8 @@ namespace MedullaAdapter
 
                 #region//信捷 writing
                 byte[] xjoutput = new byte[4];
-                io_bit0 = cart.ChargePort ? true : false;
-                io_bit1 = cart.EmergencyPressed == 1 ? false : true;
+                io_bit0 = cart.ChargePort;
+                io_bit1 = cart.EmergencyPressed != 1;
                 //灯，0,停车全关;1 multi停车全开;2前进，3后退，4应急
                 if (cart.MultiVehicleLightSync == 0)
                 {
