@@ -103,8 +103,8 @@ namespace MedullaAdapter
         private static float DecodeRpmFromPayload(byte[] payload, int offset = 4)
         {
             // 协议单位：0.0001 rpm/LSB，换算到系统 rpm 需要 /512 /10000 * 1875
-            int rawRpm4 = BitConverter.ToInt32(payload, offset);
-            return rawRpm4 * 1875.0f / 512.0f / 10000.0f;
+            int rawRpm = BitConverter.ToInt32(payload, offset);
+            return rawRpm * 1875.0f / 512.0f / 10000.0f;
         }
         #endregion
 
@@ -672,10 +672,10 @@ namespace MedullaAdapter
                 cart.ActualSpeedRightRear = (cart.ActualSpeedRightRearLeft + cart.ActualSpeedRightRearRight) / 2;
                 _wheelSpeedLogger.RecordSnapshot(cart);
 
-                byte[] canFrame2 = new byte[] { 0xFD, _resetCode, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
-                byte[] canFrame3 = new byte[] { 0xFD, _enableCode1, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
-                byte[] canFrame4 = new byte[] { 0xFD, _enableCode2, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
-                byte[] canFrame5 = new byte[] { 0xFD, _enableCode3, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+                byte[] resetFrame = new byte[] { 0xFD, _resetCode, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+                byte[] enableFrame1 = new byte[] { 0xFD, _enableCode1, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+                byte[] enableFrame2 = new byte[] { 0xFD, _enableCode2, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+                byte[] enableFrame3 = new byte[] { 0xFD, _enableCode3, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
                 FundamentalLib.Zalsazo.ToastText($@"_operationTime:{_operationTime}", "OperationTime"); 
                 if (_operationTime == 0)//启动1s内切换轮毂机模式,开始前减去初始化誤關 节点保活
                 {
@@ -686,53 +686,53 @@ namespace MedullaAdapter
                 {
                     if (cart.LeftFrontLeftErrorCode != 0)
                     {
-                        WriteCan(port: 0, id: 0x0201, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0201, data: canFrame2);
+                        WriteCan(port: 0, id: 0x0201, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0201, data: resetFrame);
                     }
                     if (cart.LeftFrontRightErrorCode != 0)
                     {
-                        WriteCan(port: 0, id: 0x0202, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0202, data: canFrame2);
+                        WriteCan(port: 0, id: 0x0202, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0202, data: resetFrame);
                     }
                     if (cart.RightFrontLeftErrorCode != 0)
                     {
-                        WriteCan(port: 0, id: 0x0203, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0203, data: canFrame2);
+                        WriteCan(port: 0, id: 0x0203, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0203, data: resetFrame);
                     }
                     if (cart.RightFrontRightErrorCode != 0)
                     {
-                        WriteCan(port: 0, id: 0x0204, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0204, data: canFrame2);
+                        WriteCan(port: 0, id: 0x0204, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0204, data: resetFrame);
                     }
                     if (cart.LeftRearLeftErrorCode != 0)
                     {
-                        WriteCan(port: 0, id: 0x0205, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0205, data: canFrame2);
+                        WriteCan(port: 0, id: 0x0205, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0205, data: resetFrame);
                     }
                     if (cart.LeftRearRightErrorCode != 0)
                     {
-                        WriteCan(port: 0, id: 0x0206, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0206, data: canFrame2);
+                        WriteCan(port: 0, id: 0x0206, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0206, data: resetFrame);
                     }
                     if (cart.RightRearLeftErrorCode != 0)
                     {
-                        WriteCan(port: 0, id: 0x0207, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0207, data: canFrame2);
+                        WriteCan(port: 0, id: 0x0207, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0207, data: resetFrame);
                     }
                     if (cart.RightRearRightErrorCode != 0)
                     {
-                        WriteCan(port: 0, id: 0x0208, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0208, data: canFrame2);
+                        WriteCan(port: 0, id: 0x0208, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0208, data: resetFrame);
                     }
                     if (cart.LeftArmErrorCode != 0)
                     {
-                        WriteCan(port: 0, id: 0x0209, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0209, data: canFrame2);
+                        WriteCan(port: 0, id: 0x0209, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0209, data: resetFrame);
                     }
                     if (cart.RightArmErrorCode != 0)
                     {
-                        WriteCan(port: 0, id: 0x020A, data: canFrame3);
-                        WriteCan(port: 0, id: 0x020A, data: canFrame2);
+                        WriteCan(port: 0, id: 0x020A, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x020A, data: resetFrame);
                     }
                     _operationTime++;
                 }
@@ -754,44 +754,44 @@ namespace MedullaAdapter
                 // 无错误时清故障
                 else if (_operationTime == 4)           //模式切换前清故障
                 {
-                    WriteCan(port: 0, id: 0x0201, data: canFrame3);
-                    WriteCan(port: 0, id: 0x0202, data: canFrame3);
-                    WriteCan(port: 0, id: 0x0203, data: canFrame3);
-                    WriteCan(port: 0, id: 0x0204, data: canFrame3);
-                    WriteCan(port: 0, id: 0x0205, data: canFrame3);
-                    WriteCan(port: 0, id: 0x0206, data: canFrame3);
-                    WriteCan(port: 0, id: 0x0207, data: canFrame3);
-                    WriteCan(port: 0, id: 0x0208, data: canFrame3);
-                    WriteCan(port: 0, id: 0x0209, data: canFrame3);
-                    WriteCan(port: 0, id: 0x020A, data: canFrame3);
+                    WriteCan(port: 0, id: 0x0201, data: enableFrame1);
+                    WriteCan(port: 0, id: 0x0202, data: enableFrame1);
+                    WriteCan(port: 0, id: 0x0203, data: enableFrame1);
+                    WriteCan(port: 0, id: 0x0204, data: enableFrame1);
+                    WriteCan(port: 0, id: 0x0205, data: enableFrame1);
+                    WriteCan(port: 0, id: 0x0206, data: enableFrame1);
+                    WriteCan(port: 0, id: 0x0207, data: enableFrame1);
+                    WriteCan(port: 0, id: 0x0208, data: enableFrame1);
+                    WriteCan(port: 0, id: 0x0209, data: enableFrame1);
+                    WriteCan(port: 0, id: 0x020A, data: enableFrame1);
                     _operationTime++;
                 }
                 else if (_operationTime == 5)
                 {
-                    WriteCan(port: 0, id: 0x0201, data: canFrame4);
-                    WriteCan(port: 0, id: 0x0202, data: canFrame4);
-                    WriteCan(port: 0, id: 0x0203, data: canFrame4);
-                    WriteCan(port: 0, id: 0x0204, data: canFrame4);
-                    WriteCan(port: 0, id: 0x0205, data: canFrame4);
-                    WriteCan(port: 0, id: 0x0206, data: canFrame4);
-                    WriteCan(port: 0, id: 0x0207, data: canFrame4);
-                    WriteCan(port: 0, id: 0x0208, data: canFrame4);
-                    WriteCan(port: 0, id: 0x0209, data: canFrame4);
-                    WriteCan(port: 0, id: 0x020A, data: canFrame4);
+                    WriteCan(port: 0, id: 0x0201, data: enableFrame2);
+                    WriteCan(port: 0, id: 0x0202, data: enableFrame2);
+                    WriteCan(port: 0, id: 0x0203, data: enableFrame2);
+                    WriteCan(port: 0, id: 0x0204, data: enableFrame2);
+                    WriteCan(port: 0, id: 0x0205, data: enableFrame2);
+                    WriteCan(port: 0, id: 0x0206, data: enableFrame2);
+                    WriteCan(port: 0, id: 0x0207, data: enableFrame2);
+                    WriteCan(port: 0, id: 0x0208, data: enableFrame2);
+                    WriteCan(port: 0, id: 0x0209, data: enableFrame2);
+                    WriteCan(port: 0, id: 0x020A, data: enableFrame2);
                     _operationTime++;
                 }
                 else if (_operationTime == 6)
                 {
-                    WriteCan(port: 0, id: 0x0201, data: canFrame5);
-                    WriteCan(port: 0, id: 0x0202, data: canFrame5);
-                    WriteCan(port: 0, id: 0x0203, data: canFrame5);
-                    WriteCan(port: 0, id: 0x0204, data: canFrame5);
-                    WriteCan(port: 0, id: 0x0205, data: canFrame5);
-                    WriteCan(port: 0, id: 0x0206, data: canFrame5);
-                    WriteCan(port: 0, id: 0x0207, data: canFrame5);
-                    WriteCan(port: 0, id: 0x0208, data: canFrame5);
-                    WriteCan(port: 0, id: 0x0209, data: canFrame5);
-                    WriteCan(port: 0, id: 0x020A, data: canFrame5);
+                    WriteCan(port: 0, id: 0x0201, data: enableFrame3);
+                    WriteCan(port: 0, id: 0x0202, data: enableFrame3);
+                    WriteCan(port: 0, id: 0x0203, data: enableFrame3);
+                    WriteCan(port: 0, id: 0x0204, data: enableFrame3);
+                    WriteCan(port: 0, id: 0x0205, data: enableFrame3);
+                    WriteCan(port: 0, id: 0x0206, data: enableFrame3);
+                    WriteCan(port: 0, id: 0x0207, data: enableFrame3);
+                    WriteCan(port: 0, id: 0x0208, data: enableFrame3);
+                    WriteCan(port: 0, id: 0x0209, data: enableFrame3);
+                    WriteCan(port: 0, id: 0x020A, data: enableFrame3);
                     // 在转换中如果转换后发现发现有问题，则回到第一次
                     if ((cart.LeftFrontLeftErrorCode != 0) || (cart.LeftFrontRightErrorCode != 0) || (cart.LeftRearLeftErrorCode != 0) || (cart.LeftRearRightErrorCode != 0) ||
                                 (cart.RightFrontLeftErrorCode != 0) || (cart.RightFrontRightErrorCode != 0) || (cart.RightRearLeftErrorCode != 0) || (cart.RightRearRightErrorCode != 0)
@@ -873,14 +873,14 @@ namespace MedullaAdapter
 
                     if (_driversDisabled)
                     {
-                        WriteCan(port: 0, id: 0x0201, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0202, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0203, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0204, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0205, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0206, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0207, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0208, data: canFrame3);
+                        WriteCan(port: 0, id: 0x0201, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0202, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0203, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0204, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0205, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0206, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0207, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0208, data: enableFrame1);
                     }
                     else
                     {
