@@ -13,10 +13,10 @@ namespace MedullaAdapter
         private int _lastIteration = 0;
         private int _count = 0;
         private int _operationTime = 0;//1启动自检清故障// 2读取模式线程进行 // 3故障检测
-        private byte _resetCode = (byte)0x86;//复位指令134
-        private byte _enableCode1 = (byte)0x06;//切换工作模式1电流模式
-        private byte _enableCode2 = (byte)0x07;//切换工作模式2速度模式
-        private byte _enableCode3 = (byte)0x0F;//切换工作模式4电压模式
+        private byte _resetCode = 0x86;//复位指令134
+        private byte _enableCode1 = 0x06;//切换工作模式1电流模式
+        private byte _enableCode2 = 0x07;//切换工作模式2速度模式
+        private byte _enableCode3 = 0x0F;//切换工作模式4电压模式
         bool _driversDisabled = false;
         bool io_bit0 = false;
         bool io_bit1 = false;//急停
@@ -43,10 +43,10 @@ namespace MedullaAdapter
                     {
                         if (msg[0] == 0x01 && msg[1] == 0x03 && msg[2] >= 0x08)
                         {
-                            ((BasicCartDefinition)cart).Voltage = ReadInt16BE(msg, 3) * 0.1f;
-                            ((BasicCartDefinition)cart).Soc = ReadUInt16BE(msg, 5);
+                            cart.Voltage = ReadInt16BE(msg, 3) * 0.1f;
+                            cart.Soc = ReadUInt16BE(msg, 5);
                             cart.SOH = ReadUInt16BE(msg, 7);
-                            ((BasicCartDefinition)cart).ElectricCurrent = -ReadInt16BE(msg, 9) * 0.1f;
+                            cart.ElectricCurrent = -ReadInt16BE(msg, 9) * 0.1f;
                         }
                     }
                 }
@@ -89,7 +89,7 @@ namespace MedullaAdapter
         {
             //主动轮周长267.0353755551324
             //轴直径:85
-            return (float)((mps / 267.0353755551324) * 10.5 * 60 * 1000);//转换值
+            return (float)((mps / (Math.PI * 85)) * 10.5 * 60 * 1000);//转换值
         }
         static float ConvertRpm2Mps(float rpm)//转换为米
         {
@@ -103,8 +103,8 @@ namespace MedullaAdapter
         private static float DecodeRpmFromPayload(byte[] payload, int offset = 4)
         {
             // 协议单位：0.0001 rpm/LSB，换算到系统 rpm 需要 /512 /10000 * 1875
-            int rawRpm4 = BitConverter.ToInt32(payload, offset);
-            return (float)rawRpm4 * 1875.0f / 512.0f / 10000.0f;
+            int rawRpm = BitConverter.ToInt32(payload, offset);
+            return rawRpm * 1875.0f / 512.0f / 10000.0f;
         }
         #endregion
 
@@ -406,8 +406,8 @@ namespace MedullaAdapter
                 {
                     byte[] r = msg.Payload;
                     if (r == null || r.Length < 4) return;
-                    int ilfThPos = BitConverter.ToInt32(r, 0);
-                    cart.ActualThRightFront = ilfThPos >= 16384 ? (ilfThPos - 98303) / 4096f / 5f * 360f - cart.ThBiasRightFront : ilfThPos / 4096f / 5f * 360f - cart.ThBiasRightFront;
+                    int thPos = BitConverter.ToInt32(r, 0);
+                    cart.ActualThRightFront = thPos >= 16384 ? (thPos - 98303) / 4096f / 5f * 360f - cart.ThBiasRightFront : thPos / 4096f / 5f * 360f - cart.ThBiasRightFront;
                 },
 
             [0x018d] = (msg) =>/*左后轮转向实际角度*/
@@ -586,8 +586,8 @@ namespace MedullaAdapter
                 // 读取模式详见设计任务书
                 #region//信捷 reading
                 byte[] xjinput = new byte[4];
-                var read_r = cart.Bridge.ReadInput(out xjinput, 20);
-                if (read_r == MCUSerialBridgeError.OK)
+                var readResult = cart.Bridge.ReadInput(out xjinput, 20);
+                if (readResult == MCUSerialBridgeError.OK)
                 {
                     cart.test = xjinput[0];
                     //0bit启动1 复位2，模式4，制动5（防止滑动），急停反馈6，第二路启动信号
@@ -608,8 +608,8 @@ namespace MedullaAdapter
 
                 #region//信捷 writing
                 byte[] xjoutput = new byte[4];
-                io_bit0 = cart.ChargePort ? true : false;
-                io_bit1 = cart.EmergencyPressed == 1 ? false : true;
+                io_bit0 = cart.ChargePort;
+                io_bit1 = cart.EmergencyPressed != 1;
                 //灯，0,停车全关;1 multi停车全开;2前进，3后退，4应急
                 if (cart.MultiVehicleLightSync == 0)
                 {
@@ -658,8 +658,8 @@ namespace MedullaAdapter
                     (io_bit3 ? 0x08 : 0) |
                     (io_bit4 ? 0x10 : 0)
                 );
-                var input_write = cart.Bridge.WriteOutput(xjoutput, 20);
-                if (input_write != MCUSerialBridgeError.OK)
+                var writeResult = cart.Bridge.WriteOutput(xjoutput, 20);
+                if (writeResult != MCUSerialBridgeError.OK)
                 {
                     Console.WriteLine("IO Write FAILED");
                 }
@@ -672,10 +672,10 @@ namespace MedullaAdapter
                 cart.ActualSpeedRightRear = (cart.ActualSpeedRightRearLeft + cart.ActualSpeedRightRearRight) / 2;
                 _wheelSpeedLogger.RecordSnapshot(cart);
 
-                byte[] canFrame2 = new byte[] { 0xFD, _resetCode, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
-                byte[] canFrame3 = new byte[] { 0xFD, _enableCode1, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
-                byte[] canFrame4 = new byte[] { 0xFD, _enableCode2, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
-                byte[] canFrame5 = new byte[] { 0xFD, _enableCode3, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+                byte[] resetFrame = new byte[] { 0xFD, _resetCode, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+                byte[] enableFrame1 = new byte[] { 0xFD, _enableCode1, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+                byte[] enableFrame2 = new byte[] { 0xFD, _enableCode2, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+                byte[] enableFrame3 = new byte[] { 0xFD, _enableCode3, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
                 FundamentalLib.Zalsazo.ToastText($@"_operationTime:{_operationTime}", "OperationTime"); 
                 if (_operationTime == 0)//启动1s内切换轮毂机模式,开始前减去初始化誤關 节点保活
                 {
@@ -686,53 +686,53 @@ namespace MedullaAdapter
                 {
                     if (cart.LeftFrontLeftErrorCode != 0)
                     {
-                        WriteCan(port: 0, id: 0x0201, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0201, data: canFrame2);
+                        WriteCan(port: 0, id: 0x0201, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0201, data: resetFrame);
                     }
                     if (cart.LeftFrontRightErrorCode != 0)
                     {
-                        WriteCan(port: 0, id: 0x0202, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0202, data: canFrame2);
+                        WriteCan(port: 0, id: 0x0202, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0202, data: resetFrame);
                     }
                     if (cart.RightFrontLeftErrorCode != 0)
                     {
-                        WriteCan(port: 0, id: 0x0203, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0203, data: canFrame2);
+                        WriteCan(port: 0, id: 0x0203, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0203, data: resetFrame);
                     }
                     if (cart.RightFrontRightErrorCode != 0)
                     {
-                        WriteCan(port: 0, id: 0x0204, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0204, data: canFrame2);
+                        WriteCan(port: 0, id: 0x0204, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0204, data: resetFrame);
                     }
                     if (cart.LeftRearLeftErrorCode != 0)
                     {
-                        WriteCan(port: 0, id: 0x0205, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0205, data: canFrame2);
+                        WriteCan(port: 0, id: 0x0205, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0205, data: resetFrame);
                     }
                     if (cart.LeftRearRightErrorCode != 0)
                     {
-                        WriteCan(port: 0, id: 0x0206, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0206, data: canFrame2);
+                        WriteCan(port: 0, id: 0x0206, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0206, data: resetFrame);
                     }
                     if (cart.RightRearLeftErrorCode != 0)
                     {
-                        WriteCan(port: 0, id: 0x0207, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0207, data: canFrame2);
+                        WriteCan(port: 0, id: 0x0207, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0207, data: resetFrame);
                     }
                     if (cart.RightRearRightErrorCode != 0)
                     {
-                        WriteCan(port: 0, id: 0x0208, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0208, data: canFrame2);
+                        WriteCan(port: 0, id: 0x0208, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0208, data: resetFrame);
                     }
                     if (cart.LeftArmErrorCode != 0)
                     {
-                        WriteCan(port: 0, id: 0x0209, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0209, data: canFrame2);
+                        WriteCan(port: 0, id: 0x0209, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0209, data: resetFrame);
                     }
                     if (cart.RightArmErrorCode != 0)
                     {
-                        WriteCan(port: 0, id: 0x020A, data: canFrame3);
-                        WriteCan(port: 0, id: 0x020A, data: canFrame2);
+                        WriteCan(port: 0, id: 0x020A, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x020A, data: resetFrame);
                     }
                     _operationTime++;
                 }
@@ -754,44 +754,44 @@ namespace MedullaAdapter
                 // 无错误时清故障
                 else if (_operationTime == 4)           //模式切换前清故障
                 {
-                    WriteCan(port: 0, id: 0x0201, data: canFrame3);
-                    WriteCan(port: 0, id: 0x0202, data: canFrame3);
-                    WriteCan(port: 0, id: 0x0203, data: canFrame3);
-                    WriteCan(port: 0, id: 0x0204, data: canFrame3);
-                    WriteCan(port: 0, id: 0x0205, data: canFrame3);
-                    WriteCan(port: 0, id: 0x0206, data: canFrame3);
-                    WriteCan(port: 0, id: 0x0207, data: canFrame3);
-                    WriteCan(port: 0, id: 0x0208, data: canFrame3);
-                    WriteCan(port: 0, id: 0x0209, data: canFrame3);
-                    WriteCan(port: 0, id: 0x020A, data: canFrame3);
+                    WriteCan(port: 0, id: 0x0201, data: enableFrame1);
+                    WriteCan(port: 0, id: 0x0202, data: enableFrame1);
+                    WriteCan(port: 0, id: 0x0203, data: enableFrame1);
+                    WriteCan(port: 0, id: 0x0204, data: enableFrame1);
+                    WriteCan(port: 0, id: 0x0205, data: enableFrame1);
+                    WriteCan(port: 0, id: 0x0206, data: enableFrame1);
+                    WriteCan(port: 0, id: 0x0207, data: enableFrame1);
+                    WriteCan(port: 0, id: 0x0208, data: enableFrame1);
+                    WriteCan(port: 0, id: 0x0209, data: enableFrame1);
+                    WriteCan(port: 0, id: 0x020A, data: enableFrame1);
                     _operationTime++;
                 }
                 else if (_operationTime == 5)
                 {
-                    WriteCan(port: 0, id: 0x0201, data: canFrame4);
-                    WriteCan(port: 0, id: 0x0202, data: canFrame4);
-                    WriteCan(port: 0, id: 0x0203, data: canFrame4);
-                    WriteCan(port: 0, id: 0x0204, data: canFrame4);
-                    WriteCan(port: 0, id: 0x0205, data: canFrame4);
-                    WriteCan(port: 0, id: 0x0206, data: canFrame4);
-                    WriteCan(port: 0, id: 0x0207, data: canFrame4);
-                    WriteCan(port: 0, id: 0x0208, data: canFrame4);
-                    WriteCan(port: 0, id: 0x0209, data: canFrame4);
-                    WriteCan(port: 0, id: 0x020A, data: canFrame4);
+                    WriteCan(port: 0, id: 0x0201, data: enableFrame2);
+                    WriteCan(port: 0, id: 0x0202, data: enableFrame2);
+                    WriteCan(port: 0, id: 0x0203, data: enableFrame2);
+                    WriteCan(port: 0, id: 0x0204, data: enableFrame2);
+                    WriteCan(port: 0, id: 0x0205, data: enableFrame2);
+                    WriteCan(port: 0, id: 0x0206, data: enableFrame2);
+                    WriteCan(port: 0, id: 0x0207, data: enableFrame2);
+                    WriteCan(port: 0, id: 0x0208, data: enableFrame2);
+                    WriteCan(port: 0, id: 0x0209, data: enableFrame2);
+                    WriteCan(port: 0, id: 0x020A, data: enableFrame2);
                     _operationTime++;
                 }
                 else if (_operationTime == 6)
                 {
-                    WriteCan(port: 0, id: 0x0201, data: canFrame5);
-                    WriteCan(port: 0, id: 0x0202, data: canFrame5);
-                    WriteCan(port: 0, id: 0x0203, data: canFrame5);
-                    WriteCan(port: 0, id: 0x0204, data: canFrame5);
-                    WriteCan(port: 0, id: 0x0205, data: canFrame5);
-                    WriteCan(port: 0, id: 0x0206, data: canFrame5);
-                    WriteCan(port: 0, id: 0x0207, data: canFrame5);
-                    WriteCan(port: 0, id: 0x0208, data: canFrame5);
-                    WriteCan(port: 0, id: 0x0209, data: canFrame5);
-                    WriteCan(port: 0, id: 0x020A, data: canFrame5);
+                    WriteCan(port: 0, id: 0x0201, data: enableFrame3);
+                    WriteCan(port: 0, id: 0x0202, data: enableFrame3);
+                    WriteCan(port: 0, id: 0x0203, data: enableFrame3);
+                    WriteCan(port: 0, id: 0x0204, data: enableFrame3);
+                    WriteCan(port: 0, id: 0x0205, data: enableFrame3);
+                    WriteCan(port: 0, id: 0x0206, data: enableFrame3);
+                    WriteCan(port: 0, id: 0x0207, data: enableFrame3);
+                    WriteCan(port: 0, id: 0x0208, data: enableFrame3);
+                    WriteCan(port: 0, id: 0x0209, data: enableFrame3);
+                    WriteCan(port: 0, id: 0x020A, data: enableFrame3);
                     // 在转换中如果转换后发现发现有问题，则回到第一次
                     if ((cart.LeftFrontLeftErrorCode != 0) || (cart.LeftFrontRightErrorCode != 0) || (cart.LeftRearLeftErrorCode != 0) || (cart.LeftRearRightErrorCode != 0) ||
                                 (cart.RightFrontLeftErrorCode != 0) || (cart.RightFrontRightErrorCode != 0) || (cart.RightRearLeftErrorCode != 0) || (cart.RightRearRightErrorCode != 0)
@@ -827,14 +827,14 @@ namespace MedullaAdapter
                     }
 
 
-                    float LF_L_Speed = Math.Sign(cart.SpeedLFL) * Math.Min(Math.Max(0, ((BasicCartDefinition)cart).SendThresSpeed), Math.Abs((cart.SpeedLFL)));
-                    float LF_R_Speed = Math.Sign(cart.SpeedLFR) * Math.Min(Math.Max(0, ((BasicCartDefinition)cart).SendThresSpeed), Math.Abs((cart.SpeedLFR)));
-                    float RF_L_Speed = Math.Sign(cart.SpeedRFL) * Math.Min(Math.Max(0, ((BasicCartDefinition)cart).SendThresSpeed), Math.Abs((cart.SpeedRFL)));
-                    float RF_R_Speed = Math.Sign(cart.SpeedRFR) * Math.Min(Math.Max(0, ((BasicCartDefinition)cart).SendThresSpeed), Math.Abs((cart.SpeedRFR)));
-                    float LR_L_Speed = Math.Sign(cart.SpeedLRL) * Math.Min(Math.Max(0, ((BasicCartDefinition)cart).SendThresSpeed), Math.Abs((cart.SpeedLRL)));
-                    float LR_R_Speed = Math.Sign(cart.SpeedLRR) * Math.Min(Math.Max(0, ((BasicCartDefinition)cart).SendThresSpeed), Math.Abs((cart.SpeedLRR)));
-                    float RR_L_Speed = Math.Sign(cart.SpeedRRL) * Math.Min(Math.Max(0, ((BasicCartDefinition)cart).SendThresSpeed), Math.Abs((cart.SpeedRRL)));
-                    float RR_R_Speed = Math.Sign(cart.SpeedRRR) * Math.Min(Math.Max(0, ((BasicCartDefinition)cart).SendThresSpeed), Math.Abs((cart.SpeedRRR)));
+                    float LF_L_Speed = Math.Sign(cart.SpeedLFL) * Math.Min(Math.Max(0, cart.SendThresSpeed), Math.Abs(cart.SpeedLFL));
+                    float LF_R_Speed = Math.Sign(cart.SpeedLFR) * Math.Min(Math.Max(0, cart.SendThresSpeed), Math.Abs(cart.SpeedLFR));
+                    float RF_L_Speed = Math.Sign(cart.SpeedRFL) * Math.Min(Math.Max(0, cart.SendThresSpeed), Math.Abs(cart.SpeedRFL));
+                    float RF_R_Speed = Math.Sign(cart.SpeedRFR) * Math.Min(Math.Max(0, cart.SendThresSpeed), Math.Abs(cart.SpeedRFR));
+                    float LR_L_Speed = Math.Sign(cart.SpeedLRL) * Math.Min(Math.Max(0, cart.SendThresSpeed), Math.Abs(cart.SpeedLRL));
+                    float LR_R_Speed = Math.Sign(cart.SpeedLRR) * Math.Min(Math.Max(0, cart.SendThresSpeed), Math.Abs(cart.SpeedLRR));
+                    float RR_L_Speed = Math.Sign(cart.SpeedRRL) * Math.Min(Math.Max(0, cart.SendThresSpeed), Math.Abs(cart.SpeedRRL));
+                    float RR_R_Speed = Math.Sign(cart.SpeedRRR) * Math.Min(Math.Max(0, cart.SendThresSpeed), Math.Abs(cart.SpeedRRR));
 
 
                     float LF_L_SpeedRpm = ConvertMps2Rpm(LF_L_Speed);
@@ -849,7 +849,7 @@ namespace MedullaAdapter
                     float rightArmSpeedRpm = ConvertMps2Rpm(cart.SpeedRightArm);
 
                     // 失联报警、等待启动或准备启动时速度清零
-                    if (!(((BasicCartDefinition)cart).AlarmLevel != (int)AlarmLevel.LostConnection && !((BasicCartDefinition)cart).WaitStart) || ((BasicCartDefinition)cart).PreparaStart)
+                    if (!(cart.AlarmLevel != (int)AlarmLevel.LostConnection && !cart.WaitStart) || cart.PreparaStart)
                     {                    
                         LF_L_SpeedRpm = LF_R_SpeedRpm = RF_L_SpeedRpm = RF_R_SpeedRpm = LR_L_SpeedRpm = LR_R_SpeedRpm = RR_L_SpeedRpm = RR_R_SpeedRpm = leftArmSpeedRpm = rightArmSpeedRpm = 0;
                     }
@@ -873,14 +873,14 @@ namespace MedullaAdapter
 
                     if (_driversDisabled)
                     {
-                        WriteCan(port: 0, id: 0x0201, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0202, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0203, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0204, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0205, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0206, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0207, data: canFrame3);
-                        WriteCan(port: 0, id: 0x0208, data: canFrame3);
+                        WriteCan(port: 0, id: 0x0201, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0202, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0203, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0204, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0205, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0206, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0207, data: enableFrame1);
+                        WriteCan(port: 0, id: 0x0208, data: enableFrame1);
                     }
                     else
                     {
