@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests.Pilot
 {
-    // Issue 12: the dispatcher's calls on the car's AGV, typed as `agv METHOD ARGS...` in the host.
+    // The dispatcher's calls on the car's AGV, typed as `agv METHOD ARGS...` in the host.
     [Collection("Pilot")]
     public class AgvTests
     {

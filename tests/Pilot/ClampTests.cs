@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests.Pilot
 {
-    // Issue 8: the clamp arms go to their limits through ClampToTarget and the cart's arm IO.
+    // The clamp arms go to their limits through ClampToTarget and the cart's arm IO.
     [Collection("Pilot")]
     public class ClampTests
     {

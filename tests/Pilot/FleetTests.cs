@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests.Pilot
 {
-    // Issue 10: two cars as a fleet. The fixture's host is the master (car 1, "/"); the member (car 2) is a second
+    // Two cars as a fleet. The fixture's host is the master (car 1, "/"); the member (car 2) is a second
     // Clumsy host process with its own config and port. Layout TestCarSyncDistance = 2400: car 1 at (1200, 0, 0),
     // car 2 at (-1200, 0, 180), the fleet centre at the origin.
     [Collection("Pilot")]
@@ -246,7 +246,7 @@ namespace Tests.Pilot
             }
         }
 
-        // Issue 12: the dispatcher's fleet walks through the host's `agv` path: the master locks dst, frees src.
+        // The dispatcher's fleet walks through the host's `agv` path: the master locks dst, frees src.
         [Fact]
         public void AgvFleetCrabWalkCrabsTheFleetToDst()
         {

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests.Pilot
 {
-    // Issue 9: tire / two-leg detection on the simulated lidars, following tires under a vehicle and leaving it, run
+    // Tire / two-leg detection on the simulated lidars, following tires under a vehicle and leaving it, run
     // from the host's runner on a scene each test writes. Poses in mm and degrees; tires are posts of radius 80 mm,
     // found to within 50 mm (a leg is the middle of the span the lidar sees of it).
     [Collection("Pilot")]

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests.Pilot
 {
-    // Issue 7: the rules the crab and S-curve/arc commands rest on: frame maths, the adapter's motion frame, wheel alignment.
+    // The rules the crab and S-curve/arc commands rest on: frame maths, the adapter's motion frame, wheel alignment.
     [Collection("Pilot")]
     public class MotionFrameTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests.Pilot
 {
-    // Issue 4: the pilot starts in the Clumsy host stand-in, its fleet service answers, the first commands work.
+    // The pilot starts in the Clumsy host stand-in, its fleet service answers, the first commands work.
     [Collection("Pilot")]
     public class PilotHostTests
     {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tests.Pilot
 {
-    // Issue 11: the Playground web API commands drive the robot of the Playground simulator stand-in.
+    // The Playground web API commands drive the robot of the Playground simulator stand-in.
     [Collection("Pilot")]
     public class PlaygroundWebApiTests : IDisposable
     {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests.Pilot
 {
-    // Issue 6: in-place rotation commands, run from the host's runner; headings in degrees.
+    // In-place rotation commands, run from the host's runner; headings in degrees.
     [Collection("Pilot")]
     public class RotateTests : IDisposable
     {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests.Pilot
 {
-    // Issue 5: destination tracking (DstTracker on the geometric controller) and line tracking by wheel odometry,
+    // Destination tracking (DstTracker on the geometric controller) and line tracking by wheel odometry,
     // run from the host's runner with the points typed at the prompts. Poses in mm and degrees.
     [Collection("Pilot")]
     public class TrackingTests : IDisposable

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests.Pilot
 {
-    // Issue 7: the arc, S-curve and crab commands drive the simulated cart to the end of their track. Their lengths are the
+    // The arc, S-curve and crab commands drive the simulated cart to the end of their track. Their lengths are the
     // commands' public fields, set as the host's test panel sets them; the controller's look-ahead and turn rate are config.
     [Collection("Pilot")]
     public class TrajectoryTests : IDisposable
