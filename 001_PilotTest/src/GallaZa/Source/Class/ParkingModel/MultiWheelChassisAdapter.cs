@@ -56,7 +56,7 @@ namespace GallaZa.Shared
         {
             ValidateFinite(motionDirectionRadians, nameof(motionDirectionRadians));
             var targetOriginTh = (float)(-FrameTransform2D.NormalizeAngle(motionDirectionRadians) * RadiansToDegrees);
-            var bias = ((AbstractChassis)_chassis).GetOriginBias();
+            var bias = _chassis.GetOriginBias();
             var thDifference = NormalizeDegrees(bias.Z - targetOriginTh);
             var isActive = Math.Abs(bias.X) <= BiasTolerance
                 && Math.Abs(bias.Y) <= BiasTolerance
@@ -105,7 +105,7 @@ namespace GallaZa.Shared
         {
             ValidateFinite(motionDirectionRadians, nameof(motionDirectionRadians));
             var targetOriginTh = (float)(-FrameTransform2D.NormalizeAngle(motionDirectionRadians) * RadiansToDegrees);
-            var bias = ((AbstractChassis)_chassis).GetOriginBias();
+            var bias = _chassis.GetOriginBias();
             var thDifference = NormalizeDegrees(bias.Z - targetOriginTh);
             var alreadyActive = Math.Abs(bias.X) <= BiasTolerance
                 && Math.Abs(bias.Y) <= BiasTolerance
@@ -135,7 +135,7 @@ namespace GallaZa.Shared
 
             if (!accepted)
             {
-                ((AbstractChassis)_chassis).PredefinedDriveStop();
+                _chassis.PredefinedDriveStop();
             }
 
             return accepted;
@@ -156,7 +156,7 @@ namespace GallaZa.Shared
                 0);
             if (!accepted)
             {
-                ((AbstractChassis)_chassis).PredefinedDriveStop();
+                _chassis.PredefinedDriveStop();
             }
 
             return accepted;
@@ -229,7 +229,7 @@ namespace GallaZa.Shared
                 0);
             if (!accepted)
             {
-                ((AbstractChassis)_chassis).PredefinedDriveStop();
+                _chassis.PredefinedDriveStop();
             }
 
             return accepted;
@@ -242,7 +242,7 @@ namespace GallaZa.Shared
 
         public void StopImmediately()
         {
-            ((AbstractChassis)_chassis).PredefinedDriveStop();
+            _chassis.PredefinedDriveStop();
         }
 
         public void StopXYThDrivePreserveSteeringState()
@@ -268,7 +268,7 @@ namespace GallaZa.Shared
                 }
             }
 
-            ((AbstractChassis)_chassis).PredefinedDriveStop();
+            _chassis.PredefinedDriveStop();
             foreach (var steerWheel in steerWheels)
             {
                 steerWheel.WriteAngle(angle);
@@ -306,7 +306,7 @@ namespace GallaZa.Shared
             var prepared = _chassis.PrepareRotateWheels(2f);
             if (!prepared)
             {
-                ((AbstractChassis)_chassis).PredefinedDriveStop();
+                _chassis.PredefinedDriveStop();
             }
             return prepared;
         }
@@ -322,7 +322,7 @@ namespace GallaZa.Shared
             var accepted = _chassis.AdoptPreparedRotateWheelsForXYTh((float)(toleranceRadians * RadiansToDegrees));
             if (!accepted)
             {
-                ((AbstractChassis)_chassis).PredefinedDriveStop();
+                _chassis.PredefinedDriveStop();
             }
             return accepted;
         }
