@@ -285,8 +285,8 @@ namespace GallaZa.Shared
             }
 
             EnsureBodyFrameIsActive();
-            var targetDegrees = (float)(FrameTransform2D.NormalizeAngle(directionRadians) * 180.0 / Math.PI);
-            var toleranceDegrees = (float)(Math.Abs(toleranceRadians) * 180.0 / Math.PI);
+            var targetDegrees = (float)(FrameTransform2D.NormalizeAngle(directionRadians) * RadiansToDegrees);
+            var toleranceDegrees = (float)(Math.Abs(toleranceRadians) * RadiansToDegrees);
             var steerWheels = _chassis.GetSteerWheels();
             foreach (var steerWheel in steerWheels)
             {
