@@ -117,7 +117,7 @@ namespace MultiWheelC
             float stGuessingX = detectors[0].StartGuessingX;
             float stGuessingY = detectors[0].StartGuessingY;
 
-            int tmpSegIndex = 0;
+            int detectorIndex = 0;
 
             var ctrl = (MultiWheelGeometricController)GetController();
             ctrl.BaseSpeed = MaxSpeed;
@@ -212,7 +212,7 @@ namespace MultiWheelC
 
             while (true)
             {
-                if (tmpSegIndex > detectors.Count - 1)
+                if (detectorIndex > detectors.Count - 1)
                     throw new Exception("detector index out of range!");
                 _painter.Clear();
 
@@ -259,7 +259,7 @@ namespace MultiWheelC
                         _remainDistanceList.RemoveAt(0);
                     remainDist = _remainDistanceList.Average();
                     DLog.Log($"盲走投影点剩余距离:{remainDist:0.0} ", nameof(TireFollowing));
-                    if (detectors[tmpSegIndex].FinishWalkBlindCondition(remainDist))
+                    if (detectors[detectorIndex].FinishWalkBlindCondition(remainDist))
                     {
                         if (blindMove)
                         {
@@ -267,7 +267,7 @@ namespace MultiWheelC
                             blindMove = false;
                             _remainAngleList.Clear();
                             _remainDistanceList.Clear();
-                            tmpSegIndex++;
+                            detectorIndex++;
                             if ((detectors.Count == 1 || TireNum == 1) && !EnableHandover)
                             {
                                 HardStop();
@@ -287,7 +287,7 @@ namespace MultiWheelC
                     yield return true; continue;
                 }
 
-                LineSegment seg = detectors[tmpSegIndex].DetectFunction(CarDirection, stGuessingX, SetFilters(stGuessingX, stGuessingY));
+                LineSegment seg = detectors[detectorIndex].DetectFunction(CarDirection, stGuessingX, SetFilters(stGuessingX, stGuessingY));
                 if (seg == null)
                 {
                     DLog.Log("无目标，等待下一帧", nameof(TireFollowing));
@@ -299,8 +299,8 @@ namespace MultiWheelC
 
                 float desiredThNow = CalculateAngle2YAxis(seg.Src, seg.Dst);
                 var centerPoint = new Vector2((seg.Src.X + seg.Dst.X) / 2, (seg.Src.Y + seg.Dst.Y) / 2);
-                float discenter = (float)Math.Sqrt(Math.Pow(centerPoint.X, 2) + Math.Pow(centerPoint.Y, 2));
-                if (discenter < MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Conf.TireFollowingCloseDistance && Math.Abs(desiredThNow) > MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Conf.TireFollowingAngleIgnoreThr)
+                float centerDistance = (float)Math.Sqrt(Math.Pow(centerPoint.X, 2) + Math.Pow(centerPoint.Y, 2));
+                if (centerDistance < MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Conf.TireFollowingCloseDistance && Math.Abs(desiredThNow) > MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Conf.TireFollowingAngleIgnoreThr)
                 {
                     yield return true;continue;
                 }
@@ -311,10 +311,10 @@ namespace MultiWheelC
 
                 var centerText = centerPoint / 2f;
                 _painter.DrawLine(Color.Cyan, Vector2.Zero, centerPoint, false, false, 2);
-                _painter.DrawText(Color.Yellow, $"{discenter:F3}", centerText.X, centerText.Y);
+                _painter.DrawText(Color.Yellow, $"{centerDistance:F3}", centerText.X, centerText.Y);
 
                 var p = seg;
-                var path = DetectorHelper.GetApproachPath(p, CoordinateSystem.Car,3000, detectors[tmpSegIndex].PathTransformation, detectors[tmpSegIndex].PathTransformationAnchorDistance);
+                var path = DetectorHelper.GetApproachPath(p, CoordinateSystem.Car,3000, detectors[detectorIndex].PathTransformation, detectors[detectorIndex].PathTransformationAnchorDistance);
                 if (path == null)
                 {
                     DLog.Log("no path!", nameof(TireFollowing));
@@ -327,7 +327,7 @@ namespace MultiWheelC
                     stGuessingY = ((seg.Src + seg.Dst) / 2).Y;
 
                     float targetY = path.CarPath.Dst.Y;
-                    if (Math.Abs(desiredThNow) < MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Conf.TireFollowingAngleIgnoreThr && discenter < MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Conf.TireFollowingCloseDistance)
+                    if (Math.Abs(desiredThNow) < MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Conf.TireFollowingAngleIgnoreThr && centerDistance < MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Conf.TireFollowingCloseDistance)
                     {
                         _targetYList.Add(targetY);
                         while (_targetYList.Count > MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Conf.TireFollowingYAverageFrameCount)
@@ -350,18 +350,18 @@ namespace MultiWheelC
                     _painter.DrawText(Color.Green, $"{remainDist:F3}", centerText.X, centerText.Y - 200);
                     if (remainDist < MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Conf.TireFollowingReleaseDistance)
                     {
-                        if (detectors[tmpSegIndex].SrcId != -1 && detectors[tmpSegIndex].LeaveSrcFunction != null)
+                        if (detectors[detectorIndex].SrcId != -1 && detectors[detectorIndex].LeaveSrcFunction != null)
                         {
-                            detectors[tmpSegIndex].LeaveSrcFunction(detectors[tmpSegIndex].SrcId);
-                            DLog.Log($"释放预取车点{detectors[tmpSegIndex].SrcId}", nameof(TireFollowing));
+                            detectors[detectorIndex].LeaveSrcFunction(detectors[detectorIndex].SrcId);
+                            DLog.Log($"释放预取车点{detectors[detectorIndex].SrcId}", nameof(TireFollowing));
                         }
 
                     }
 
-                    if (tmpSegIndex < detectors.Count - 1)
+                    if (detectorIndex < detectors.Count - 1)
                     {
                         ctrl.SlowDistance = 1;
-                        if (detectors[tmpSegIndex].SwitchWalkBlindCondition(remainDist))
+                        if (detectors[detectorIndex].SwitchWalkBlindCondition(remainDist))
                         {
                                 blindMove = true;
                                 lastX = adjustY.X;
@@ -380,14 +380,14 @@ namespace MultiWheelC
                             _lastRRREncoder = MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Self.RRRActualPos;
                             _remainDistanceList.Clear();
                             _targetYList.Clear();
-                            stGuessingX = detectors[tmpSegIndex + 1].StartGuessingX;
-                            stGuessingY = detectors[tmpSegIndex + 1].StartGuessingY;
+                            stGuessingX = detectors[detectorIndex + 1].StartGuessingX;
+                            stGuessingY = detectors[detectorIndex + 1].StartGuessingY;
                             continue;
                         }
                     }
-                    else if (tmpSegIndex == detectors.Count - 1)
+                    else if (detectorIndex == detectors.Count - 1)
                     {
-                        if (detectors[tmpSegIndex].SwitchWalkBlindCondition(remainDist))
+                        if (detectors[detectorIndex].SwitchWalkBlindCondition(remainDist))
                         {
                             blindMove2 = true;
                             lastX = adjustY.X;
@@ -398,10 +398,10 @@ namespace MultiWheelC
                                              $"{lastTh:F2}", nameof(TireFollowing));
                             if (detectors.Count == 1)
                             {
-                                if (detectors[tmpSegIndex].SrcId != -1 && detectors[tmpSegIndex].LeaveSrcFunction != null)
+                                if (detectors[detectorIndex].SrcId != -1 && detectors[detectorIndex].LeaveSrcFunction != null)
                                 {
-                                    detectors[tmpSegIndex].LeaveSrcFunction(detectors[tmpSegIndex].SrcId);
-                                    DLog.Log($"释放预取车点{detectors[tmpSegIndex].SrcId}", nameof(TireFollowing));
+                                    detectors[detectorIndex].LeaveSrcFunction(detectors[detectorIndex].SrcId);
+                                    DLog.Log($"释放预取车点{detectors[detectorIndex].SrcId}", nameof(TireFollowing));
                                 }
                             }
                             _lastLFLEncoder = MultiWheelPilotDefinition<PilotConfig, PilotDefinition>.Self.LFLActualPos;
