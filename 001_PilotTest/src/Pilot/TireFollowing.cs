@@ -24,8 +24,7 @@ namespace MultiWheelC
     {
         static float CalculateAngle2YAxis(Vector2 point1, Vector2 point2)
         {
-            float theta = -(float)(Math.Atan((point1.X - point2.X) / (point1.Y - point2.Y)) * 180 / Math.PI);
-            return theta;
+            return -(float)(Math.Atan((point1.X - point2.X) / (point1.Y - point2.Y)) * 180 / Math.PI);
         }
         private List<float> _remainDistanceList = new List<float>();
         private List<float> _remainAngleList = new List<float>();
@@ -313,8 +312,7 @@ namespace MultiWheelC
                 _painter.DrawLine(Color.Cyan, Vector2.Zero, centerPoint, false, false, 2);
                 _painter.DrawText(Color.Yellow, $"{centerDistance:F3}", centerText.X, centerText.Y);
 
-                var p = seg;
-                var path = DetectorHelper.GetApproachPath(p, CoordinateSystem.Car,3000, detectors[detectorIndex].PathTransformation, detectors[detectorIndex].PathTransformationAnchorDistance);
+                var path = DetectorHelper.GetApproachPath(seg, CoordinateSystem.Car,3000, detectors[detectorIndex].PathTransformation, detectors[detectorIndex].PathTransformationAnchorDistance);
                 if (path == null)
                 {
                     DLog.Log("no path!", nameof(TireFollowing));
