@@ -40,12 +40,12 @@ namespace MultiWheelC
             float _lastDetectY = 0;
             while (_running)
             {
-                var currentfrontdetect = Detect(_lastDetectX, SetFilters(_lastDetectX, _lastDetectY), Lidar == 1);
+                var detected = Detect(_lastDetectX, SetFilters(_lastDetectX, _lastDetectY), Lidar == 1);
 
-                if (currentfrontdetect is null)
+                if (detected is null)
                     continue;
                 _painter.Clear();
-                var pos_mid = (currentfrontdetect.Src + currentfrontdetect.Dst) / 2;
+                var pos_mid = (detected.Src + detected.Dst) / 2;
                 var pos_mid_len = Vector2.Distance(Vector2.Zero, pos_mid);
                 var drawLocationB = pos_mid / 2;
                 _painter.DrawLine(Color.Cyan, Vector2.Zero, pos_mid, false, false, 2);
