@@ -46,8 +46,8 @@ namespace MultiWheelC
         /// </summary>
         public void Sleep(float s)
         {
-            var cd = new DriveTask(new Sleep { Second = s}.Get());
-            cd.Wait();
+            var dt = new DriveTask(new Sleep { Second = s}.Get());
+            dt.Wait();
         }
 
         /// <summary>
@@ -77,7 +77,7 @@ namespace MultiWheelC
         /// <param name="target">绝对角</param>
         public void RotateToTarget(float target)
         {
-            var cd = new DriveTask(new MultiWheelRotateInPlace
+            var dt = new DriveTask(new MultiWheelRotateInPlace
             {
                 AngleTarget = target,
                 PidparamsRead = () => new PIDParams
@@ -91,7 +91,7 @@ namespace MultiWheelC
                     MaxI = PilotDefinition.Conf.TireFollowingThMaxI,
                 }
             }.Get());
-            cd.Wait();
+            dt.Wait();
         }
 
         /// <summary>
@@ -109,8 +109,8 @@ namespace MultiWheelC
             }
             DLog.Log($"锁点{dstId}完成", "TireFollowing");
 
-            string ll = frontLidarDetect ? "前雷达" : "后雷达";
-            DLog.Log($"开始钻车动作，通过{ll}识别结果钻{tireNum}对轮胎", "TireFollowing");
+            string lidarName = frontLidarDetect ? "前雷达" : "后雷达";
+            DLog.Log($"开始钻车动作，通过{lidarName}识别结果钻{tireNum}对轮胎", "TireFollowing");
             if (tireNum != 1 && tireNum != 2)
             {
                 DLog.Log($"TireNum必须是1或2 (当前输入:{tireNum})", "TireFollowing");
@@ -125,7 +125,7 @@ namespace MultiWheelC
                 Console.WriteLine($"锁点{dstId}完成");
                 Thread.Sleep(1000);
 
-                Console.WriteLine($"开始钻车动作，通过{ll}识别结果钻{tireNum}对轮胎");
+                Console.WriteLine($"开始钻车动作，通过{lidarName}识别结果钻{tireNum}对轮胎");
                 Thread.Sleep(1000);
 
                 Leave(srcId);
@@ -183,8 +183,8 @@ namespace MultiWheelC
                     WalkBlindTh = frontLidarDetect ? PilotDefinition.Conf.TireFollowingFrontLidarWalkBlindTh : PilotDefinition.Conf.TireFollowingBackLidarWalkBlindTh,
                 };
 
-                var tf = new DriveTask(following.Get());
-                tf.Wait();
+                var dt = new DriveTask(following.Get());
+                dt.Wait();
                 DLog.Log("钻车动作结束", "TireFollowing");
             }
         }
@@ -240,7 +240,7 @@ namespace MultiWheelC
                 TireNum = 1
             };
 
-            IEnumerable<bool> De()
+            IEnumerable<bool> LeaveThenTrack()
             {
                 foreach (var item in following.Get())
                 {
@@ -268,8 +268,8 @@ namespace MultiWheelC
                 yield return false;
             }
 
-            var tf = new DriveTask(De());
-            tf.Wait();
+            var dt = new DriveTask(LeaveThenTrack());
+            dt.Wait();
             DLog.Log("离车动作1结束", "TireFollowing");
         }
 
@@ -286,7 +286,7 @@ namespace MultiWheelC
             chassis.SetOriginBias(0, 0, 0);
             DLog.Log($"锁点{dstId}完成", "TireFollowing");
 
-            IEnumerable<bool> Da()
+            IEnumerable<bool> TrackToDst()
             {
                 foreach (var item in new DriveTask(new DstTracker
                 {
@@ -302,22 +302,22 @@ namespace MultiWheelC
                 yield return true;
             }
 
-            DriveTask cd = new DriveTask(Da());
-            cd.Wait();
+            DriveTask dt = new DriveTask(TrackToDst());
+            dt.Wait();
             DLog.Log("离车动作2结束", "TireFollowing");
         }
 
         public void DriverAble()
         {
-            DriveTask cd = new DriveTask(new DriverAble().Get());
-            cd.Wait();
+            DriveTask dt = new DriveTask(new DriverAble().Get());
+            dt.Wait();
             DLog.Log("驱动器上使能完成", "TireFollowing");
         }
 
         public void DriverDisable()
         {
-            DriveTask cd = new DriveTask(new DriverDisable().Get());
-            cd.Wait();
+            DriveTask dt = new DriveTask(new DriverDisable().Get());
+            dt.Wait();
             DLog.Log("驱动器下使能完成", "TireFollowing");
         }
 
