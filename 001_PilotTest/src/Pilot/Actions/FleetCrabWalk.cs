@@ -399,18 +399,18 @@ public class FleetCrabWalk : MovementDefinition
             var dV = currentAccel > 0f ? Slew(smoothedSpeed, targetV, currentAccel * dt) : targetV;
             smoothedSpeed = dV;
             var baseTh = (float)CommonMath.ThDiff(phi, curTh);                                                 // 路径方向相对当前车身
-            var targetGapErr01 = (float)CommonMath.ThDiff(targetBody, curTh);
+            var targetGapErr = (float)CommonMath.ThDiff(targetBody, curTh);
             var reverseGapErr = (float)CommonMath.ThDiff(curTh, targetBody);
             var targetBodyToPath = (float)CommonMath.ThDiff(phi, targetBody);
-            var motionSteerOffBase01 = (float)(Math.Atan(conf.BiasFac * Math.Abs(lateral) / 1000f / Math.Max(dV, 0.3f)) / Math.PI * 180d);  // 横向偏差补偿角（度）
-            var motionSteerOffBaseSign01 = GetLateralBiasSign(baseTh, curTh, dV, gcpLimit, pathLeft, lateral);
-            var motionSteerOffBaseNow01 = motionSteerOffBase01 * motionSteerOffBaseSign01;                  // 加上方向关系
-            var steerOffBase01 = ClampAbs(motionSteerOffBaseNow01, conf.BiasThreshold);                      // + 计算后补偿角限制
-            var yawSign = GetYawSplitSign(baseTh + steerOffBase01, dV, gcpLimit, (float)switchSyncDistance);
-            var rawBaseDth01 = conf.FleetCrabDthLinearFac * targetGapErr01 * yawSign;
-            var baseDth01 = ClampAbs(rawBaseDth01, conf.FleetCrabDthLinearThreshold);
-            var frontThRaw = baseTh + steerOffBase01 + baseDth01;
-            var rearThRaw = baseTh + steerOffBase01 - baseDth01;
+            var motionSteerOffBase = (float)(Math.Atan(conf.BiasFac * Math.Abs(lateral) / 1000f / Math.Max(dV, 0.3f)) / Math.PI * 180d);  // 横向偏差补偿角（度）
+            var motionSteerOffBaseSign = GetLateralBiasSign(baseTh, curTh, dV, gcpLimit, pathLeft, lateral);
+            var motionSteerOffBaseNow = motionSteerOffBase * motionSteerOffBaseSign;                  // 加上方向关系
+            var steerOffBase = ClampAbs(motionSteerOffBaseNow, conf.BiasThreshold);                      // + 计算后补偿角限制
+            var yawSign = GetYawSplitSign(baseTh + steerOffBase, dV, gcpLimit, (float)switchSyncDistance);
+            var rawBaseDth = conf.FleetCrabDthLinearFac * targetGapErr * yawSign;
+            var baseDth = ClampAbs(rawBaseDth, conf.FleetCrabDthLinearThreshold);
+            var frontThRaw = baseTh + steerOffBase + baseDth;
+            var rearThRaw = baseTh + steerOffBase - baseDth;
             var driveSpeed = 0f;
             var frontThOut = 0f;
             var rearThOut = 0f;
@@ -443,8 +443,8 @@ public class FleetCrabWalk : MovementDefinition
                     sentCount = self.MultiVehicleFleet.Count;
                 DLog.Log(
                     $"ITER#{iter} centerSrc={ctrlSource} center=({curX:0},{curY:0},{curTh:0.0}) snap=({snap.X:0},{snap.Y:0},{snap.Th:0.0}) " +
-                    $"along={along:0} lateral={lateral:0} remain={remain:0} headingErr={targetGapErr01:0.0} " +
-                    $"baseTh={baseTh:0.0} bias={steerOffBase01:0.0} dth={baseDth01:0.0} " +
+                    $"along={along:0} lateral={lateral:0} remain={remain:0} headingErr={targetGapErr:0.0} " +
+                    $"baseTh={baseTh:0.0} bias={steerOffBase:0.0} dth={baseDth:0.0} " +
                     $"slowRatio={baseSlowRatio:0.000} targetV={targetV:0.000} rampT={rampT:0.0} accel={currentAccel:0.000} " +
                     $"auto=(vx:{driveSpeed:0.000},fTh:{frontThOut:0.0},rTh:{rearThOut:0.0}) " +
                     $"ideal=({idealCenter.X:0},{idealCenter.Y:0},{targetBody:0.0}) scriptEn={self.MultiVehicleScriptEnabled} " +
@@ -453,9 +453,9 @@ public class FleetCrabWalk : MovementDefinition
                     $"CTRL iter={iter} centerSrc:{ctrlSource} phi:{phi:0.00} targetBody:{targetBody:0.00} startTheta:{zeroTh:0.00} " +
                     $"cth:{curTh:0.00} crabAngle:{CrabAngleDeg:0.00} bodyToPathCfg:{BodyToPathAngleDeg:0.00} " +
                     $"targetBodyToPath:{targetBodyToPath:0.00} bodyToPathNow:{baseTh:0.00} " +
-                    $"headingErr(target-current):{targetGapErr01:0.00} reverse(current-target):{reverseGapErr:0.00} yawSign:{yawSign:0} " +
-                    $"fleetCrabDthFac:{conf.FleetCrabDthLinearFac:0.000} rawDth:{rawBaseDth01:0.00} dth:{baseDth01:0.00} dthLimit:{conf.FleetCrabDthLinearThreshold:0.00} " +
-                    $"lateral:{lateral:0.0} biasFac:{conf.BiasFac:0.000} biasSign:{motionSteerOffBaseSign01:0} rawBias:{motionSteerOffBaseNow01:0.00} bias:{steerOffBase01:0.00} biasLimit:{conf.BiasThreshold:0.00} " +
+                    $"headingErr(target-current):{targetGapErr:0.00} reverse(current-target):{reverseGapErr:0.00} yawSign:{yawSign:0} " +
+                    $"fleetCrabDthFac:{conf.FleetCrabDthLinearFac:0.000} rawDth:{rawBaseDth:0.00} dth:{baseDth:0.00} dthLimit:{conf.FleetCrabDthLinearThreshold:0.00} " +
+                    $"lateral:{lateral:0.0} biasFac:{conf.BiasFac:0.000} biasSign:{motionSteerOffBaseSign:0} rawBias:{motionSteerOffBaseNow:0.00} bias:{steerOffBase:0.00} biasLimit:{conf.BiasThreshold:0.00} " +
                     $"baseTh:{baseTh:0.00} rawBase:{rawBaseThEq:0.00} rawOut(f:{frontThRaw:0.00},r:{rearThRaw:0.00}) " +
                     $"out(f:{frontThOut:0.00},r:{rearThOut:0.00}) gcpLimit:{gcpLimit:0.00} revEq:{reverseEquivalent} " +
                     $"speedRaw:{dV:0.000} speed:{driveSpeed:0.000} rampT:{rampT:0.0} accel:{currentAccel:0.000} along:{along:0.0} remain:{remain:0.0} " +
