@@ -25,7 +25,7 @@ namespace MultiWheelC
         {
             DLog.Log("开始离车测试，用后雷达识别", "TireFollowing");
 
-            var tu = new TireFollowing
+            var following = new TireFollowing
             {
                 GetController = () => new ChassisController().Get(),
                 GuessRangeX = Conf.TireFilterLength / 2,
@@ -48,7 +48,7 @@ namespace MultiWheelC
                 TireNum = 1
             };
 
-            _dt = new DriveTask(tu.Get());
+            _dt = new DriveTask(following.Get());
             _dt.Wait();
 
             DLog.Log("结束离车测试", "TireFollowing");

@@ -55,7 +55,7 @@ namespace MultiWheelC
             // 3) 先离车，再自动做终点跟踪（DstTracker）
             IEnumerable<bool> run()
             {
-                var tu = new TireFollowing
+                var following = new TireFollowing
                 {
                     GetController = () => new ChassisController().Get(),
                     GuessRangeX = Conf.TireFilterLength / 2,
@@ -77,7 +77,7 @@ namespace MultiWheelC
                     WalkBlindTh = 0,
                     TireNum = 1
                 };
-                foreach (var running in tu.Get())
+                foreach (var running in following.Get())
                 {
                     if (!running) break;
                     yield return true;
