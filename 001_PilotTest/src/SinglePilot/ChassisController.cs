@@ -49,20 +49,20 @@ namespace MultiWheelC {
 			mc.MultiVehicleSendMotion = (speed, frontTh, rearTh, idealPos, idealAngle) => {
 				PilotDefinition d = PilotDefinition.Self;
 				d.MultiVehicleAutoEnabled = true;
-				int editCnt;
-				lock (d.FleetLock) { editCnt = d.MultiVehicleFleet.Count; }
+				int fleetCnt;
+				lock (d.FleetLock) { fleetCnt = d.MultiVehicleFleet.Count; }
 				// 속도/포인트 단위 디버그 출력 (300ms 스로틀)
 				if ((DateTime.Now - _sendMotionDbgLast).TotalMilliseconds >= 300) {
 					_sendMotionDbgLast = DateTime.Now;
 					DLog.Log(
 						$"SENDMOTION speed={speed:0.000} fTh={frontTh:0.0} rTh={rearTh:0.0} " +
 						$"ideal=({idealPos.X:0},{idealPos.Y:0},{idealAngle:0.0}) " +
-						$"editCnt={editCnt}/{PilotDefinition.Conf.MultiVehicleFleetNum} " +
-						$"earlyReturn={editCnt != PilotDefinition.Conf.MultiVehicleFleetNum}",
+						$"editCnt={fleetCnt}/{PilotDefinition.Conf.MultiVehicleFleetNum} " +
+						$"earlyReturn={fleetCnt != PilotDefinition.Conf.MultiVehicleFleetNum}",
 						"FleetCrabDbg");
 				}
 				// 팔로워 수가 대형 수와 일치할 때만 속도 커맨드 업데이트
-				if (editCnt != PilotDefinition.Conf.MultiVehicleFleetNum) return;
+				if (fleetCnt != PilotDefinition.Conf.MultiVehicleFleetNum) return;
 
 				d.MultiVehicleAutoVx = speed;
 				d.MultiVehicleAutoFrontTh = frontTh;
